@@ -12,7 +12,7 @@ using System.Text;
 
 using System.Data;
 using System.Data.SqlClient;
-using ExceptionsLog;
+using RalteNex;
 using System.Web;
 
 namespace RalteNex

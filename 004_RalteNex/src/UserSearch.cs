@@ -9,7 +9,7 @@ using System.Web.UI.WebControls;
 using System.Web.UI.WebControls.WebParts;
 using System.Resources;
 using RalteNex.Classes;
-using CryptoLibrary;
+using SOLLETIX.Crypto;
 using RalteNex;
 
 namespace RalteNex

@@ -6,7 +6,7 @@
  * validates and stores a new password, returning numeric codes or HTML policy messages. Each
  * method catches its own exceptions and returns or shows the message text.
  */
-using RalteNex.ExceptionsLog;
+using RalteNex;
 using System;
 using System.Web;
 using System.Web.UI;

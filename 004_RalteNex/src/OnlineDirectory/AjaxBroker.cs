@@ -283,7 +283,7 @@ namespace RalteNex.OnlineDirectory
 
                 if (unote.Save(user.UserId) == true)
                 {
-                    RalteNex.Classes.Permissions upermissions = (RalteNex.Classes.Permissions)Session["Permissions"];
+                    RalteNex.Permissions upermissions = (RalteNex.Permissions)Session["Permissions"];
                     Boolean editable = upermissions.EditSystemNotes == 2 ? true : false;
                     Boolean deletable = upermissions.DeleteSystemNotes == 2 ? true : false;
                     Output = unote.ConstructHTML(false, false, editable, deletable);
@@ -647,7 +647,7 @@ namespace RalteNex.OnlineDirectory
 
                 address.GetUserAddress();
 
-                Output = address.EditHTML((RalteNex.Classes.Permissions)Session["Permissions"]);
+                Output = address.EditHTML((RalteNex.Permissions)Session["Permissions"]);
             }
             catch (Exception x)
             {
@@ -1231,7 +1231,7 @@ namespace RalteNex.OnlineDirectory
 
                 }
 
-                DataSet results = search.GetSearchResults(query, columns, headerQuery, (RalteNex.Classes.Permissions)Session["Permissions"], paging, pageNumber, searchAttr, user.GlobalSearch, user.SortColumn, user.SortDirection);
+                DataSet results = search.GetSearchResults(query, columns, headerQuery, (RalteNex.Permissions)Session["Permissions"], paging, pageNumber, searchAttr, user.GlobalSearch, user.SortColumn, user.SortDirection);
 
                 if (results.Tables[0].Rows.Count != 0)
                 {
