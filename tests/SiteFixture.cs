@@ -1,0 +1,98 @@
+using System.Data;
+using System.Data.SqlClient;
+using System.Net;
+using System.Text;
+using System.Text.Json;
+using SOLLETIX.Crypto;
+
+namespace RalteNex.Tests;
+
+// The started site (./run.sh test) and the SQL Server stand-in behind it, with the test data loaded once.
+public class SiteFixture
+{
+    public static readonly string Url = Environment.GetEnvironmentVariable("WEB_URL") ?? "http://127.0.0.1:8090";
+    static readonly string Db = $"Data Source=127.0.0.1,{Environment.GetEnvironmentVariable("SQL_PORT") ?? "14330"};Initial Catalog=RalteNex;User ID=test;Password=test;Encrypt=false;Pooling=false";
+    static readonly byte[] Key = Encoding.Unicode.GetBytes("ENC_PASSWORD_PLACEHOLDER");
+    static readonly byte[] Salt = Encoding.Unicode.GetBytes("ENC_SALT_PLACEHOLDER");
+
+    public static readonly Dictionary<string, string> Passwords = new()
+    {
+        ["admin"] = "Admin#2026", ["alice"] = "Alice2026x", ["bob"] = "Bob2026xy", ["carol"] = "Carol2026x",
+        ["dave"] = "Dave2026xy", ["erin"] = "Erin2026xy", ["frank"] = "Frank2026x", ["gina"] = "Gina2026xy",
+        ["hank"] = "Hank2026xy", ["ivy"] = "Ivy2026xyz",
+    };
+
+    public SiteFixture()
+    {
+        Run(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "data", "directory.sql")));
+        foreach (var p in Passwords)
+            Run("INSERT INTO DUserCredentials (UserId, Data, LastModified) SELECT Id, @data, GETDATE() FROM DUser WHERE AccountName = @name",
+                ("@data", Encoding.ASCII.GetBytes(Encrypt(Encoding.Unicode.GetBytes(p.Value)) + '\0')), ("@name", p.Key));
+        var everything = Blob(2);
+        var noRemote = Blob(2);
+        noRemote[2] = 1;
+        Run("UPDATE DUserGroup SET EncryptedPermissions = @p WHERE Id IN (1, 2, 3)", ("@p", Encrypt(everything)));
+        Run("UPDATE DUserGroup SET EncryptedPermissions = @p WHERE Id = 4", ("@p", Encrypt(noRemote)));
+        Run("UPDATE DUserGroupToDepartmentPermissions SET EncryptedPermissions = @p", ("@p", Encrypt(everything)));
+        Run("UPDATE DUserGroupToSearchableFieldGroupPermissions SET EncryptedPermissions = @p", ("@p", Encrypt(everything)));
+    }
+
+    // every permission byte set to value (1 denied, 2 allowed, 3 unset)
+    public static byte[] Blob(byte value) => Enumerable.Repeat(value, 96).ToArray();
+
+    public static string Encrypt(byte[] data) => new TripleDesCypherSHA1().EncryptBytesToBase64String(data, Key, Salt);
+
+    public static DataTable Run(string sql, params (string, object)[] args)
+    {
+        using var conn = new SqlConnection(Db);
+        conn.Open();
+        using var cmd = new SqlCommand(sql, conn);
+        foreach (var (n, v) in args) cmd.Parameters.AddWithValue(n, v ?? DBNull.Value);
+        var table = new DataTable();
+        using var reader = cmd.ExecuteReader();
+        table.Load(reader);
+        return table;
+    }
+
+    public static object Scalar(string sql, params (string, object)[] args)
+    {
+        var t = Run(sql, args);
+        return t.Rows.Count == 0 ? null : t.Rows[0][0];
+    }
+
+    public static HttpClient Client(bool redirect = true) =>
+        new(new HttpClientHandler { CookieContainer = new CookieContainer(), AllowAutoRedirect = redirect }) { BaseAddress = new Uri(Url) };
+
+    // a browser session signed in behind the licence check (tests/helpers/TestSignIn.aspx)
+    public static async Task<HttpClient> SignedIn(string account)
+    {
+        var c = Client();
+        var answer = await c.GetStringAsync($"/TestSignIn.aspx?user={account}&password={Uri.EscapeDataString(Passwords[account])}");
+        Assert.Equal("ok", answer.Trim());
+        return c;
+    }
+
+    // a page method as the page script posts it: JSON in, {"d": answer} out
+    public static async Task<string> PageMethod(HttpClient c, string page, string method, object args)
+    {
+        var r = await c.PostAsync($"/{page}/{method}", new StringContent(JsonSerializer.Serialize(args), Encoding.UTF8, "application/json"));
+        var body = await r.Content.ReadAsStringAsync();
+        Assert.True(r.IsSuccessStatusCode, body);
+        return JsonDocument.Parse(body).RootElement.GetProperty("d").GetString();
+    }
+
+    // an AjaxBroker.aspx call as the page script posts it
+    public static async Task<string> Ajax(HttpClient c, string function, params (string, string)[] form)
+    {
+        var fields = new List<KeyValuePair<string, string>> { new("Funtion", function) };
+        fields.AddRange(form.Select(f => new KeyValuePair<string, string>(f.Item1, f.Item2)));
+        var r = await c.PostAsync("/OnlineDirectory/AjaxBroker.aspx", new FormUrlEncodedContent(fields));
+        return (await r.Content.ReadAsStringAsync()).Trim();
+    }
+
+    public static int AuditRows(string objectClass) =>
+        Convert.ToInt32(Scalar("SELECT COUNT(*) FROM DAdminAuditRecord WHERE ObjectClass = @c", ("@c", objectClass)));
+}
+
+[CollectionDefinition("site")]
+public class SiteCollection : ICollectionFixture<SiteFixture> { }
