@@ -19,7 +19,7 @@ public class SiteFixture
     {
         ["admin"] = "Admin#2026", ["alice"] = "Alice2026x", ["bob"] = "Bob2026xy", ["carol"] = "Carol2026x",
         ["dave"] = "Dave2026xy", ["erin"] = "Erin2026xy", ["frank"] = "Frank2026x", ["gina"] = "Gina2026xy",
-        ["hank"] = "Hank2026xy", ["ivy"] = "Ivy2026xyz",
+        ["hank"] = "Yellow2026ab", ["ivy"] = "Ivy2026xyz", ["jack"] = "Jack2026xy",
     };
 
     public SiteFixture()

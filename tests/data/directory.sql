@@ -21,7 +21,7 @@ INSERT INTO DUserHighlight (HighlightName, HighlightDescription, BackgroundColou
 INSERT INTO DPostalAddress (PostalName, Address1, Address2, Address3, Address4, County, Country, Postcode) VALUES ('Head office', '1 High Street', 'Floor 2', '', '', 'Kent', 'England', 'CT1 1AA');
 INSERT INTO DPostalAddress (PostalName, Address1, Address2, Address3, Address4, County, Country, Postcode) VALUES ('Lab', '9 Science Park', '', '', '', 'Cambs', 'England', 'CB4 0WS');
 
--- 1 admin, 2 alice, 3 bob, 4 carol (Research), 5 dave, 6 erin, 7 frank, 8 gina, 9 hank, 10 ivy
+-- 1 admin, 2 alice, 3 bob, 4 carol (Research), 5 dave, 6 erin, 7 frank, 8 gina, 9 hank, 10 ivy, 11 jack
 INSERT INTO DUser (AccountName, DisplayName, Description, EmailAddress, PostalAddressId, HighlightId) VALUES ('admin', 'Administrator', 'Runs the directory', 'admin@example.org', NULL, NULL);
 INSERT INTO DUser (AccountName, DisplayName, Description, EmailAddress, PostalAddressId, HighlightId) VALUES ('alice', 'Alice Archer', 'Sales lead', 'alice@example.org', 1, 1);
 INSERT INTO DUser (AccountName, DisplayName, Description, EmailAddress, PostalAddressId, HighlightId) VALUES ('bob', 'Bob Baker', 'Sales', 'bob@example.org', NULL, NULL);
@@ -33,6 +33,8 @@ INSERT INTO DUser (AccountName, DisplayName, Description, EmailAddress) VALUES (
 INSERT INTO DUser (AccountName, DisplayName, Description, EmailAddress) VALUES ('hank', 'Hank Hill', 'Password changes', 'hank@example.org');
 INSERT INTO DUser (AccountName, DisplayName, Description, EmailAddress) VALUES ('ivy', 'Ivy Irons', 'Office only', 'ivy@example.org');
 
+INSERT INTO DUser (AccountName, DisplayName, Description, EmailAddress) VALUES ('jack', 'Jack Jones', 'Old password', 'jack@example.org');
+
 INSERT INTO DUserToUserGroup (UserId, GroupId) VALUES (1, 1);
 INSERT INTO DUserToUserGroup (UserId, GroupId) VALUES (2, 2);
 INSERT INTO DUserToUserGroup (UserId, GroupId) VALUES (3, 2);
@@ -43,6 +45,7 @@ INSERT INTO DUserToUserGroup (UserId, GroupId) VALUES (7, 2);
 INSERT INTO DUserToUserGroup (UserId, GroupId) VALUES (8, 2);
 INSERT INTO DUserToUserGroup (UserId, GroupId) VALUES (9, 2);
 INSERT INTO DUserToUserGroup (UserId, GroupId) VALUES (10, 4);
+INSERT INTO DUserToUserGroup (UserId, GroupId) VALUES (11, 2);
 
 INSERT INTO DUserToDepartment (UserId, DepartmentId) VALUES (2, 3);
 INSERT INTO DUserToDepartment (UserId, DepartmentId) VALUES (3, 4);
@@ -52,6 +55,7 @@ INSERT INTO DUserToDepartment (UserId, DepartmentId) VALUES (6, 3);
 INSERT INTO DUserToDepartment (UserId, DepartmentId) VALUES (7, 3);
 INSERT INTO DUserToDepartment (UserId, DepartmentId) VALUES (8, 3);
 INSERT INTO DUserToDepartment (UserId, DepartmentId) VALUES (9, 3);
+INSERT INTO DUserToDepartment (UserId, DepartmentId) VALUES (11, 3);
 
 INSERT INTO DSearchableFieldData (UserId, Forename, Surname, Title, JobFunction) VALUES (1, 'Ada', 'Admin', 'Ms', 'Administrator');
 INSERT INTO DSearchableFieldData (UserId, Forename, Surname, Title, JobFunction) VALUES (2, 'Alice', 'Archer', 'Ms', 'Sales lead');

@@ -1,0 +1,73 @@
+// Sign-in pages (Default.aspx, login.aspx): the password policy check before the Login control posts, the
+// change-password dialog, and the auto-login through CheckAutoCreditential (Default.aspx, ?username=&password=).
+$(function () {
+    var button = $('#DefaultLogin_LoginButton');
+    var checked = false;
+
+    function signIn() {
+        checked = true;
+        button.click();
+    }
+
+    function warn(panel) {
+        $('#' + panel).dialog({ modal: true, width: 400, title: $('#changepasswd_Dialog').attr('title') });
+    }
+
+    function ChangePasswordDialog(mustChange) {
+        var dialog = $('#changepasswd_Dialog');
+        $('#dtxtusername').val($('#DefaultLogin_UserName').val());
+        $('#dtxtoldpwd').val($('#DefaultLogin_Password').val());
+        dialog.find('.changepwd-answer').html($('#' + (mustChange ? 'Changepwd_warning' : 'Changepwd_warning2')).html());
+        var buttons = {};
+        buttons['OK'] = function () {
+            PageMethods.Changepassword($('#dtxtusername').val(), $('#dtxtoldpwd').val(), $('#dtxtnewpwd').val(), $('#dtxtconfirmpwd').val(), function (answer) {
+                if (answer === '3') {
+                    $('#DefaultLogin_Password').val($('#dtxtnewpwd').val());
+                    dialog.dialog('close');
+                    signIn();
+                } else {
+                    dialog.find('.changepwd-answer').html(ChangePasswordMessage(answer));
+                }
+            });
+        };
+        if (!mustChange) buttons['Skip'] = function () { dialog.dialog('close'); signIn(); };
+        dialog.dialog({ modal: true, width: 420, buttons: buttons });
+    }
+
+    button.click(function () {
+        if (checked) return true;
+        PageMethods.Checkpolicy($('#DefaultLogin_UserName').val(), $('#DefaultLogin_Password').val(), function (answer) {
+            if (answer.indexOf('must') === 0) ChangePasswordDialog(true);
+            else if (answer.indexOf('yes') === 0) ChangePasswordDialog(false);
+            else if (answer === 'cannot') warn('Changepwd_warning_cannot');
+            else if (answer === 'locked') warn('Toomany_attempts_warning');
+            else signIn();
+        }, function () { signIn(); });
+        return false;
+    });
+
+    var query = new URLSearchParams(window.location.search);
+    if ($('#autologintext').length && query.get('username')) {
+        PageMethods.CheckAutoCreditential(query.get('username'), query.get('password') || '', function (answer) {
+            if (answer === 'allow') {
+                $('#DefaultLogin_UserName').val(query.get('username'));
+                $('#DefaultLogin_Password').val(query.get('password'));
+                signIn();
+            } else {
+                $('#autologintext').text(answer);
+            }
+        });
+    }
+});
+
+// the answers of the Changepassword page method: 1 wrong password, 2 confirmation differs, 4 same as the old
+// one, 5 not stored; anything else is the policy's own message
+function ChangePasswordMessage(answer) {
+    var messages = {
+        '1': 'The current password is not correct.',
+        '2': 'The new password and its confirmation differ.',
+        '4': 'The new password must differ from the current one.',
+        '5': 'The password could not be changed.'
+    };
+    return messages[answer] ? '<div class="ui-state-error warning-text">' + messages[answer] + '</div>' : answer;
+}
