@@ -60,11 +60,10 @@ public class SiteFixture
         return t.Rows.Count == 0 ? null : t.Rows[0][0];
     }
 
-    public static HttpClient Client(bool redirect = true) =>
-        new(new HttpClientHandler { CookieContainer = new CookieContainer(), AllowAutoRedirect = redirect }) { BaseAddress = new Uri(Url) };
+    public static Browser Client(bool redirect = true) => new(redirect);
 
     // a browser session signed in behind the licence check (tests/helpers/TestSignIn.aspx)
-    public static async Task<HttpClient> SignedIn(string account)
+    public static async Task<Browser> SignedIn(string account)
     {
         var c = Client();
         var answer = await c.GetStringAsync($"/TestSignIn.aspx?user={account}&password={Uri.EscapeDataString(Passwords[account])}");
@@ -92,6 +91,37 @@ public class SiteFixture
 
     public static int AuditRows(string objectClass) =>
         Convert.ToInt32(Scalar("SELECT COUNT(*) FROM DAdminAuditRecord WHERE ObjectClass = @c", ("@c", objectClass)));
+}
+
+// an HTTP client with its own cookies, as one browser
+public class Browser : HttpClient
+{
+    public readonly CookieContainer Cookies;
+
+    public Browser(bool redirect) : this(new CookieContainer(), redirect) { }
+
+    Browser(CookieContainer cookies, bool redirect) : base(new HttpClientHandler { CookieContainer = cookies, AllowAutoRedirect = redirect })
+    {
+        Cookies = cookies;
+        BaseAddress = new Uri(SiteFixture.Url);
+    }
+}
+
+// the test photo and the size a JPEG declares in its frame header
+public static class Jpeg
+{
+    public static byte[] Photo => File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "data", "photo.jpg"));
+
+    public static (int, int) Size(byte[] jpeg)
+    {
+        for (int i = 2; i + 8 < jpeg.Length;)
+        {
+            int marker = jpeg[i + 1], length = jpeg[i + 2] << 8 | jpeg[i + 3];
+            if (marker >= 0xC0 && marker <= 0xC2) return (jpeg[i + 7] << 8 | jpeg[i + 8], jpeg[i + 5] << 8 | jpeg[i + 6]);
+            i += 2 + length;
+        }
+        throw new InvalidDataException("no frame header");
+    }
 }
 
 [CollectionDefinition("site")]

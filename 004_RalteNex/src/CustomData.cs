@@ -267,9 +267,8 @@ namespace RalteNex
 
                                 if (customdatavalue.Type == "Image")
                                 {
-                                    // Expects a byte array; a DBNull in the column fails the cast
-                                    // and goes to the catch.
-                                    customdatavalue.ByteValue = (byte[])dstable2.ItemArray.GetValue(0);
+                                    // A DBNull in the column leaves ByteValue null.
+                                    customdatavalue.ByteValue = dstable2.ItemArray.GetValue(0) as byte[];
                                 }
                                 else
                                 {

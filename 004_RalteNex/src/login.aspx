@@ -7,6 +7,7 @@
     <link rel="stylesheet" href="styles/site.css" />
     <script src="node_modules/jquery/dist/jquery.min.js"></script>
     <script src="node_modules/jquery-ui/dist/jquery-ui.min.js"></script>
+    <script src="scripts/directory.js"></script>
     <script src="scripts/login.js"></script>
 </head>
 <body>

@@ -225,7 +225,7 @@ public static class TSql
         {
             var x = t[i];
             bool call = i + 1 < t.Count && t[i + 1].Is("(");
-            if (x.Is("dbo") && i + 1 < t.Count && t[i + 1].Is(".")) { i++; continue; }
+            if ((x.Is("dbo") || x.Kind == K.Ident && x.Text.Equals("dbo", StringComparison.OrdinalIgnoreCase)) && i + 1 < t.Count && t[i + 1].Is(".")) { i++; continue; }
             switch (x.Kind)
             {
                 case K.Str when x.Text.Equals("true", StringComparison.OrdinalIgnoreCase): o.Add(new Tok(K.Num, "1")); continue;

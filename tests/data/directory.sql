@@ -1,17 +1,18 @@
 -- Test data: departments, groups, users and their details. The fixture adds the passwords and permission
 -- blobs, made with the project's own cypher.
-INSERT INTO DDepartment (ParentGroupId, DepartmentName, DepartmentDescription, Hierarchy, Depth) VALUES (0, 'Company', 'The whole company', '1', 0);
-INSERT INTO DDepartment (ParentGroupId, DepartmentName, DepartmentDescription, Hierarchy, Depth) VALUES (1, 'Unassigned', 'Not yet placed', '1.2', 1);
-INSERT INTO DDepartment (ParentGroupId, DepartmentName, DepartmentDescription, Hierarchy, Depth) VALUES (1, 'Sales', 'Sales team', '1.3', 1);
-INSERT INTO DDepartment (ParentGroupId, DepartmentName, DepartmentDescription, Hierarchy, Depth) VALUES (3, 'Support', 'Support desk', '1.3.4', 2);
-INSERT INTO DDepartment (ParentGroupId, DepartmentName, DepartmentDescription, Hierarchy, Depth) VALUES (1, 'Research', 'Research lab', '1.5', 1);
+-- department 1 holds the unplaced, whom every group sees; 2 is the company, the root of the tree
+INSERT INTO DDepartment (ParentGroupId, DepartmentName, DepartmentDescription, Hierarchy, Depth) VALUES (0, 'Unassigned', 'Not yet placed', '1', 0);
+INSERT INTO DDepartment (ParentGroupId, DepartmentName, DepartmentDescription, Hierarchy, Depth) VALUES (0, 'Company', 'The whole company', '2', 0);
+INSERT INTO DDepartment (ParentGroupId, DepartmentName, DepartmentDescription, Hierarchy, Depth) VALUES (2, 'Sales', 'Sales team', '2.3', 1);
+INSERT INTO DDepartment (ParentGroupId, DepartmentName, DepartmentDescription, Hierarchy, Depth) VALUES (3, 'Support', 'Support desk', '2.3.4', 2);
+INSERT INTO DDepartment (ParentGroupId, DepartmentName, DepartmentDescription, Hierarchy, Depth) VALUES (2, 'Research', 'Research lab', '2.5', 1);
 
 INSERT INTO DUserGroup (GroupName, GroupDescription, EncryptedPermissions) VALUES ('Administrators', 'Everything', '');
 INSERT INTO DUserGroup (GroupName, GroupDescription, EncryptedPermissions) VALUES ('Staff', 'Sales staff', '');
 INSERT INTO DUserGroup (GroupName, GroupDescription, EncryptedPermissions) VALUES ('Researchers', 'Research staff', '');
 INSERT INTO DUserGroup (GroupName, GroupDescription, EncryptedPermissions) VALUES ('Office only', 'No remote access', '');
 
-INSERT INTO DUserGroupToDepartmentPermissions (UserGroupId, DepartmentId, EncryptedPermissions) VALUES (1, 1, '');
+INSERT INTO DUserGroupToDepartmentPermissions (UserGroupId, DepartmentId, EncryptedPermissions) VALUES (1, 2, '');
 INSERT INTO DUserGroupToDepartmentPermissions (UserGroupId, DepartmentId, EncryptedPermissions) VALUES (2, 3, '');
 INSERT INTO DUserGroupToDepartmentPermissions (UserGroupId, DepartmentId, EncryptedPermissions) VALUES (3, 5, '');
 
@@ -61,3 +62,107 @@ INSERT INTO DSearchableFieldData (UserId, Forename, Surname, Title, JobFunction)
 INSERT INTO DSearchableFieldData (UserId, Forename, Surname, Title, JobFunction) VALUES (2, 'Alice', 'Archer', 'Ms', 'Sales lead');
 INSERT INTO DSearchableFieldData (UserId, Forename, Surname, Title, JobFunction) VALUES (3, 'Bob', 'Baker', 'Mr', 'Salesman');
 INSERT INTO DSearchableFieldData (UserId, Forename, Surname, Title, JobFunction) VALUES (4, 'Carol', 'Cole', 'Dr', 'Chemist');
+
+-- users who never show in a search: ex-directory, and past their end date
+INSERT INTO DUser (AccountName, DisplayName, Description, EmailAddress, ExDirectory) VALUES ('kate', 'Kate Known', 'Ex-directory', 'kate@example.org', 1);
+INSERT INTO DUser (AccountName, DisplayName, Description, EmailAddress, EndDate) VALUES ('leo', 'Leo Left', 'Gone', 'leo@example.org', '2020-01-01');
+INSERT INTO DUserToDepartment (UserId, DepartmentId) VALUES (12, 3);
+INSERT INTO DUserToDepartment (UserId, DepartmentId) VALUES (13, 3);
+INSERT INTO DSearchableFieldData (UserId, Forename, Surname, JobFunction) VALUES (12, 'Kate', 'Known', 'Hidden');
+INSERT INTO DSearchableFieldData (UserId, Forename, Surname, JobFunction) VALUES (13, 'Leo', 'Left', 'Former');
+
+-- enough Support staff to page through (ids 14 to 25)
+INSERT INTO DUser (AccountName, DisplayName, EmailAddress) VALUES ('s01', 'Support 01', 's01@example.org');
+INSERT INTO DUser (AccountName, DisplayName, EmailAddress) VALUES ('s02', 'Support 02', 's02@example.org');
+INSERT INTO DUser (AccountName, DisplayName, EmailAddress) VALUES ('s03', 'Support 03', 's03@example.org');
+INSERT INTO DUser (AccountName, DisplayName, EmailAddress) VALUES ('s04', 'Support 04', 's04@example.org');
+INSERT INTO DUser (AccountName, DisplayName, EmailAddress) VALUES ('s05', 'Support 05', 's05@example.org');
+INSERT INTO DUser (AccountName, DisplayName, EmailAddress) VALUES ('s06', 'Support 06', 's06@example.org');
+INSERT INTO DUser (AccountName, DisplayName, EmailAddress) VALUES ('s07', 'Support 07', 's07@example.org');
+INSERT INTO DUser (AccountName, DisplayName, EmailAddress) VALUES ('s08', 'Support 08', 's08@example.org');
+INSERT INTO DUser (AccountName, DisplayName, EmailAddress) VALUES ('s09', 'Support 09', 's09@example.org');
+INSERT INTO DUser (AccountName, DisplayName, EmailAddress) VALUES ('s10', 'Support 10', 's10@example.org');
+INSERT INTO DUser (AccountName, DisplayName, EmailAddress) VALUES ('s11', 'Support 11', 's11@example.org');
+INSERT INTO DUser (AccountName, DisplayName, EmailAddress) VALUES ('s12', 'Support 12', 's12@example.org');
+INSERT INTO DUserToDepartment (UserId, DepartmentId) SELECT Id, 4 FROM DUser WHERE AccountName LIKE 's__';
+INSERT INTO DSearchableFieldData (UserId, Forename, Surname, JobFunction) SELECT Id, 'Support', DisplayName, 'Helpdesk' FROM DUser WHERE AccountName LIKE 's__';
+
+-- field groups, fields and searches
+INSERT INTO DSearchableFieldGroup (ParentGroupId, GroupName) VALUES (0, 'All fields');
+INSERT INTO DSearchableFieldGroup (ParentGroupId, GroupName) VALUES (1, 'Contact');
+INSERT INTO DSearchableFieldGroup (ParentGroupId, GroupName) VALUES (1, 'Private');
+INSERT INTO DUserGroupToSearchableFieldGroupPermissions (UserGroupId, SearchableFieldGroupId, EncryptedPermissions) VALUES (1, 1, '');
+INSERT INTO DUserGroupToSearchableFieldGroupPermissions (UserGroupId, SearchableFieldGroupId, EncryptedPermissions) VALUES (2, 2, '');
+INSERT INTO DUserGroupToSearchableFieldGroupPermissions (UserGroupId, SearchableFieldGroupId, EncryptedPermissions) VALUES (3, 2, '');
+
+INSERT INTO DFixedField (Name, ColumnName, Type) VALUES ('Display name', 'DisplayName', 'Text');
+INSERT INTO DFixedField (Name, ColumnName, Type) VALUES ('Forename', 'Forename', 'Text');
+INSERT INTO DFixedField (Name, ColumnName, Type) VALUES ('Surname', 'Surname', 'Text');
+INSERT INTO DFixedField (Name, ColumnName, Type) VALUES ('Job', 'JobFunction', 'Text');
+INSERT INTO DFixedField (Name, ColumnName, Type) VALUES ('E-mail', 'EmailAddress', 'Email');
+INSERT INTO DFixedField (Name, ColumnName, Type) VALUES ('Extension', 'ExtensionNumber', 'Text');
+INSERT INTO DFixedField (Name, ColumnName, Type) VALUES ('Department', 'DepartmentName', 'Text');
+INSERT INTO DDefinableField (Name, ColumnName, Type, Composite) VALUES ('Nickname', 'Text1', 'Text', 0);
+INSERT INTO DDefinableField (Name, ColumnName, Type, Composite) VALUES ('Web page', 'URL1', 'URL', 0);
+INSERT INTO DDefinableField (Name, ColumnName, Type, Composite) VALUES ('Mobile', 'Phone1', 'Phone number', 0);
+INSERT INTO DDefinableField (Name, ColumnName, Type, Composite) VALUES ('Birthday', 'Date1', 'Date', 0);
+INSERT INTO DDefinableField (Name, ColumnName, Type, Composite) VALUES ('Car owner', 'Boolean1', 'Boolean', 0);
+INSERT INTO DDefinableField (Name, ColumnName, Type, Composite) VALUES ('Badge photo', 'Image2', 'Image', 0);
+INSERT INTO DDefinableField (Name, ColumnName, Type, Composite) VALUES ('Private mail', 'Email1', 'Email', 0);
+INSERT INTO DDefinableField (Name, ColumnName, Type, Composite, FieldOne, FieldTwo, Delimiter) VALUES ('Full name', '', 'Text', 1, 'Forename', 'Surname', ' ');
+INSERT INTO DSearchableFieldMap (FixedFieldId) VALUES (1);
+INSERT INTO DSearchableFieldMap (FixedFieldId) VALUES (2);
+INSERT INTO DSearchableFieldMap (FixedFieldId) VALUES (3);
+INSERT INTO DSearchableFieldMap (FixedFieldId) VALUES (4);
+INSERT INTO DSearchableFieldMap (FixedFieldId) VALUES (5);
+INSERT INTO DSearchableFieldMap (FixedFieldId) VALUES (6);
+INSERT INTO DSearchableFieldMap (FixedFieldId) VALUES (7);
+INSERT INTO DSearchableFieldMap (DefinableFieldId) VALUES (1);
+INSERT INTO DSearchableFieldMap (DefinableFieldId) VALUES (2);
+INSERT INTO DSearchableFieldMap (DefinableFieldId) VALUES (3);
+INSERT INTO DSearchableFieldMap (DefinableFieldId) VALUES (4);
+INSERT INTO DSearchableFieldMap (DefinableFieldId) VALUES (5);
+INSERT INTO DSearchableFieldMap (DefinableFieldId) VALUES (6);
+INSERT INTO DSearchableFieldMap (DefinableFieldId) VALUES (7);
+INSERT INTO DSearchableFieldMap (DefinableFieldId) VALUES (8);
+INSERT INTO DFieldToFieldGroup (FieldMapId, FieldGroupId) SELECT Id, 2 FROM DSearchableFieldMap WHERE Id <> 14;
+INSERT INTO DFieldToFieldGroup (FieldMapId, FieldGroupId) VALUES (14, 3);
+INSERT INTO DGlobalSearch (FieldMapId) VALUES (1);
+INSERT INTO DGlobalSearch (FieldMapId) VALUES (4);
+
+INSERT INTO DUserSearch (Name, Description) VALUES ('Reserved', 'Kept by the system');
+INSERT INTO DUserSearch (Name, Description) VALUES ('Staff directory', 'Everyone you may see');
+INSERT INTO DUserSearch (Name, Description) VALUES ('Research directory', '');
+INSERT INTO DUserSearch (Name, Description) VALUES ('My contacts', 'Private');
+INSERT INTO DUserSearchToSearchableFieldMap (UserSearchId, SearchableFieldMapId, Visible, Editable, Position, PredefinedValue) VALUES (2, 1, 1, 1, 1, '');
+INSERT INTO DUserSearchToSearchableFieldMap (UserSearchId, SearchableFieldMapId, Visible, Editable, Position, PredefinedValue) VALUES (2, 4, 1, 1, 2, '');
+INSERT INTO DUserSearchToSearchableFieldMap (UserSearchId, SearchableFieldMapId, Visible, Editable, Position, PredefinedValue) VALUES (2, 5, 1, 1, 3, '');
+INSERT INTO DUserSearchToSearchableFieldMap (UserSearchId, SearchableFieldMapId, Visible, Editable, Position, PredefinedValue) VALUES (2, 6, 1, 0, 4, '');
+INSERT INTO DUserSearchToSearchableFieldMap (UserSearchId, SearchableFieldMapId, Visible, Editable, Position, PredefinedValue) VALUES (2, 7, 0, 0, 5, '');
+INSERT INTO DUserSearchToSearchableFieldMap (UserSearchId, SearchableFieldMapId, Visible, Editable, Position, PredefinedValue) VALUES (2, 15, 1, 1, 6, '');
+INSERT INTO DUserSearchToSearchableFieldMap (UserSearchId, SearchableFieldMapId, Visible, Editable, Position, PredefinedValue) VALUES (2, 11, 1, 1, 7, '');
+INSERT INTO DUserSearchToSearchableFieldMap (UserSearchId, SearchableFieldMapId, Visible, Editable, Position, PredefinedValue) VALUES (2, 9, 1, 1, 8, '');
+INSERT INTO DUserSearchToSearchableFieldMap (UserSearchId, SearchableFieldMapId, Visible, Editable, Position, PredefinedValue) VALUES (3, 1, 1, 1, 1, '');
+INSERT INTO DUserSearchToSearchableFieldMap (UserSearchId, SearchableFieldMapId, Visible, Editable, Position, PredefinedValue) VALUES (3, 4, 1, 1, 2, '');
+INSERT INTO DUserSearchToSearchableFieldMap (UserSearchId, SearchableFieldMapId, Visible, Editable, Position, PredefinedValue) VALUES (4, 1, 1, 1, 1, '');
+INSERT INTO DUserSearchToSearchableFieldMap (UserSearchId, SearchableFieldMapId, Visible, Editable, Position, PredefinedValue) VALUES (4, 2, 1, 1, 2, '');
+INSERT INTO DUserGroupToUserSearch (UserGroupId, UserSearchId) VALUES (1, 2);
+INSERT INTO DUserGroupToUserSearch (UserGroupId, UserSearchId) VALUES (1, 3);
+INSERT INTO DUserGroupToUserSearch (UserGroupId, UserSearchId) VALUES (2, 2);
+INSERT INTO DUserGroupToUserSearch (UserGroupId, UserSearchId) VALUES (3, 3);
+INSERT INTO DUserToPrivateSearch (UserId, SearchId) VALUES (2, 4);
+
+-- alice's details: custom data, extension, relation, notes (current, expired, future)
+UPDATE DSearchableFieldData SET Text1 = 'Ali', URL1 = 'http://example.org/alice', Phone1 = '555 0100', Date1 = 45000, Boolean1 = 1, Email1 = 'ali@private.example.org' WHERE UserId = 2;
+INSERT INTO DPabx (PabxCode) VALUES ('HQ');
+INSERT INTO DExtension (ExtensionNumber, PabxId, Description) VALUES ('1001', 1, 'Desk');
+INSERT INTO DExtension (ExtensionNumber, PabxId, Description) VALUES ('1002', 1, 'Desk');
+INSERT INTO DExtension (ExtensionNumber, PabxId, Description) VALUES ('2001', 1, 'Lab');
+INSERT INTO DExtension (ExtensionNumber, PabxId, Description) VALUES ('2002', 1, 'Lab');
+INSERT INTO DUserExtension (UserId, ExtensionId, MainExtension, PrimaryUser) VALUES (2, 1, 1, 1);
+INSERT INTO DUserExtension (UserId, ExtensionId, MainExtension, PrimaryUser) VALUES (3, 2, 1, 0);
+INSERT INTO DRelatedUser (RelatedUserId, UserId) VALUES (3, 2);
+INSERT INTO DUserNotes (Name, Data, StartDate, EndDate, UserId) VALUES ('Current note', 'In the office this week', DATEADD(day, -2, GETDATE()), DATEADD(day, 5, GETDATE()), 2);
+INSERT INTO DUserNotes (Name, Data, StartDate, EndDate, UserId) VALUES ('Expired note', 'Last year', DATEADD(day, -40, GETDATE()), DATEADD(day, -30, GETDATE()), 2);
+INSERT INTO DUserNotes (Name, Data, StartDate, EndDate, UserId) VALUES ('Future note', 'Next month', DATEADD(day, 30, GETDATE()), DATEADD(day, 40, GETDATE()), 2);
+INSERT INTO DUserNotes (Name, Data, StartDate, EndDate, UserId) VALUES ('Bob note', 'Visible to colleagues', NULL, NULL, 3);

@@ -176,7 +176,7 @@ namespace RalteNex.OnlineDirectory
                 {
                     if (VisibleUser.ViewMode)
                     {
-                        ExtensionContainer.Controls.Add(new LiteralControl(ext[i].ConstructHTML(VisibleUser.ViewMode)));
+                        ExtensionContainer.Controls.Add(new LiteralControl(ext[i].ConstructHTML(false)));
                     }
                     else
                     {

@@ -59,15 +59,3 @@ $(function () {
         });
     }
 });
-
-// the answers of the Changepassword page method: 1 wrong password, 2 confirmation differs, 4 same as the old
-// one, 5 not stored; anything else is the policy's own message
-function ChangePasswordMessage(answer) {
-    var messages = {
-        '1': 'The current password is not correct.',
-        '2': 'The new password and its confirmation differ.',
-        '4': 'The new password must differ from the current one.',
-        '5': 'The password could not be changed.'
-    };
-    return messages[answer] ? '<div class="ui-state-error warning-text">' + messages[answer] + '</div>' : answer;
-}

@@ -1,0 +1,1 @@
+<%@ Page Language="C#" AutoEventWireup="true" CodeBehind="AjaxBroker.cs" Inherits="RalteNex.OnlineDirectory.AjaxBroker" ValidateRequest="false" %><%= Output %>

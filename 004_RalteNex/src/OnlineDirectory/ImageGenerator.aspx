@@ -1,0 +1,1 @@
+<%@ Page Language="C#" AutoEventWireup="true" CodeBehind="GenPhoto.aspx.cs" Inherits="RalteNex.OnlineDirectory.ImageGenerator" %>
