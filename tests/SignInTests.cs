@@ -35,10 +35,10 @@ public class SignInTests
     [InlineData("/login.aspx")]
     public async Task SigningInEndsInTheLicenceRefusalAndIsAudited(string page)
     {
-        int before = SiteFixture.AuditRows("Broker");
+        int before = SiteFixture.AuditRows("Broker", errors: true);
         var html = await PostLogin(SiteFixture.Client(), page, "alice", SiteFixture.Passwords["alice"]);
         Assert.Contains("Authentication error. Authentication by this login method is not permitted at the moment.", html);
-        Assert.Equal(before + 1, SiteFixture.AuditRows("Broker"));
+        Assert.Equal(before + 1, SiteFixture.AuditRows("Broker", errors: true));
         var content = (string)SiteFixture.Scalar("SELECT Content FROM DAdminAuditRecord WHERE ObjectClass = 'Broker' ORDER BY Id DESC");
         Assert.Contains("User 'alice' had the following error", content);
     }

@@ -89,8 +89,9 @@ public class SiteFixture
         return (await r.Content.ReadAsStringAsync()).Trim();
     }
 
-    public static int AuditRows(string objectClass) =>
-        Convert.ToInt32(Scalar("SELECT COUNT(*) FROM DAdminAuditRecord WHERE ObjectClass = @c", ("@c", objectClass)));
+    // audit rows of a class; without errors unless asked
+    public static int AuditRows(string objectClass, bool errors = false) =>
+        Convert.ToInt32(Scalar("SELECT COUNT(*) FROM DAdminAuditRecord WHERE ObjectClass = @c AND (Operation <> 'Error' OR @e = 1)", ("@c", objectClass), ("@e", errors)));
 }
 
 // an HTTP client with its own cookies, as one browser

@@ -493,7 +493,7 @@ namespace RalteNex
         {
             try
             {
-                return "<div class='ui-state-highlight warning-text future-hide-notes'>" + string.Format(Resources.LocalizedText.warning_msg_004, new object[] { }) + " <a class='warning_link' href='#' onclick='HideFuture()'>" + Resources.LocalizedText.warning_msg_002 + "</a></div>";
+                return "<div class='ui-state-highlight warning-text future-hide-notes'>" + Resources.LocalizedText.warning_msg_004 + " <a class='warning_link' href='#' onclick='HideFuture()'>" + Resources.LocalizedText.warning_msg_002 + "</a></div>";
             }
             catch (Exception ex)
             {

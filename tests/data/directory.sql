@@ -62,6 +62,7 @@ INSERT INTO DSearchableFieldData (UserId, Forename, Surname, Title, JobFunction)
 INSERT INTO DSearchableFieldData (UserId, Forename, Surname, Title, JobFunction) VALUES (2, 'Alice', 'Archer', 'Ms', 'Sales lead');
 INSERT INTO DSearchableFieldData (UserId, Forename, Surname, Title, JobFunction) VALUES (3, 'Bob', 'Baker', 'Mr', 'Salesman');
 INSERT INTO DSearchableFieldData (UserId, Forename, Surname, Title, JobFunction) VALUES (4, 'Carol', 'Cole', 'Dr', 'Chemist');
+INSERT INTO DSearchableFieldData (UserId, Forename, Surname, JobFunction) SELECT Id, AccountName, 'Tester', Description FROM DUser WHERE Id BETWEEN 5 AND 11;
 
 -- users who never show in a search: ex-directory, and past their end date
 INSERT INTO DUser (AccountName, DisplayName, Description, EmailAddress, ExDirectory) VALUES ('kate', 'Kate Known', 'Ex-directory', 'kate@example.org', 1);
