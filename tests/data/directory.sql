@@ -126,6 +126,8 @@ INSERT INTO DSearchableFieldMap (DefinableFieldId) VALUES (5);
 INSERT INTO DSearchableFieldMap (DefinableFieldId) VALUES (6);
 INSERT INTO DSearchableFieldMap (DefinableFieldId) VALUES (7);
 INSERT INTO DSearchableFieldMap (DefinableFieldId) VALUES (8);
+INSERT INTO DDefinableField (Name, ColumnName, Type, Composite) VALUES ('Profile photo', 'Image1', 'Image', 0);
+INSERT INTO DSearchableFieldMap (DefinableFieldId) VALUES (9);
 INSERT INTO DFieldToFieldGroup (FieldMapId, FieldGroupId) SELECT Id, 2 FROM DSearchableFieldMap WHERE Id <> 14;
 INSERT INTO DFieldToFieldGroup (FieldMapId, FieldGroupId) VALUES (14, 3);
 INSERT INTO DGlobalSearch (FieldMapId) VALUES (1);

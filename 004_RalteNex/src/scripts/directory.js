@@ -147,7 +147,7 @@ function BuildCustomEdit() {
                     Values: inputs.map(function () {
                         return ($(this).attr('FieldType') === 'Date' ? DayCount(this) : $(this).val()).replace(/,/g, ' ');
                     }).get().join(','),
-                    Types: inputs.map(function () { return $(this).attr('FieldType') === 'Date' ? 'Date' : $(this).attr('FieldType'); }).get().join(',')
+                    Types: inputs.map(function () { return $(this).attr('FieldType'); }).get().join(',')
                 }, function (answer) {
                     $('#accordion .custom_details').html(answer);
                     Close('dialog_details');
