@@ -68,9 +68,10 @@ public class SelfServiceTests
         Assert.Contains("DptId='4'", saved);
         Assert.DoesNotContain("DptId='3'", saved);
         Assert.Contains("DptId='4'", await Page(c));
-        // only additions: the Old key is left out
+        // only additions, then only removals: the empty list's key is left out
         Assert.Contains("DptId='3'", await SiteFixture.Ajax(c, "SAVE_DEPARTMENTS", ("New", "3")));
-        Assert.Equal(audit + 3, SiteFixture.AuditRows("Department"));
+        Assert.DoesNotContain("DptId='4'", await SiteFixture.Ajax(c, "SAVE_DEPARTMENTS", ("Old", "4")));
+        Assert.Equal(audit + 4, SiteFixture.AuditRows("Department"));
     }
 
     [Fact]

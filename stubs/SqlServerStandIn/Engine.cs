@@ -11,6 +11,9 @@ public class Engine
     public string DatabaseName = "RalteNex";
     public readonly object Lock = new();
     public readonly Dictionary<string, Routine> Routines = new(StringComparer.OrdinalIgnoreCase);
+    // the declared type of each column name that has one type in every table, for result columns that
+    // SQLite cannot trace to a table (a UNION's, a subquery's)
+    public readonly Dictionary<string, string> ColumnTypes = new(StringComparer.OrdinalIgnoreCase);
     readonly string connectionString;
 
     public Engine(string dbFile, string schemaFile)
@@ -26,6 +29,9 @@ public class Engine
                 if (routine != null) Routines[routine.Name] = routine;
                 else if (fresh) s.Execute(batch, new Dictionary<string, object>());
             }
+            var columns = s.Execute("SELECT c.name, c.type FROM sqlite_master AS t JOIN pragma_table_info(t.name) AS c WHERE t.type = 'table'", new Dictionary<string, object>());
+            foreach (var group in columns[0].Set.Rows.GroupBy(r => (string)r[0], StringComparer.OrdinalIgnoreCase))
+                if (group.Select(r => Session.FromDeclared((string)r[1])).Distinct().Count() == 1) ColumnTypes[group.Key] = (string)group.First()[1];
         }
         catch
         {
@@ -93,7 +99,12 @@ public class Session : IDisposable
                     for (int i = 0; i < row.Length; i++) row[i] = reader.IsDBNull(i) ? null : reader.GetValue(i);
                     set.Rows.Add(row);
                 }
-                for (int i = 0; i < reader.FieldCount; i++) Type(set, i, i < declared.Count ? declared[i] : null);
+                for (int i = 0; i < reader.FieldCount; i++)
+                {
+                    string decl = i < declared.Count ? declared[i] : null;
+                    if (string.IsNullOrEmpty(decl)) engine.ColumnTypes.TryGetValue(set.Names[i], out decl);
+                    Type(set, i, decl);
+                }
                 results.Add(set.Names.Count > 0 ? new StatementResult { Set = set } : new StatementResult());
             }
             return results;
@@ -119,7 +130,7 @@ public class Session : IDisposable
         _ => v
     };
 
-    static ColType FromDeclared(string decl)
+    public static ColType FromDeclared(string decl)
     {
         string d = decl.ToUpperInvariant();
         if (d.Contains("INT")) return ColType.Int;
