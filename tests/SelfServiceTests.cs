@@ -100,8 +100,7 @@ public class SelfServiceTests
     {
         var html = await c.GetStringAsync("/OnlineDirectory/ImageUpload.aspx?ColName=Image1");
         var form = new MultipartFormDataContent();
-        foreach (Match m in Regex.Matches(html, "<input type=\"hidden\" name=\"([^\"]+)\" id=\"[^\"]+\" value=\"([^\"]*)\""))
-            form.Add(new StringContent(System.Net.WebUtility.HtmlDecode(m.Groups[2].Value)), m.Groups[1].Value);
+        foreach (var field in SiteFixture.HiddenFields(html)) form.Add(new StringContent(field.Value), field.Key);
         var content = new ByteArrayContent(file ?? Array.Empty<byte>());
         content.Headers.ContentType = new MediaTypeHeaderValue("image/jpeg");
         content.Headers.ContentDisposition = new ContentDispositionHeaderValue("form-data") { Name = "\"FileUpload\"", FileName = file == null ? "\"\"" : "\"photo.jpg\"" };

@@ -1,17 +1,11 @@
-using System.Text.RegularExpressions;
-
 namespace RalteNex.Tests;
 
 [Collection("site")]
 public class SignInTests
 {
-    static Dictionary<string, string> HiddenFields(string html) =>
-        Regex.Matches(html, "<input type=\"hidden\" name=\"([^\"]+)\" id=\"[^\"]+\" value=\"([^\"]*)\"")
-            .ToDictionary(m => m.Groups[1].Value, m => System.Net.WebUtility.HtmlDecode(m.Groups[2].Value));
-
     static async Task<string> PostLogin(HttpClient c, string page, string user, string password)
     {
-        var form = HiddenFields(await c.GetStringAsync(page));
+        var form = SiteFixture.HiddenFields(await c.GetStringAsync(page));
         form["DefaultLogin$UserName"] = user;
         form["DefaultLogin$Password"] = password;
         form["DefaultLogin$LoginButton"] = "Log In";

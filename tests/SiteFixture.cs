@@ -90,6 +90,11 @@ public class SiteFixture
     }
 
     // audit rows of a class; without errors unless asked
+    // a WebForms page's hidden fields (view state and the like), to post the page back
+    public static Dictionary<string, string> HiddenFields(string html) =>
+        System.Text.RegularExpressions.Regex.Matches(html, "<input type=\"hidden\" name=\"([^\"]+)\" id=\"[^\"]+\" value=\"([^\"]*)\"")
+            .ToDictionary(m => m.Groups[1].Value, m => WebUtility.HtmlDecode(m.Groups[2].Value));
+
     public static int AuditRows(string objectClass, bool errors = false) =>
         Convert.ToInt32(Scalar("SELECT COUNT(*) FROM DAdminAuditRecord WHERE ObjectClass = @c AND (Operation <> 'Error' OR @e = 1)", ("@c", objectClass), ("@e", errors)));
 }
