@@ -33,6 +33,7 @@ class TdsSession
 
     public TdsSession(TcpClient client, Engine engine)
     {
+        client.NoDelay = true;
         stream = client.GetStream();
         this.engine = engine;
         session = engine.Open();
@@ -98,9 +99,10 @@ class TdsSession
         {
             int chunk = Math.Min(PacketSize - 8, payload.Length - pos);
             bool last = pos + chunk >= payload.Length;
-            var h = new byte[] { type, (byte)(last ? 1 : 0), (byte)((chunk + 8) >> 8), (byte)(chunk + 8), 0, 0, ++packetId, 0 };
-            stream.Write(h);
-            stream.Write(payload, pos, chunk);
+            var packet = new byte[chunk + 8];
+            new byte[] { type, (byte)(last ? 1 : 0), (byte)((chunk + 8) >> 8), (byte)(chunk + 8), 0, 0, ++packetId, 0 }.CopyTo(packet, 0);
+            Array.Copy(payload, pos, packet, 8, chunk);
+            stream.Write(packet);
             pos += chunk;
         } while (pos < payload.Length);
         stream.Flush();
