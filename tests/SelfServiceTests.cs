@@ -96,6 +96,15 @@ public class SelfServiceTests
         Assert.True(SiteFixture.AuditRows("CustomData") >= 4);
     }
 
+    [Fact]
+    public async Task AUserWithoutADataRowGetsOneOnTheFirstSave()
+    {
+        SiteFixture.Run("DELETE FROM DSearchableFieldData WHERE UserId = 8");
+        var c = await SiteFixture.SignedIn("gina");
+        Assert.Contains("<div class='UDFDefault'>Gigi</div>", await SiteFixture.Ajax(c, "SAVE_CUSTOM", ("Key", "Text1"), ("Values", "Gigi"), ("Types", "Default")));
+        Assert.Equal("Gigi", SiteFixture.Scalar("SELECT Text1 FROM DSearchableFieldData WHERE UserId = 8"));
+    }
+
     static async Task<string> Upload(HttpClient c, string button, byte[] file)
     {
         var html = await c.GetStringAsync("/OnlineDirectory/ImageUpload.aspx?ColName=Image1");

@@ -440,10 +440,8 @@ namespace RalteNex
                 {
                     userAction = "Insert";
 
-                    // The INSERT names only the field column; the @UserId parameter added below is
-                    // referenced by the UPDATE form.
-                    sql = "INSERT INTO DSearchableFieldData (" + ColName + ") " +
-                        "VALUES (@Data);" + 
+                    sql = "INSERT INTO DSearchableFieldData (" + ColName + ", UserId) " +
+                        "VALUES (@Data, @UserId);" + 
                         "SELECT @@rowcount AS 'RowsChanged';";
                 }
 
@@ -559,8 +557,8 @@ namespace RalteNex
                 {
                     userAction = "Insert";
 
-                    sql = "INSERT INTO DSearchableFieldData (" + ColName + ") " +
-                        "VALUES (@Data);" +
+                    sql = "INSERT INTO DSearchableFieldData (" + ColName + ", UserId) " +
+                        "VALUES (@Data, @UserId);" +
                         "SELECT @@rowcount AS 'RowsChanged';";
                 }
 
