@@ -2,7 +2,7 @@
 # RalteNex: builds the site and serves it on 127.0.0.1, or runs the tests against it.
 #   ./run.sh start   build, start the SQL Server stand-in, fastcgi-mono-server4 and nginx; Ctrl-C stops them
 #   ./run.sh test    build, start all three on a fresh test database, run tests/, stop them
-set -e
+set -e -o pipefail
 ROOT=$(cd "$(dirname "$0")" && pwd)
 WEB_PORT=${WEB_PORT:-8090}
 FCGI_PORT=${FCGI_PORT:-9090}
@@ -81,7 +81,11 @@ case "$1" in
         cp -r "$ROOT/004_RalteNex/src" "$RUN/webroot"
         cp "$ROOT"/tests/helpers/*.aspx "$RUN/webroot/"
         start "$RUN/webroot" "$RUN/test.db"
-        WEB_URL="http://127.0.0.1:$WEB_PORT" SQL_PORT=$SQL_PORT dotnet test "$ROOT/tests/RalteNex.Tests.csproj" -nologo
+        status=0
+        WEB_URL="http://127.0.0.1:$WEB_PORT" SQL_PORT=$SQL_PORT dotnet test "$ROOT/tests/RalteNex.Tests.csproj" -nologo \
+            | tee "$RUN/test.log" || status=$?
+        sed -nE 's/.*Failed: +([0-9]+), Passed: +([0-9]+).*/tests: \2 passed, \1 failed/p' "$RUN/test.log" | tail -n 1
+        exit $status
         ;;
     *) echo "usage: $0 start|test" >&2; exit 2 ;;
 esac
