@@ -201,17 +201,11 @@ public static class TSql
                 output.AddRange(Lex(def[0].Text + " INTEGER PRIMARY KEY AUTOINCREMENT"));
                 continue;
             }
-            for (int i = 0; i < def.Count; i++)
-            {
-                if (def[i].Is("(") && i + 2 < def.Count && def[i + 1].Is("MAX") && def[i + 2].Is(")")) { i += 2; continue; }
-                output.Add(def[i]);
-                if (i == 1 && Regex.IsMatch(def[i].Text, "^N?(VAR)?CHAR$|^N?TEXT$", RegexOptions.IgnoreCase))
-                {
-                    if (i + 1 < def.Count && def[i + 1].Is("(") && !def[i + 2].Is("MAX")) { output.AddRange(def.GetRange(i + 1, 3)); i += 3; }
-                    else if (i + 2 < def.Count && def[i + 1].Is("(")) i += 3;
-                    output.AddRange(Lex("COLLATE NOCASE"));
-                }
-            }
+            for (int i = def.Count - 3; i >= 0; i--)
+                if (def[i].Is("(") && def[i + 1].Is("MAX") && def[i + 2].Is(")")) def.RemoveRange(i, 3);
+            if (def.Count > 1 && Regex.IsMatch(def[1].Text, "^N?(VAR)?CHAR$|^N?TEXT$", RegexOptions.IgnoreCase))
+                def.InsertRange(def.Count > 2 && def[2].Is("(") ? 5 : 2, Lex("COLLATE NOCASE"));
+            output.AddRange(def);
         }
         output.Add(new Tok(K.Op, ")"));
         return output;
