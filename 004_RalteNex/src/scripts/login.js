@@ -47,7 +47,8 @@ $(function () {
     });
 
     var query = new URLSearchParams(window.location.search);
-    if ($('#autologintext').length && query.get('username')) {
+    // tried once a visit: after a refused post the Login control keeps the user name and shows the refusal
+    if ($('#autologintext').length && query.get('username') && !$('#DefaultLogin_UserName').val()) {
         PageMethods.CheckAutoCreditential(query.get('username'), query.get('password') || '', function (answer) {
             if (answer === 'allow') {
                 $('#DefaultLogin_UserName').val(query.get('username'));
