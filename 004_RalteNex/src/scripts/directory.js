@@ -1,11 +1,12 @@
 // Directory pages: the menu's global search, the details page's sections and dialogs. Each action posts to
 // AjaxBroker.aspx (form key "Funtion"), ImageUpload.aspx or a page method and puts the answer where it belongs.
 
-function Ajax(fn, data, done) {
+// an error answer opens the error dialog, unless the caller shows it in place (inPlace)
+function Ajax(fn, data, done, inPlace) {
     $.post('AjaxBroker.aspx', $.extend({ Funtion: fn }, data || {}), null, 'text').done(function (answer) {
         answer = $.trim(answer);
         if (answer === 'timeout') { window.location = '../login.aspx'; return; }
-        if (answer.indexOf("<div class='ui-state-error") === 0) { ShowError(answer); return; }
+        if (!inPlace && answer.indexOf("<div class='ui-state-error") === 0) { ShowError(answer); return; }
         done(answer);
     }).fail(function (xhr) {
         if (xhr.status === 401) window.location = '../login.aspx';
@@ -105,7 +106,8 @@ function ResetAddress() {
 // ---- departments ----
 function BuildDepartments() {
     Ajax('BUILD_DEPARTMENT', {}, function (html) {
-        var before = $('.department_details td[DptId]').map(function () { return $(this).attr('DptId'); }).get();
+        var section = $('.department_details, #department_details');
+        var before = section.find('td[DptId]').map(function () { return $(this).attr('DptId'); }).get();
         var dialog = OpenDialog('dialog_details', html, {
             OK: function () {
                 var now = dialog.find('a.selected').map(function () { return $(this).attr('DepartmentId'); }).get();
@@ -114,10 +116,11 @@ function BuildDepartments() {
                 var added = $.grep(now, function (id) { return $.inArray(id, before) < 0; });
                 if (removed.length) data.Old = removed.join(',');
                 if (added.length) data.New = added.join(',');
+                // with no department left the answer is the same error block the page shows in the section
                 Ajax('SAVE_DEPARTMENTS', data, function (answer) {
-                    $('.department_details').html(answer);
+                    section.html(answer);
                     Close('dialog_details');
-                });
+                }, true);
             }
         });
         dialog.find('a[DepartmentId]').each(function () {
@@ -131,9 +134,10 @@ function BuildDepartments() {
 
 // ---- custom data ----
 // a date is stored as its day count from 30/12/1899, which the code reads back as CAST(CAST(col AS INT)-2 AS DateTime)
+// read from the text the field shows, in its own dateFormat: BUILD_CUSTOM sets the value after the datepicker is attached
 function DayCount(input) {
-    var d = $(input).datepicker('getDate');
-    if (!d || $(input).val() === '') return '';
+    if ($(input).val() === '') return '';
+    var d = $.datepicker.parseDate($(input).datepicker('option', 'dateFormat'), $(input).val());
     return String(Math.round((Date.UTC(d.getFullYear(), d.getMonth(), d.getDate()) - Date.UTC(1899, 11, 30)) / 86400000));
 }
 
