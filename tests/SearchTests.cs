@@ -47,6 +47,7 @@ public class SearchTests
         Assert.Contains("<input class='SearchInput' autocomplete='off' type='hidden' id='Department'", html);
         Assert.Contains("name=\"DropDownList1\"", html);
         Assert.Contains("id=\"SearchResultRows\"", html);
+        Assert.Contains("<div id=\"AjaxError\" class=\"dialog-panel\"></div>", html);
         Assert.Contains("scripts/search.js", html);
         // a search of another group's is not offered
         var refused = await c.GetAsync("/OnlineDirectory/Searches.aspx?sid=3");

@@ -31,6 +31,7 @@
             <tbody id="SearchResultRows"></tbody>
         </table>
         <div id="SearchPaging"></div>
+        <div id="AjaxError" class="dialog-panel"></div>
     </form>
 </body>
 </html>
