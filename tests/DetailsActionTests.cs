@@ -50,6 +50,20 @@ public class DetailsActionTests
     }
 
     [Fact]
+    public async Task AGermanSessionStillSeesTodaysNotesAsCurrent()
+    {
+        var c = await SiteFixture.SignedIn("alice");
+        var request = new HttpRequestMessage(HttpMethod.Get, "/OnlineDirectory/Language.aspx?lang=de-DE");
+        request.Headers.Referrer = new Uri(SiteFixture.Url + "/OnlineDirectory/Details.aspx");
+        var page = await (await c.SendAsync(request)).Content.ReadAsStringAsync();
+        Assert.Contains("Current note", page);
+        Assert.Contains("onclick='GetFuture()'", page);
+        var future = await SiteFixture.Ajax(c, "FUTURE_NOTES");
+        Assert.Contains("Future note", future);
+        Assert.DoesNotContain("Current note", future);
+    }
+
+    [Fact]
     public async Task ExtensionsAreFoundAddedAndRemoved()
     {
         var c = await SiteFixture.SignedIn("dave");

@@ -374,9 +374,9 @@ public static class TSql
         if (!bt.Contains("CHAR")) return Cast(v, type);
         if (v is string s)
         {
-            // a date in the default month/day/year order becomes the date it names, as SQL Server reads it
-            // where it meets a datetime column
-            if (Regex.IsMatch(s.Trim(), @"^\d{1,2}/\d{1,2}/\d{4}$")) return Store(ToDate(s).Value);
+            // a date in the default month/day/year order, split by '/', '.' or '-', becomes the date it names,
+            // as SQL Server reads it where it meets a datetime column
+            if (Regex.IsMatch(s.Trim(), @"^\d{1,2}([/.-])\d{1,2}\1\d{4}$")) return Store(ToDate(s).Value);
             if (!StoredDate.IsMatch(s.Trim())) return s;
             var d = ToDate(s).Value;
             string f = style switch
