@@ -102,9 +102,9 @@ namespace SOLLETIX.Crypto
 
                 return outputList.ToArray();
             }
-            catch (CryptographicException)
+            finally
             {
-                return new byte[0];
+                transform.Dispose();
             }
         }
     }
