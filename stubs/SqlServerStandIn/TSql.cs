@@ -354,6 +354,7 @@ public static class TSql
                     case double d: return (long)Math.Truncate(d);
                     case string s when StoredDate.IsMatch(s.Trim()):
                         return (long)Math.Round((ToDate(s).Value - new DateTime(1900, 1, 1)).TotalDays, MidpointRounding.AwayFromZero);
+                    case string s when s.Trim() == "": return 0L; // SQL Server casts an empty string to 0
                     case string s: return (long)Math.Truncate(double.Parse(s, Inv));
                     default: return Convert.ToInt64(v, Inv);
                 }
