@@ -14,10 +14,15 @@ public class DetailsActionTests
     {
         var c = await SiteFixture.SignedIn("dave");
         int audit = SiteFixture.AuditRows("Note");
-        string start = DateTime.Today.AddDays(-1).ToString("dd/MM/yyyy"), end = DateTime.Today.AddDays(9).ToString("dd/MM/yyyy");
+        string start = DateTime.Today.AddDays(-1).ToString("dd/MM/yyyy"), end = DateTime.Today.ToString("dd/MM/yyyy");
         var added = await SiteFixture.Ajax(c, "ADD_NOTE", ("NoteId", "0"), ("NoteTitle", "Team lunch"), ("NoteStart", start), ("NoteEnd", end), ("NoteText", "Friday <noon>"));
         int id = NewestNote(added);
         Assert.Contains("Team lunch", await Page(c));
+        // it ends today: current, not yet expired
+        Assert.DoesNotContain("Team lunch", await SiteFixture.Ajax(c, "EXPIRED_NOTES"));
+        // an end before the start is refused, compared as dates (2 January after 15 December)
+        Assert.StartsWith("<div class='ui-state-error", await SiteFixture.Ajax(c, "ADD_NOTE", ("NoteId", "0"), ("NoteTitle", "Backwards"),
+            ("NoteStart", "02/01/2027"), ("NoteEnd", "15/12/2026"), ("NoteText", "")));
         var form = await SiteFixture.Ajax(c, "EDIT_NOTE", ("NoteId", id.ToString()));
         Assert.Contains($"id='altInputEditStart' name='altInputEditStart' value='{start}'", form);
         Assert.Contains($"id='altInputEditEnd' name='altInputEditEnd' value='{end}'", form);
@@ -49,11 +54,13 @@ public class DetailsActionTests
         Assert.StartsWith("<div class='ui-state-error warning-text'>", await SiteFixture.Ajax(await SiteFixture.SignedIn("bob"), "EXPIRED_NOTES"));
     }
 
-    [Fact]
-    public async Task AGermanSessionStillSeesTodaysNotesAsCurrent()
+    [Theory]
+    [InlineData("de-DE")]
+    [InlineData("hu-HU")]
+    public async Task ASessionInAnotherCultureStillSeesTodaysNotesAsCurrent(string lang)
     {
         var c = await SiteFixture.SignedIn("alice");
-        var request = new HttpRequestMessage(HttpMethod.Get, "/OnlineDirectory/Language.aspx?lang=de-DE");
+        var request = new HttpRequestMessage(HttpMethod.Get, "/OnlineDirectory/Language.aspx?lang=" + lang);
         request.Headers.Referrer = new Uri(SiteFixture.Url + "/OnlineDirectory/Details.aspx");
         var page = await (await c.SendAsync(request)).Content.ReadAsStringAsync();
         Assert.Contains("Current note", page);

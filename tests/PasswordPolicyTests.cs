@@ -55,6 +55,20 @@ public class PasswordPolicyTests
     }
 
     [Fact]
+    public async Task AutoLoginRefusesAnAccountPastItsEndDateWithoutAStartDate()
+    {
+        SiteFixture.Run("UPDATE DUser SET EndDate = DATEADD(day, -1, GETDATE()) WHERE Id = 3");
+        try
+        {
+            Assert.StartsWith("Auto Login Failed: ", await AutoLogin("bob", SiteFixture.Passwords["bob"]));
+        }
+        finally
+        {
+            SiteFixture.Run("UPDATE DUser SET EndDate = NULL WHERE Id = 3");
+        }
+    }
+
+    [Fact]
     public async Task ChangepasswordStoresANewPasswordThatThenSignsIn()
     {
         string old = SiteFixture.Passwords["hank"];
@@ -80,7 +94,20 @@ public class PasswordPolicyTests
     public async Task ChangepasswordRefusesBadRequests()
     {
         string pw = SiteFixture.Passwords["dave"];
+        int failed = Convert.ToInt32(SiteFixture.Scalar("SELECT FailedLoginCount FROM DUser WHERE Id = 5"));
         Assert.Equal("1", await Change("Default.aspx", "dave", "not it", "Dave2027xy", "Dave2027xy"));
+        Assert.Equal(failed + 1, Convert.ToInt32(SiteFixture.Scalar("SELECT FailedLoginCount FROM DUser WHERE Id = 5")));
+        // a locked account is refused even with its password, and stays locked
+        SiteFixture.Run("UPDATE DUser SET FailedLoginCount = 5, FailedLoginDate = GETDATE() WHERE Id = 5");
+        try
+        {
+            Assert.Equal("1", await Change("login.aspx", "dave", pw, "Dave2027xy", "Dave2027xy"));
+            Assert.Equal(5, Convert.ToInt32(SiteFixture.Scalar("SELECT FailedLoginCount FROM DUser WHERE Id = 5")));
+        }
+        finally
+        {
+            SiteFixture.Run("UPDATE DUser SET FailedLoginCount = 0, FailedLoginDate = NULL WHERE Id = 5");
+        }
         Assert.Equal("2", await Change("Default.aspx", "dave", pw, "Dave2027xy", "Dave2027xz"));
         Assert.Equal("4", await Change("Default.aspx", "dave", pw, pw, pw));
         var tooShort = await Change("login.aspx", "dave", pw, "Ab1", "Ab1");

@@ -67,6 +67,7 @@ public class SearchTests
         Assert.Contains("UserRelations.aspx?vid=2", alice);
         Assert.Contains("<a href='mailto:alice@example.org'>alice@example.org</a>", alice);
         Assert.Contains("<a href='http://example.org/alice' target='_blank'>", alice);
+        Assert.Contains("<a href='https://example.org/bob' target='_blank'>", rows);
         Assert.Contains("<td>15/03/2023</td>", alice);
         Assert.Contains("<td>Alice Archer</td>", alice);
         Assert.Contains("javascript:StartSearch(3);", rows);
@@ -139,5 +140,29 @@ public class SearchTests
         var alice = await SiteFixture.SignedIn("alice");
         Assert.Contains("Searches.aspx?sid=4", await alice.GetStringAsync("/OnlineDirectory/Details.aspx"));
         Assert.DoesNotContain(4, Users(await LiveSearch(alice, 2, perPage: 100)));
+    }
+
+    [Fact]
+    public async Task EachPermissionRowOfAGroupCountsOnItsOwn()
+    {
+        // carol's group: Sales denied before Research allowed; field group 12 visible before field group 2
+        for (int i = 0; i < 9; i++) SiteFixture.Run("INSERT INTO DSearchableFieldGroup (ParentGroupId, GroupName) VALUES (0, 'Spare')");
+        SiteFixture.Run("INSERT INTO DUserGroupToDepartmentPermissions (UserGroupId, DepartmentId, EncryptedPermissions) VALUES (3, 3, @p)", ("@p", SiteFixture.Encrypt(SiteFixture.Blob(1))));
+        SiteFixture.Run("DELETE FROM DUserGroupToSearchableFieldGroupPermissions WHERE UserGroupId = 3");
+        SiteFixture.Run("INSERT INTO DUserGroupToSearchableFieldGroupPermissions (UserGroupId, SearchableFieldGroupId, EncryptedPermissions) VALUES (3, 12, @p)", ("@p", SiteFixture.Encrypt(SiteFixture.Blob(2))));
+        SiteFixture.Run("INSERT INTO DUserGroupToSearchableFieldGroupPermissions (UserGroupId, SearchableFieldGroupId, EncryptedPermissions) VALUES (3, 2, @p)", ("@p", SiteFixture.Encrypt(SiteFixture.Blob(2))));
+        try
+        {
+            var carol = await SiteFixture.SignedIn("carol");
+            Assert.Contains("Searches.aspx?sid=3", await carol.GetStringAsync("/OnlineDirectory/Details.aspx"));
+            var seen = Users(await LiveSearch(carol, 3, perPage: 100));
+            Assert.Contains(4, seen);
+            Assert.DoesNotContain(2, seen);
+        }
+        finally
+        {
+            SiteFixture.Run("DELETE FROM DUserGroupToDepartmentPermissions WHERE UserGroupId = 3 AND DepartmentId = 3");
+            SiteFixture.Run("DELETE FROM DUserGroupToSearchableFieldGroupPermissions WHERE UserGroupId = 3 AND SearchableFieldGroupId = 12");
+        }
     }
 }

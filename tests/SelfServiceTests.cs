@@ -17,7 +17,10 @@ public class SelfServiceTests
         int audit = SiteFixture.AuditRows("Personal");
         var form = await SiteFixture.Ajax(c, "BUILD_PERSONAL");
         foreach (var id in new[] { "EditDisplayName", "EditTitle", "EditForename", "EditSurname", "EditJobFunction", "EditEmail", "EditDescription" })
+        {
             Assert.Contains($"id='{id}'", form);
+            Assert.Contains($"name='{id}'", form);
+        }
         var saved = await SiteFixture.Ajax(c, "SAVE_PERSONAL", ("DisplayName", "Jack J. Jones"), ("Title", "Mr"), ("Forename", "Jack"),
             ("Surname", "Jones"), ("JobFunction", "Buyer"), ("Email", "jj@example.org"), ("Description", "Purchasing & stores"));
         Assert.Contains("Jack J. Jones", saved);
@@ -38,11 +41,11 @@ public class SelfServiceTests
         Assert.Contains("<button onclick='BuildPreset()'>", form);
         Assert.Contains("id='PostalID'", form);
 
-        var made = await SiteFixture.Ajax(c, "SAVE_ADDRESS", ("Id", "0"), ("Name", "Depot"), ("Adr1", "7 Dock Road"), ("Adr2", ""), ("Adr3", ""), ("Adr4", ""),
+        var made = await SiteFixture.Ajax(c, "SAVE_ADDRESS", ("Id", "0"), ("Name", "Depot & Yard"), ("Adr1", "7 Dock Road"), ("Adr2", ""), ("Adr3", ""), ("Adr4", ""),
             ("County", "Essex"), ("Country", "England"), ("Code", "RM1 1AA"));
         Assert.Contains("table class='address-data'", made);
         Assert.Contains("<td>7 Dock Road</td>", await Page(c));
-        Assert.Contains("Depot", await SiteFixture.Ajax(c, "BUILD_PRESET_ADDRESSES"));
+        Assert.Contains("<td>Depot &amp; Yard</td>", await SiteFixture.Ajax(c, "BUILD_PRESET_ADDRESSES"));
 
         Assert.Contains("value='Lab'", await SiteFixture.Ajax(c, "SAVE_PRESET_ADDRESS", ("Id", "2")));
         Assert.Contains("<td>9 Science Park</td>", await Page(c));
@@ -84,11 +87,15 @@ public class SelfServiceTests
         Assert.Contains("src='ImageUpload.aspx?ColName=Image2'", form);
         Assert.Contains("FieldType='Bool' type='hidden' id='Boolean1'", form);
 
-        var saved = await SiteFixture.Ajax(c, "SAVE_CUSTOM", ("Key", "Text1,URL1,Date1,Boolean1"), ("Values", "JJ,http://jj.example.org,46009,False"), ("Types", "Default,URL,Date,Bool"));
+        // each value under its own key, so a comma stays inside its value
+        var saved = await SiteFixture.Ajax(c, "SAVE_CUSTOM", ("Key", "Text1,URL1,Date1,Boolean1"), ("Values", "JJ, junior"), ("Values", "https://jj.example.org"),
+            ("Values", "46009"), ("Values", "False"), ("Types", "Default,URL,Date,Bool"));
         string day = DateTime.FromOADate(46009).ToString("dd/MM/yyyy");
         Assert.Contains(day, saved);
+        Assert.Contains("<a href='https://jj.example.org' target='_blank'>", saved);
         var page = await Page(c);
-        Assert.Contains("<div class='UDFDefault'>JJ</div>", page);
+        Assert.Contains("<div class='UDFDefault'>JJ, junior</div>", page);
+        Assert.Contains("<a href='https://jj.example.org' target='_blank'>", page);
         Assert.Contains($"<div class='UDFDefault'>{day}</div>", page);
         Assert.Contains("<div class='UDFDefault'>False</div>", page);
         Assert.Equal(46009L, Convert.ToInt64(SiteFixture.Scalar("SELECT Date1 FROM DSearchableFieldData WHERE UserId = 11")));
@@ -105,9 +112,9 @@ public class SelfServiceTests
         Assert.Equal("Gigi", SiteFixture.Scalar("SELECT Text1 FROM DSearchableFieldData WHERE UserId = 8"));
     }
 
-    static async Task<string> Upload(HttpClient c, string button, byte[] file)
+    static async Task<string> Upload(HttpClient c, string button, byte[] file, string column = "Image1")
     {
-        var html = await c.GetStringAsync("/OnlineDirectory/ImageUpload.aspx?ColName=Image1");
+        var html = await c.GetStringAsync("/OnlineDirectory/ImageUpload.aspx?ColName=" + column);
         var form = new MultipartFormDataContent();
         foreach (var field in SiteFixture.HiddenFields(html)) form.Add(new StringContent(field.Value), field.Key);
         var content = new ByteArrayContent(file ?? Array.Empty<byte>());
@@ -115,7 +122,7 @@ public class SelfServiceTests
         content.Headers.ContentDisposition = new ContentDispositionHeaderValue("form-data") { Name = "\"FileUpload\"", FileName = file == null ? "\"\"" : "\"photo.jpg\"" };
         form.Add(content);
         form.Add(new StringContent("x"), button);
-        var r = await c.PostAsync("/OnlineDirectory/ImageUpload.aspx?ColName=Image1", form);
+        var r = await c.PostAsync("/OnlineDirectory/ImageUpload.aspx?ColName=" + column, form);
         return await r.Content.ReadAsStringAsync();
     }
 
@@ -136,6 +143,12 @@ public class SelfServiceTests
         Assert.Equal(blank, await c.GetByteArrayAsync("/OnlineDirectory/ImageGenerator.aspx?UserId=11"));
         // no file chosen
         Assert.Contains("ui-state-highlight warning-text", await Upload(c, "Button1", null));
+        // removing on another column's upload page clears that column alone
+        await Upload(c, "Button1", Jpeg.Photo);
+        await Upload(c, "Button1", Jpeg.Photo, "Image2");
+        Assert.Contains("parent.RefreshProfileImage();", await Upload(c, "Button2", null, "Image2"));
+        Assert.Equal(blank, await c.GetByteArrayAsync("/OnlineDirectory/ImageGenerator.aspx?UserId=11&COLUMN=Image2"));
+        Assert.Equal((250, 125), Jpeg.Size(await c.GetByteArrayAsync("/OnlineDirectory/ImageGenerator.aspx?UserId=11")));
     }
 
     [Fact]
@@ -144,6 +157,7 @@ public class SelfServiceTests
         var c = await SiteFixture.SignedIn("ivy");
         string old = SiteFixture.Passwords["ivy"];
         Assert.Equal("1", await SiteFixture.PageMethod(c, "OnlineDirectory/Details.aspx", "Changepassword", new { accname = "ivy", passwd = "nope", newpasswd = "Quartz2029zz", confnewpasswd = "Quartz2029zz" }));
+        Assert.Equal(1, Convert.ToInt32(SiteFixture.Scalar("SELECT FailedLoginCount FROM DUser WHERE Id = 10")));
         Assert.Equal("3", await SiteFixture.PageMethod(c, "OnlineDirectory/Details.aspx", "Changepassword", new { accname = "ivy", passwd = old, newpasswd = "Quartz2029zz", confnewpasswd = "Quartz2029zz" }));
         SiteFixture.Passwords["ivy"] = "Quartz2029zz";
         Assert.Equal("ok", (await SiteFixture.Client().GetStringAsync("/TestSignIn.aspx?user=ivy&password=Quartz2029zz")).Trim());

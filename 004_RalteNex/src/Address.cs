@@ -302,7 +302,7 @@ namespace RalteNex
                 // The error is rendered inline instead of thrown, so the page still gets a panel
                 // that carries the message.
                 return "<h3><a href='#'>"
-                        + Resources.LocalizedText.Accordion_Header_Personal
+                        + Resources.LocalizedText.Accordion_Header_Address
                         + "</a></h3>\r\n\t                        <div class='address_details'>\r\n                                <div class='ui-state-error warning-text'>"
                         + ex.Message +
                         "</div></div>";
@@ -571,9 +571,8 @@ namespace RalteNex
 
                             // A second batch points DUser.PostalAddressId at the new row. The two
                             // batches run separately, so a failure here leaves the inserted
-                            // address stored but unlinked. This instance's PostalId stays 0, so
-                            // calling Save on it again inserts another row unless the fields are
-                            // reloaded first.
+                            // address stored but unlinked. Once linked, this instance's PostalId
+                            // names the new row, so calling Save on it again updates that row.
                             _SQL = "UPDATE DUser SET PostalAddressId=@PostalAddressId WHERE Id = @UserId;SELECT @@rowcount AS 'RowsChanged';";
                             _Parameters = new SqlParameter[]
 								{
@@ -589,6 +588,7 @@ namespace RalteNex
                             if (_UpdAddress.Tables[0].Rows.Count != 0)
                             {
                                 LogAction(Username + ":WEB", _Method.ToString(), "Address", "Update", "'" + Username + "' has changed there postal address to '" + HttpUtility.HtmlEncode(PostalName) + "'");
+                                PostalId = Convert.ToInt32(_Parameters[0].Value);
                                 // The result reflects the link step: it is true only if a user row
                                 // was changed, and false when no DUser row has this UserId, even
                                 // though the address was already inserted.

@@ -45,10 +45,12 @@ namespace RalteNex
 
         public DataSet ReturnDataSet(String query)
         {
+            SqlConnection conn = new SqlConnection();
+
             try
             {
                 DataSet returnDS = new DataSet();
-                SqlConnection conn = new SqlConnection(GetConnectionString());
+                conn.ConnectionString = GetConnectionString();
 
                 conn.Open();
 
@@ -63,6 +65,10 @@ namespace RalteNex
                 ExceptionHandler edir6 = new ExceptionHandler();
                 edir6.Reason = ex.Message.ToString();
                 throw;
+            }
+            finally
+            {
+                conn.Dispose();
             }
         }
 
@@ -105,12 +111,12 @@ namespace RalteNex
 
         public void ResetDQAccountLockout(String AccountName)
         {
+            SqlConnection conn = new SqlConnection();
+            SqlCommand cmd = new SqlCommand("dbo.ResetDQAccountLockout", conn);
+
             try
             {
-
-                SqlConnection conn = new SqlConnection(GetConnectionString());
-
-                SqlCommand cmd = new SqlCommand("dbo.ResetDQAccountLockout", conn);
+                conn.ConnectionString = GetConnectionString();
                 cmd.CommandType = CommandType.StoredProcedure;
 
                 cmd.Parameters.Add("@AccountName", SqlDbType.VarChar, 64);
@@ -129,6 +135,11 @@ namespace RalteNex
                 edir6.Reason = ex.Message.ToString();
                 throw;
             }
+            finally
+            {
+                conn.Dispose();
+                cmd.Dispose();
+            }
         }
 
         public int ReturnSingleInt(String query, SqlParameter[] Params)
@@ -139,6 +150,7 @@ namespace RalteNex
             try
             {
                 int resultInt = 0;
+                bool found = false;
 
                 conn.ConnectionString = GetConnectionString();
                 SqlCommand cmd = new SqlCommand(query, conn);
@@ -148,13 +160,14 @@ namespace RalteNex
 
                 while (reader.Read())
                 {
-                    resultInt = (reader[0] == null ? -1 : Convert.ToInt32(reader[0]));
+                    resultInt = (reader[0] == DBNull.Value ? -1 : Convert.ToInt32(reader[0]));
+                    found = true;
                 }
 
                 reader.Close();
                 cmd.Dispose();
                 conn.Close();
-                if (resultInt != 0)
+                if (found)
                 {
                     return resultInt;
                 }

@@ -48,8 +48,8 @@ namespace RalteNex
         /// </summary>
         private int _Composite;
         /// <summary>
-        /// Raw delimiter from the field definition, possibly empty; GetUserCustomData uses it both
-        /// to split and to rejoin composite values.
+        /// Raw delimiter from the field definition, possibly empty; GetUserCustomData splits and
+        /// rejoins composite values with the SearchAttribute's delimiter instead.
         /// </summary>
         private string _Delimiter;
         private string _Description;
@@ -228,9 +228,9 @@ namespace RalteNex
                                 savalue.Field1Type = dstable1.ItemArray.GetValue(7).ToString();
                                 savalue.Field2Type = dstable1.ItemArray.GetValue(8).ToString();
                                 savalue.Delimiter = dstable1.ItemArray.GetValue(3).ToString();
-                                // The space default applies only to the SearchAttribute used to
-                                // build SQL; customdatavalue.Delimiter below keeps the raw,
-                                // possibly empty value.
+                                // The space default applies to the SearchAttribute that builds
+                                // the SQL and splits the value; customdatavalue.Delimiter below
+                                // keeps the raw, possibly empty value.
                                 if (savalue.Delimiter == "")
                                 {
                                     savalue.Delimiter = " "; // use default separator, a space.
@@ -287,13 +287,13 @@ namespace RalteNex
                                     setDateStr[0] = "";
                                     setDateStr[1] = "";
 
-                                    // Splits on any character of the raw delimiter; when the
-                                    // delimiter is empty, String.Split with an empty separator
-                                    // array splits on white space instead.
-                                    string[] pieceOfString = customdatavalue.StringValue.Split(customdatavalue.Delimiter.ToCharArray());
+                                    // Splits at the first delimiter the SQL joined the parts
+                                    // with (a space when the field's own is empty), so the second
+                                    // part keeps any further separators it holds.
+                                    string[] pieceOfString = customdatavalue.StringValue.Split(new string[] { savalue.Delimiter }, 2, StringSplitOptions.None);
 
                                     // Two pieces fill both slots and one piece fills only the
-                                    // first; any other count leaves both slots empty.
+                                    // first.
                                     if (pieceOfString.Length == 2)
                                     {
                                         setDateStr[0] = pieceOfString[0].ToString();
@@ -351,7 +351,7 @@ namespace RalteNex
                                     if (savalue.Field1Type == "Date" || savalue.Field1Type == "datetime"
                                         || savalue.Field2Type == "Date" || savalue.Field2Type == "datetime")
                                     {
-                                        customdatavalue.StringValue = setDateStr[0] + customdatavalue.Delimiter + setDateStr[1];
+                                        customdatavalue.StringValue = setDateStr[0] + savalue.Delimiter + setDateStr[1];
                                     }
 
                                 }                         
@@ -611,7 +611,7 @@ namespace RalteNex
         /// </summary>
         /// <param name="columnName">Column name of the field</param>
         /// <returns></returns>
-        private bool IsDefinableColumn(string columnName)
+        public bool IsDefinableColumn(string columnName)
         {
             // A null or empty name fails without a query.
             if (string.IsNullOrEmpty(columnName))

@@ -139,10 +139,10 @@ namespace RalteNex
                         FROM DDepartment LEFT OUTER JOIN
                             DDepartment AS dd2 ON DDepartment.ParentGroupId = dd2.Id
                         WHERE (DDepartment.ParentGroupId <> 0) 
-                        ORDER BY DDepartment.ParentGroupId";
+                        ORDER BY DDepartment.Depth, DDepartment.ParentGroupId";
 
-            // This lists every department with a non-zero parent. The loops keep only those whose
-            // Id and ParentGroupId pair also appears in the visible set.
+            // This lists every department with a non-zero parent, parents before their children. The
+            // loops keep only those whose Id and ParentGroupId pair also appears in the visible set.
             DataSet TempDataSet = ReturnDataSet(SQLCommand);
 
             if (TempDataSet.Tables[0].Rows.Count != 0)

@@ -457,7 +457,7 @@ namespace RalteNex
                         }
                         // Here both the log prefix and the name in the message use the edited
                         // user's Username, not the session user's.
-                        LogAction(Username + ":WEB", "Insert", "Extension", "Remove", "'" + Username + "' unasigned the extension '" + Pabx + "'");
+                        LogAction(Username + ":WEB", "Delete", "Extension", "Remove", "'" + Username + "' unasigned the extension '" + Pabx + "'");
                         return true;
                     }
                     else

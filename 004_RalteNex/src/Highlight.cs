@@ -235,6 +235,11 @@ namespace RalteNex
                     param[1].Value = HighlightId;
                 }
 
+                // Read before the UPDATE, so a removal can still name the highlight it removes.
+                Highlight getCurrentHighlight = new Highlight();
+                getCurrentHighlight.UserId = UserId;
+                getCurrentHighlight.GetUserHighlight();
+
                 DataSet ds = ReturnDataSet(sql, param);
 
                 if (ds.Tables[0].Rows.Count != 0)
@@ -247,14 +252,9 @@ namespace RalteNex
                         Highlight[] hs = GetAllHighlights();
 
                         string getHighlightName = "";
-                        Highlight getCurrentHighlight = new Highlight();
 
-                        getCurrentHighlight.UserId = UserId;
-                        // Runs after the UPDATE, so it reads the value just stored.
-                        getCurrentHighlight.GetUserHighlight();
-
-                        // The first highlight matching either the requested HighlightId or the
-                        // stored one supplies the name; if none match, the name stays empty.
+                        // The requested HighlightId supplies the name, or on a removal the one
+                        // stored before; if none match, the name stays empty.
                         for (int i = 0; i < hs.Length; i++)
                         {
                             if (hs[i].HighlightId == HighlightId)
@@ -264,7 +264,7 @@ namespace RalteNex
                             }
                             else
                             {
-                                if (getCurrentHighlight.HighlightId == hs[i].HighlightId)
+                                if (HighlightId == 0 && getCurrentHighlight.HighlightId == hs[i].HighlightId)
                                 {
                                     getHighlightName = hs[i].HighlightName;
                                     break;

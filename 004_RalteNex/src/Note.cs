@@ -65,15 +65,16 @@ namespace RalteNex
                                 FROM DUserNotes AS dun 
                                     INNER JOIN DUser AS du ON du.Id = dun.UserId 
                                     INNER JOIN DSearchableFieldData AS dsfd ON dsfd.UserId = du.Id 
-                                WHERE (du.Id = @UserId) AND (dun.EndDate >= CONVERT(CHAR(10), '" + DateTime.Now.ToString("MM/dd/yyyy") + @"', 103) 
+                                WHERE (du.Id = @UserId) AND (dun.EndDate >= @Today 
                                     OR dun.EndDate = NULL OR dun.EndDate IS NULL OR
                                         dun.EndDate < CONVERT(CHAR(10), '01/01/1920', 103)) 
-                                    AND (dun.StartDate <= CONVERT(CHAR(10), '" + DateTime.Now.ToString("MM/dd/yyyy") + @"', 103) OR
+                                    AND (dun.StartDate <= @Today OR
                                       dun.StartDate = NULL OR
                                       dun.StartDate IS NULL)";
 
                 SqlParameter[] sqlParams = new SqlParameter[] { 
-                    new SqlParameter("@UserId", SqlDbType.Int)
+                    new SqlParameter("@UserId", SqlDbType.Int),
+                    new SqlParameter("@Today", SqlDbType.DateTime) { Value = DateTime.Today }
                 };
                 sqlParams[0].Value = UserId;
 
@@ -123,12 +124,13 @@ namespace RalteNex
                 String strSQLText = @"SELECT  Count(dun.Id)
                                 FROM DUserNotes AS dun 
                                     INNER JOIN DUser AS du ON du.Id = dun.UserId 
-                                WHERE (du.Id = @UserId) AND (dun.EndDate >= CONVERT(CHAR(10), '" + DateTime.Now.ToString("MM/dd/yyyy") + @"', 103)
+                                WHERE (du.Id = @UserId) AND (dun.EndDate >= @Today
                                     OR dun.EndDate = NULL OR dun.EndDate IS NULL OR
-                                    dun.EndDate < CONVERT(CHAR(10), '01/01/1920', 103)) AND (dun.StartDate <= CONVERT(CHAR(10), '" + DateTime.Now.ToString("MM/dd/yyyy") + @"', 103) OR dun.StartDate IS NULL)";
+                                    dun.EndDate < CONVERT(CHAR(10), '01/01/1920', 103)) AND (dun.StartDate <= @Today OR dun.StartDate IS NULL)";
 
                 SqlParameter[] sqlParams = new SqlParameter[] { 
-                    new SqlParameter("@UserId", SqlDbType.Int)
+                    new SqlParameter("@UserId", SqlDbType.Int),
+                    new SqlParameter("@Today", SqlDbType.DateTime) { Value = DateTime.Today }
                 };
                 sqlParams[0].Value = UserId;
 
@@ -162,10 +164,11 @@ namespace RalteNex
                         FROM DUserNotes AS dun INNER JOIN
                               DUser AS du ON du.Id = dun.UserId INNER JOIN
                               DSearchableFieldData AS dsfd ON dsfd.UserId = du.Id
-                        WHERE (du.Id = @UserId) AND (dun.EndDate BETWEEN CONVERT(CHAR(10), '01/01/1920', 103) AND CONVERT(CHAR(10), '" + DateTime.Now.ToString("MM/dd/yyyy") + @"', 103))";
+                        WHERE (du.Id = @UserId) AND (dun.EndDate >= CONVERT(CHAR(10), '01/01/1920', 103) AND dun.EndDate < @Today)";
 
             SqlParameter[] sqlParams = new SqlParameter[] { 
-                new SqlParameter("@UserId", SqlDbType.Int)
+                new SqlParameter("@UserId", SqlDbType.Int),
+                new SqlParameter("@Today", SqlDbType.DateTime) { Value = DateTime.Today }
             };
             sqlParams[0].Value = Id;
 
@@ -189,10 +192,11 @@ namespace RalteNex
                         FROM DUserNotes AS dun INNER JOIN
                               DUser AS du ON du.Id = dun.UserId INNER JOIN
                               DSearchableFieldData AS dsfd ON dsfd.UserId = du.Id
-                        WHERE (du.Id = @UserId) AND (dun.StartDate > CONVERT(CHAR(10), '" + DateTime.Now.ToString("MM/dd/yyyy") + @"', 103))";
+                        WHERE (du.Id = @UserId) AND (dun.StartDate > @Today)";
 
             SqlParameter[] sqlParams = new SqlParameter[] { 
-                new SqlParameter("@UserId", SqlDbType.Int)
+                new SqlParameter("@UserId", SqlDbType.Int),
+                new SqlParameter("@Today", SqlDbType.DateTime) { Value = DateTime.Today }
             };
             sqlParams[0].Value = Id;
 
@@ -467,10 +471,11 @@ namespace RalteNex
                                 FROM DUserNotes AS dun 
                                     INNER JOIN DUser AS du ON du.Id = dun.UserId 
                                     INNER JOIN DSearchableFieldData AS dsfd ON dsfd.UserId = du.Id 
-                                WHERE (du.Id = @UserId) AND (dun.EndDate BETWEEN CONVERT(CHAR(10), '01/01/1920', 103) AND CONVERT(CHAR(10), '" + DateTime.Now.ToString("MM/dd/yyyy") + @"', 103))";
+                                WHERE (du.Id = @UserId) AND (dun.EndDate >= CONVERT(CHAR(10), '01/01/1920', 103) AND dun.EndDate < @Today)";
 
                 SqlParameter[] sqlParams = new SqlParameter[] { 
-                    new SqlParameter("@UserId", SqlDbType.Int)
+                    new SqlParameter("@UserId", SqlDbType.Int),
+                    new SqlParameter("@Today", SqlDbType.DateTime) { Value = DateTime.Today }
                 };
                 sqlParams[0].Value = UserId;
 
@@ -521,10 +526,11 @@ namespace RalteNex
                 String strSQLText = @"SELECT dun.Id, dun.Name, dun.Data, dun.StartDate, dun.EndDate, dun.UserId, du.DisplayName 
                                 FROM DUserNotes AS dun 
                                     INNER JOIN DUser AS du ON du.Id = dun.UserId 
-                                WHERE (du.Id = @UserId) AND (dun.StartDate > CONVERT(CHAR(10), '" + DateTime.Now.ToString("MM/dd/yyyy") + @"', 103))";
+                                WHERE (du.Id = @UserId) AND (dun.StartDate > @Today)";
 
                 SqlParameter[] sqlParams = new SqlParameter[] { 
-                    new SqlParameter("@UserId", SqlDbType.Int)
+                    new SqlParameter("@UserId", SqlDbType.Int),
+                    new SqlParameter("@Today", SqlDbType.DateTime) { Value = DateTime.Today }
                 };
                 sqlParams[0].Value = UserId;
 

@@ -245,7 +245,7 @@ namespace RalteNex
             try
             {
                 string cmdText = @"SELECT Data FROM DPasswordHistory WHERE 
-                            UserId = @userid";
+                            UserId = @userid ORDER BY TimeAdded DESC";
 
                 SqlParameter[] parms = new SqlParameter[1];
                 parms[0] = new SqlParameter("@userid", SqlDbType.Int); parms[0].Value = userid;
@@ -259,7 +259,7 @@ namespace RalteNex
 
                     string dbPassword = "";
 
-                    for (int i = 0; i < ds.Tables[0].Rows.Count; i++)
+                    for (int i = 0; i < ds.Tables[0].Rows.Count && i < passwordhisotry; i++)
                     {
                         DataRow dr = (DataRow)ds.Tables[0].Rows[i];
                         dbPassword = dr.ItemArray.GetValue(0).ToString();

@@ -667,6 +667,7 @@ namespace RalteNex
 					for (int i = 0; i < Permissions.Tables[0].Rows.Count; i++)
 					{
 						DUserGroupToDepartmentPermissions GroupPermissions = new DUserGroupToDepartmentPermissions();
+						GroupVisible = 3;
 						DataRow data = Permissions.Tables[0].Rows[i];
 						
 						GroupPermissions.Id = Convert.ToInt32(data.ItemArray.GetValue(0));
@@ -805,7 +806,7 @@ namespace RalteNex
 					if (GroupVisible == 2)
 					{
 						PermissionObjects.Add(p.FieldId);
-						if(!MgQuery.Contains(p.FieldId.ToString()))
+						if(!("," + MgQuery).Contains("," + p.FieldId.ToString().Trim() + ","))
 						{
 							MgQuery = MgQuery + p.FieldId.ToString().Trim() + ",";
 						}

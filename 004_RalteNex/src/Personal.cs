@@ -226,7 +226,7 @@ namespace RalteNex
                 // Error result shows the exception message in a ui-state-error box inside a
                 // personal_details div.
                 return "<div class='personal_details'>\r\n" +
-                        "                                <div class='ui-state-error warning-text'>" + e.Message + "</div>";
+                        "                                <div class='ui-state-error warning-text'>" + e.Message + "</div></div>";
             }
         }
 
@@ -274,11 +274,11 @@ namespace RalteNex
                                     "                                    </tr>\r\n" +
                                     "                                    <tr valign='top'>\r\n" +
                                         "                                        <td><span class='EditDetailsHeadings'>" + Resources.LocalizedText.Accordion_Subheader_email + "</span><br/>\r\n" +
-                                            "                                            <input type='text' id='EditEmail' size='47' name='EditJobFunction' value='" + HttpUtility.HtmlEncode(Email) + "'/></td>\r\n" +
+                                            "                                            <input type='text' id='EditEmail' size='47' name='EditEmail' value='" + HttpUtility.HtmlEncode(Email) + "'/></td>\r\n" +
                                     "                                    </tr>\r\n" +
                                     "                                    <tr valign='top'>\r\n" +
                                         "                                        <td><span class='EditDetailsHeadings'>" + Resources.LocalizedText.Accordion_Subheader_description + "</span><br/>\r\n" +
-                                            "                                            <input type='text' id='EditDescription' size='47' name='EditJobFunction' value='" + HttpUtility.HtmlEncode(Description) + "'/></td>\r\n" +
+                                            "                                            <input type='text' id='EditDescription' size='47' name='EditDescription' value='" + HttpUtility.HtmlEncode(Description) + "'/></td>\r\n" +
                                     "                                    </tr>\r\n" +
                                 "                                </table>";
                 }

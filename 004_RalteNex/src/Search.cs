@@ -1005,7 +1005,7 @@ namespace RalteNex
                     }
 
                     if (!AtLeastOneColumn)
-                        GlobalSearchSQL = "";
+                        throw new Exception("No visible global search fields");
 
                     if (GlobalSearchSQL.Length > 0)
                     {

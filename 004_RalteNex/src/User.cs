@@ -464,16 +464,16 @@ namespace RalteNex
                             result = false;
                             throw new Exception(Resources.LocalizedText.error_msg_043 + StartDate.ToString());
                         }
+                    }
 
-                        if (result)
+                    if (result)
+                    {
+                        if (EndDate != DateTime.MinValue)
                         {
-                            if (EndDate != DateTime.MinValue)
+                            if (EndDate < DateTime.Today)
                             {
-                                if (EndDate < DateTime.Today)
-                                {
-                                    result = false;
-                                    throw new Exception(Resources.LocalizedText.error_msg_044 + EndDate.ToString());
-                                }
+                                result = false;
+                                throw new Exception(Resources.LocalizedText.error_msg_044 + EndDate.ToString());
                             }
                         }
                     }
@@ -615,7 +615,7 @@ namespace RalteNex
                 
                 DataSet recordsAffect = ReturnDataSet(strSqlQuery, colParams);
 
-                if (recordsAffect.Tables[0].Rows.Count != 0)
+                if (recordsAffect.Tables[0].Rows.Count != 0 && Convert.ToInt32(recordsAffect.Tables[0].Rows[0].ItemArray[0]) != 0)
                 {
                     //UserInRange if password has mustchange set to true
                     UserDateInRange(accname);
@@ -744,10 +744,10 @@ namespace RalteNex
                 }
                 return Sqldateresult;
 			}
-			catch (Exception e)
+			catch (Exception)
 			{
                 
-				return e.Message;
+				return Sqldateresult;
 			}
 		}
 

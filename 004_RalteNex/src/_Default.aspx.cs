@@ -318,8 +318,8 @@ namespace RalteNex
                         if (!u.IsTooManyAttempts(username))
                         {
                             // A wrong password that has not yet triggered lockout answers "no".
-                            // Unlike CheckAutoCreditential, this path does not update the
-                            // failed-login count.
+                            // CheckCredentials, called with false, has already counted it as a
+                            // failed login.
                             return "no";
                         }
                         else
@@ -359,8 +359,9 @@ namespace RalteNex
                 User u = new User();
                 //But first we check the Dates
                 bool expdate = u.UserDateInRange(accname);
-                // The current password must be right before any new-password rule is checked.
-                if (u.CheckCredentials(accname, passwd, true))
+                // The current password must be right before any new-password rule is checked; a
+                // wrong one counts as a failed attempt, and a locked account is refused.
+                if (!u.IsTooManyAttempts(accname) && u.CheckCredentials(accname, passwd, false))
                 {
                     // Both comparisons trim spaces, so "Secret1 " matches "Secret1".
                     // UpdateCredentials is still given newpasswd as typed.

@@ -221,7 +221,7 @@ namespace RalteNex
 
                 bool isAccountOK = newUser.UserDateInRange(accname);
 
-                if (newUser.CheckCredentials(accname, passwd, true) == true) // We always reset attempts because last one was ok
+                if (newUser.IsTooManyAttempts(accname) == false && newUser.CheckCredentials(accname, passwd, false) == true) // a wrong password counts as a failed attempt; a right one resets them
                 {
                     if (newpasswd.ToString().Trim().Equals(confnewpasswd.ToString().Trim()) == true)
                     {

@@ -128,6 +128,9 @@ INSERT INTO DSearchableFieldMap (DefinableFieldId) VALUES (7);
 INSERT INTO DSearchableFieldMap (DefinableFieldId) VALUES (8);
 INSERT INTO DDefinableField (Name, ColumnName, Type, Composite) VALUES ('Profile photo', 'Image1', 'Image', 0);
 INSERT INTO DSearchableFieldMap (DefinableFieldId) VALUES (9);
+-- a composite with a date part and no delimiter of its own
+INSERT INTO DDefinableField (Name, ColumnName, Type, Composite, FieldOne, FieldTwo, Delimiter) VALUES ('Nick and birthday', '', 'Text', 1, 'Nickname', 'Birthday', '');
+INSERT INTO DSearchableFieldMap (DefinableFieldId) VALUES (10);
 INSERT INTO DFieldToFieldGroup (FieldMapId, FieldGroupId) SELECT Id, 2 FROM DSearchableFieldMap WHERE Id <> 14;
 INSERT INTO DFieldToFieldGroup (FieldMapId, FieldGroupId) VALUES (14, 3);
 INSERT INTO DGlobalSearch (FieldMapId) VALUES (1);
@@ -162,6 +165,7 @@ INSERT INTO DExtension (ExtensionNumber, PabxId, Description) VALUES ('1001', 1,
 INSERT INTO DExtension (ExtensionNumber, PabxId, Description) VALUES ('1002', 1, 'Desk');
 INSERT INTO DExtension (ExtensionNumber, PabxId, Description) VALUES ('2001', 1, 'Lab');
 INSERT INTO DExtension (ExtensionNumber, PabxId, Description) VALUES ('2002', 1, 'Lab');
+UPDATE DSearchableFieldData SET URL1 = 'https://example.org/bob' WHERE UserId = 3;
 INSERT INTO DUserExtension (UserId, ExtensionId, MainExtension, PrimaryUser) VALUES (2, 1, 1, 1);
 INSERT INTO DUserExtension (UserId, ExtensionId, MainExtension, PrimaryUser) VALUES (3, 2, 1, 0);
 INSERT INTO DRelatedUser (RelatedUserId, UserId) VALUES (3, 2);

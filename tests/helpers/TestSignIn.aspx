@@ -6,7 +6,7 @@
     {
         RalteNex.User u = new RalteNex.User();
         if (!u.CheckCredentials(Request["user"], Request["password"], true)) { Response.Write("refused"); return; }
-        u.Language = "EN-GB";
+        u.Language = Request.UserLanguages != null && Request.UserLanguages.Length > 0 ? Request.UserLanguages[0].ToUpper() : "EN-GB";
         RalteNex.Permissions p = new RalteNex.Permissions();
         Session["Permissions"] = p.GetUserPermissions(u.UserId) ? p : null;
         Session["User"] = u;

@@ -268,9 +268,9 @@ namespace RalteNex.OnlineDirectory
                 unote.EndDate = HttpUtility.HtmlEncode(Request.Form["NoteEnd"]);
                 unote.Content = HttpUtility.HtmlEncode(Request.Form["NoteText"]);
 
-                if (unote.EndDate == null)
+                if (unote.StartDate != "" && unote.EndDate != "")
                 {
-                    if (unote.StartDate.CompareTo(unote.EndDate) > 0)
+                    if (Convert.ToDateTime(unote.StartDate).CompareTo(Convert.ToDateTime(unote.EndDate)) > 0)
                     {
                         throw new Exception(Resources.LocalizedText.error_msg_004);
                     }
@@ -714,14 +714,14 @@ namespace RalteNex.OnlineDirectory
                     for (int i = 0; i < paddresses.Length; ++i)
                     {
                         Output = Output + @"<tr class='selectable-row' AddressId='" + paddresses[i].PostalId + @"' style='cursor:pointer;' >
-                                        <td>" + paddresses[i].PostalName + @"</td>
-                                        <td>" + paddresses[i].Address1 + @"</td>
-                                        <td>" + paddresses[i].Address2 + @"</td>
-                                        <td>" + paddresses[i].Address3 + @"</td>
-                                        <td>" + paddresses[i].Address4 + @"</td>
-                                        <td>" + paddresses[i].County + @"</td>
-                                        <td>" + paddresses[i].Country + @"</td>
-                                        <td>" + paddresses[i].PostCode + @"</td>
+                                        <td>" + HttpUtility.HtmlEncode(paddresses[i].PostalName) + @"</td>
+                                        <td>" + HttpUtility.HtmlEncode(paddresses[i].Address1) + @"</td>
+                                        <td>" + HttpUtility.HtmlEncode(paddresses[i].Address2) + @"</td>
+                                        <td>" + HttpUtility.HtmlEncode(paddresses[i].Address3) + @"</td>
+                                        <td>" + HttpUtility.HtmlEncode(paddresses[i].Address4) + @"</td>
+                                        <td>" + HttpUtility.HtmlEncode(paddresses[i].County) + @"</td>
+                                        <td>" + HttpUtility.HtmlEncode(paddresses[i].Country) + @"</td>
+                                        <td>" + HttpUtility.HtmlEncode(paddresses[i].PostCode) + @"</td>
                                     </tr>";
                     }
                 }
@@ -1021,7 +1021,7 @@ namespace RalteNex.OnlineDirectory
                 int slocale = user.GetSqlLocale();
 
                 string[] keys = Request.Form["Key"].Split(',');
-                string[] values = Request.Form["Values"].Split(',');
+                string[] values = Request.Form.GetValues("Values");
                 string[] types = Request.Form["Types"].Split(',');
 
                 for (int i = 0; i < keys.Length; ++i)
@@ -1053,7 +1053,7 @@ namespace RalteNex.OnlineDirectory
                                           </tr>";
                                 break;
                             case "URL":
-                                if (data[i].StringValue.Contains("http://"))
+                                if (data[i].StringValue.StartsWith("http://") || data[i].StringValue.StartsWith("https://"))
                                 {
                                     customDetails = customDetails + @"<tr>
                                       <td>" + data[i].Name + @":</td><td><a href='" + data[i].StringValue + @"' target='_blank'>" + data[i].StringValue + @"</a></td>
@@ -1307,7 +1307,7 @@ namespace RalteNex.OnlineDirectory
 
                                 if (!compoDefLang)
                                 {
-                                    string[] compval = row.ItemArray.GetValue(j).ToString().Split(CompositeArr[indexCompo][3].ToCharArray());
+                                    string[] compval = row.ItemArray.GetValue(j).ToString().Split(new string[] { CompositeArr[indexCompo][3] }, 2, StringSplitOptions.None);
                                     if (CompositeArr[indexCompo][1] == "Date" || CompositeArr[indexCompo][1] == "datetime")
                                     {
                                         compval[0] = user.ChangeDateSeparator(compval[0], slocale, user.Language);
@@ -1352,7 +1352,7 @@ namespace RalteNex.OnlineDirectory
                                 }
                                 if (CheckThiscolumn(extraClasses, row.Table.Columns[j].ColumnName))
                                 {
-                                    if (row.ItemArray.GetValue(j).ToString().Contains("http://"))
+                                    if (row.ItemArray.GetValue(j).ToString().StartsWith("http://") || row.ItemArray.GetValue(j).ToString().StartsWith("https://"))
                                     {
                                         spanurl = "<a href='" + row.ItemArray.GetValue(j) + "' target='_blank'>";
                                     }
@@ -1625,7 +1625,7 @@ namespace RalteNex.OnlineDirectory
 
                 robj.LogAction(user.Username + ":WEB", LogPath, "CustomData", "Save", "Delete Image1|<binary>");
 
-                bool imageremoved = ds.Tables[0].Rows.Count != 0 ? true : false;
+                bool imageremoved = ds.Tables[0].Rows.Count != 0 && Convert.ToInt32(ds.Tables[0].Rows[0].ItemArray[0]) != 0;
 
                 if (!imageremoved)
                 {

@@ -314,7 +314,7 @@ namespace RalteNex.OnlineDirectory
             }
             catch (Exception ex)
             {
-                accordion.Controls.Add(new LiteralControl("<h3><a href='#'>"+ Resources.LocalizedText.Accordion_Header_Personal + "</a></h3>\r\n\t                        <div class='address_details'><div class='ui-state-error warning-text'>" + ex.Message + "</div></div>"));
+                accordion.Controls.Add(new LiteralControl("<h3><a href='#'>"+ Resources.LocalizedText.Accordion_Header_Address + "</a></h3>\r\n\t                        <div class='address_details'><div class='ui-state-error warning-text'>" + ex.Message + "</div></div>"));
                 return false;
             }
         }
@@ -386,7 +386,7 @@ namespace RalteNex.OnlineDirectory
                                     break;
 
                                 case "URL":
-                                    if (custom[i].StringValue.TrimStart().StartsWith("http://", StringComparison.OrdinalIgnoreCase))
+                                    if (custom[i].StringValue.TrimStart().StartsWith("http://", StringComparison.OrdinalIgnoreCase) || custom[i].StringValue.TrimStart().StartsWith("https://", StringComparison.OrdinalIgnoreCase))
                                         rows = rows + "<tr>\r\n                                      <td>" + HttpUtility.HtmlEncode(custom[i].Name) + ":</td><td><a href='" + HttpUtility.HtmlEncode(custom[i].StringValue) + "' target='_blank'>" + HttpUtility.HtmlEncode(custom[i].StringValue) + "</a></td>\r\n                                  </tr>";
                                     else
                                         rows = rows + "<tr>\r\n                                      <td>" + HttpUtility.HtmlEncode(custom[i].Name) + ":</td><td><a href='http://" + HttpUtility.HtmlEncode(custom[i].StringValue) + "' target='_blank'>" + HttpUtility.HtmlEncode(custom[i].StringValue) + "</a></td>\r\n                                  </tr>";
@@ -532,7 +532,7 @@ namespace RalteNex.OnlineDirectory
                         new SqlParameter("@Search",SqlDbType.NVarChar)
                     };
                 parms[0].Value = LoggedInUser.UserId;
-                parms[1].Value = HttpUtility.HtmlEncode(q) + "%";
+                parms[1].Value = q + "%";
 
                 DataSet recordSet = _broker.ReturnDataSet(sqlstmt, parms);
                 //manage the returning value.
@@ -580,7 +580,7 @@ namespace RalteNex.OnlineDirectory
                 User _user = new User();
 
                 _user.UserDateInRange(accname);
-                if (_user.CheckCredentials(accname, passwd, true))
+                if (!_user.IsTooManyAttempts(accname) && _user.CheckCredentials(accname, passwd, false))
                 {
                     if (newpasswd.ToString().Trim().Equals(confnewpasswd.ToString().Trim()))
                     {

@@ -66,6 +66,7 @@ namespace RalteNex.OnlineDirectory
 			string strFilePath = Request.PhysicalApplicationPath;
 			System.IO.FileStream fs= System.IO.File.OpenRead(strFilePath+"images\\BlankProfile.jpg");
 			byte[] buffer = new byte[fs.Length];
+			fs.Close();
 			Response.ContentType = "image/jpeg";				
 			Response.WriteFile(strFilePath+"images\\BlankProfile.jpg");
 			Response.End();
@@ -111,6 +112,9 @@ namespace RalteNex.OnlineDirectory
 			MemoryStream x = new MemoryStream();
 			NewImage.Save(x, ImageFormat.Jpeg);
 			Response.BinaryWrite(x.ToArray());
+			NewImage.Dispose();
+			x.Dispose();
+			ms.Dispose();
 		}
 	}
 }

@@ -28,7 +28,7 @@ namespace RalteNex.OnlineDirectory
                 if (FileUpload.HasFile)
                 {
                     String strType = FileUpload.PostedFile.ContentType;
-                    byte[] bytearr = new byte[FileUpload.PostedFile.InputStream.Length + 1];
+                    byte[] bytearr = new byte[FileUpload.PostedFile.InputStream.Length];
 
                     //Read InputStream to a byte array
                     FileUpload.PostedFile.InputStream.Read(bytearr, 0, bytearr.Length);
@@ -61,8 +61,11 @@ namespace RalteNex.OnlineDirectory
                 User user = (User)HttpContext.Current.Session["User"];
                 String errormessage;
 
-                errormessage = user.Username + ":WEB";
-                Broker.LogAction(errormessage, "Error", "ImageUpload", "UploadImage", "User '" + user.Username + "' had the following error | " + ex.Message);
+                if (user != null)
+                {
+                    errormessage = user.Username + ":WEB";
+                    Broker.LogAction(errormessage, "Error", "ImageUpload", "UploadImage", "User '" + user.Username + "' had the following error | " + ex.Message);
+                }
 
                 ErrorMsg.Controls.Add(new LiteralControl("<div class='ui-state-error warning-text'>" + ex.Message + "</div>"));
             }
@@ -78,7 +81,12 @@ namespace RalteNex.OnlineDirectory
                 User oUser = (User)Session["User"];
 
                 Broker dal = new Broker();
-                Query = "UPDATE DSearchableFieldData SET Image1 = @Data WHERE UserId=@UserId;SELECT @@rowcount AS 'RowsChanged';";
+                // the column goes into the statement, so it must be a definable field's
+                if (!new CustomData().IsDefinableColumn(ColName))
+                {
+                    throw new Exception("Unknown custom data field '" + ColName + "'");
+                }
+                Query = "UPDATE DSearchableFieldData SET " + ColName + " = @Data WHERE UserId=@UserId;SELECT @@rowcount AS 'RowsChanged';";
                 SqlParameter[] params1 = new SqlParameter[2];
                 params1[0] = new SqlParameter("@UserId", SqlDbType.Int);
                 params1[0].Value = oUser.UserId;
@@ -87,7 +95,7 @@ namespace RalteNex.OnlineDirectory
                 DataSet dsProfile = dal.ReturnDataSet(Query, params1);
                 dal.LogAction(oUser.Username + ":WEB", Action, "CustomData", "Save", "'" + oUser.Username + "' deleted " + ColName + "|<binary>");
 
-                if (!(dsProfile.Tables[0].Rows.Count == 0 ? false : true))
+                if (dsProfile.Tables[0].Rows.Count == 0 || Convert.ToInt32(dsProfile.Tables[0].Rows[0].ItemArray[0]) == 0)
                 {
                     throw new Exception("system could not remove your image.");
                 }
@@ -101,8 +109,11 @@ namespace RalteNex.OnlineDirectory
                 String errormessage;
                 
 
-                errormessage = user.Username + ":WEB";
-                Broker.LogAction(errormessage, "Error", "ImageUpload", "RemoveImage", "User '" + user.Username + "' had the following error | " + ex.Message);
+                if (user != null)
+                {
+                    errormessage = user.Username + ":WEB";
+                    Broker.LogAction(errormessage, "Error", "ImageUpload", "RemoveImage", "User '" + user.Username + "' had the following error | " + ex.Message);
+                }
                 
                 ErrorMsg.Controls.Add(new LiteralControl("<div class='ui-state-error warning-text'>" + ex.Message + "</div>"));
             }

@@ -3,7 +3,7 @@
 
 // an error answer opens the error dialog, unless the caller shows it in place (inPlace)
 function Ajax(fn, data, done, inPlace) {
-    $.post('AjaxBroker.aspx', $.extend({ Funtion: fn }, data || {}), null, 'text').done(function (answer) {
+    $.post('AjaxBroker.aspx', $.param($.extend({ Funtion: fn }, data || {}), true), null, 'text').done(function (answer) {
         answer = $.trim(answer);
         if (answer === 'timeout') { window.location = '../login.aspx'; return; }
         if (!inPlace && answer.indexOf("<div class='ui-state-error") === 0) { ShowError(answer); return; }
@@ -149,8 +149,8 @@ function BuildCustomEdit() {
                 Ajax('SAVE_CUSTOM', {
                     Key: inputs.map(function () { return this.id; }).get().join(','),
                     Values: inputs.map(function () {
-                        return ($(this).attr('FieldType') === 'Date' ? DayCount(this) : $(this).val()).replace(/,/g, ' ');
-                    }).get().join(','),
+                        return $(this).attr('FieldType') === 'Date' ? DayCount(this) : $(this).val();
+                    }).get(),
                     Types: inputs.map(function () { return $(this).attr('FieldType'); }).get().join(',')
                 }, function (answer) {
                     $('#accordion .custom_details').html(answer);
