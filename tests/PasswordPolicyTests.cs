@@ -55,12 +55,13 @@ public class PasswordPolicyTests
     }
 
     [Fact]
-    public async Task AutoLoginRefusesAnAccountPastItsEndDateWithoutAStartDate()
+    public async Task AnAccountPastItsEndDateWithoutAStartDateIsRefused()
     {
         SiteFixture.Run("UPDATE DUser SET EndDate = DATEADD(day, -1, GETDATE()) WHERE Id = 3");
         try
         {
             Assert.StartsWith("Auto Login Failed: ", await AutoLogin("bob", SiteFixture.Passwords["bob"]));
+            Assert.NotEqual("3", await Change("Default.aspx", "bob", SiteFixture.Passwords["bob"], "Bob2027xyz", "Bob2027xyz"));
         }
         finally
         {

@@ -106,8 +106,11 @@ public class SelfServiceTests
     [Fact]
     public async Task AUserWithoutADataRowGetsOneOnTheFirstSave()
     {
-        SiteFixture.Run("DELETE FROM DSearchableFieldData WHERE UserId = 8");
         var c = await SiteFixture.SignedIn("gina");
+        SiteFixture.Run("DELETE FROM DSearchableFieldData WHERE UserId = 8");
+        Assert.Contains("parent.RefreshProfileImage();", await Upload(c, "Button1", Jpeg.Photo));
+        Assert.Equal((250, 125), Jpeg.Size(await c.GetByteArrayAsync("/OnlineDirectory/ImageGenerator.aspx?UserId=8")));
+        SiteFixture.Run("DELETE FROM DSearchableFieldData WHERE UserId = 8");
         Assert.Contains("<div class='UDFDefault'>Gigi</div>", await SiteFixture.Ajax(c, "SAVE_CUSTOM", ("Key", "Text1"), ("Values", "Gigi"), ("Types", "Default")));
         Assert.Equal("Gigi", SiteFixture.Scalar("SELECT Text1 FROM DSearchableFieldData WHERE UserId = 8"));
     }
