@@ -43,9 +43,7 @@ public class DetailsPageTests
     [Fact]
     public async Task ACompositeFieldKeepsItsPartsApartUnderAnotherLanguage()
     {
-        var c = SiteFixture.Client();
-        c.DefaultRequestHeaders.Add("Accept-Language", "de-DE");
-        Assert.Equal("ok", (await c.GetStringAsync($"/TestSignIn.aspx?user=alice&password={SiteFixture.Passwords["alice"]}")).Trim());
+        var c = await SiteFixture.SignedIn("alice", "de-DE");
         Assert.Contains("<div class='UDFDefault'>Ali 15.03.2023</div>", await c.GetStringAsync("/OnlineDirectory/Details.aspx"));
     }
 

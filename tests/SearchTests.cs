@@ -149,8 +149,9 @@ public class SearchTests
         for (int i = 0; i < 9; i++) SiteFixture.Run("INSERT INTO DSearchableFieldGroup (ParentGroupId, GroupName) VALUES (0, 'Spare')");
         SiteFixture.Run("INSERT INTO DUserGroupToDepartmentPermissions (UserGroupId, DepartmentId, EncryptedPermissions) VALUES (3, 3, @p)", ("@p", SiteFixture.Encrypt(SiteFixture.Blob(1))));
         SiteFixture.Run("DELETE FROM DUserGroupToSearchableFieldGroupPermissions WHERE UserGroupId = 3");
-        SiteFixture.Run("INSERT INTO DUserGroupToSearchableFieldGroupPermissions (UserGroupId, SearchableFieldGroupId, EncryptedPermissions) VALUES (3, 12, @p)", ("@p", SiteFixture.Encrypt(SiteFixture.Blob(2))));
-        SiteFixture.Run("INSERT INTO DUserGroupToSearchableFieldGroupPermissions (UserGroupId, SearchableFieldGroupId, EncryptedPermissions) VALUES (3, 2, @p)", ("@p", SiteFixture.Encrypt(SiteFixture.Blob(2))));
+        foreach (int fieldGroup in new[] { 12, 2 })
+            SiteFixture.Run("INSERT INTO DUserGroupToSearchableFieldGroupPermissions (UserGroupId, SearchableFieldGroupId, EncryptedPermissions) VALUES (3, @g, @p)",
+                ("@g", fieldGroup), ("@p", SiteFixture.Encrypt(SiteFixture.Blob(2))));
         try
         {
             var carol = await SiteFixture.SignedIn("carol");

@@ -62,10 +62,11 @@ public class SiteFixture
 
     public static Browser Client(bool redirect = true) => new(redirect);
 
-    // a browser session signed in behind the licence check (tests/helpers/TestSignIn.aspx)
-    public static async Task<Browser> SignedIn(string account)
+    // a browser session signed in behind the licence check (tests/helpers/TestSignIn.aspx), in the browser's language if given
+    public static async Task<Browser> SignedIn(string account, string language = null)
     {
         var c = Client();
+        if (language != null) c.DefaultRequestHeaders.Add("Accept-Language", language);
         var answer = await c.GetStringAsync($"/TestSignIn.aspx?user={account}&password={Uri.EscapeDataString(Passwords[account])}");
         Assert.Equal("ok", answer.Trim());
         return c;
