@@ -153,7 +153,7 @@ namespace RalteNex
             {
                 LogAction(Username + ":WEB", "Error", "Address", "GetUserAddress", "User '" + Username + "' | " + ex.Message);
                 ExceptionHandler _Ex = new ExceptionHandler();
-                _Ex.Reason = ex.Message.ToString();
+                _Ex.Reason = ex.Message;
                 throw;
             }
         }
@@ -205,7 +205,7 @@ namespace RalteNex
                 // GetUserAddress failures.
                 LogAction(Username + ":WEB", "Error", "Address", "GetAddress", "User '" + Username + "' | " + ex.Message);
                 ExceptionHandler _Ex = new ExceptionHandler();
-                _Ex.Reason = ex.Message.ToString();
+                _Ex.Reason = ex.Message;
                 throw;
             }
         }
@@ -271,7 +271,7 @@ namespace RalteNex
             {
                 LogAction(Username + ":WEB", "Error", "Address", "GetUserPresetAddresses", "User '" + Username + "' | " + ex.Message);
                 ExceptionHandler _Ex = new ExceptionHandler();
-                _Ex.Reason = ex.Message.ToString();
+                _Ex.Reason = ex.Message;
                 throw;
             }
         }
@@ -497,7 +497,7 @@ namespace RalteNex
                 // reaches the caller.
                 LogAction(Username + ":WEB", "Error", "Address", "SavePreset", Username + " encountered the following error | " + ex.Message);
                 ExceptionHandler _Ex = new ExceptionHandler();
-                _Ex.Reason = ex.Message.ToString();
+                _Ex.Reason = ex.Message;
                 throw;
 
             }
@@ -614,7 +614,7 @@ namespace RalteNex
                 // error_msg_011 raised above, are logged here and rethrown unchanged.
                 LogAction(Username + ":WEB", "Error", "Address", "Save", Username + " encountered the following error | " + ex.Message);
                 ExceptionHandler _Ex = new ExceptionHandler();
-                _Ex.Reason = ex.Message.ToString();
+                _Ex.Reason = ex.Message;
                 throw;
             }
         }

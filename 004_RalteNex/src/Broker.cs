@@ -37,8 +37,8 @@ namespace RalteNex
             }
             catch (Exception ex)
             {
-                ExceptionHandler edir6 = new ExceptionHandler();
-                edir6.Reason = ex.Message.ToString();
+                ExceptionHandler exceptionHandler = new ExceptionHandler();
+                exceptionHandler.Reason = ex.Message;
                 throw;
             }
         }
@@ -62,8 +62,8 @@ namespace RalteNex
             }
             catch (Exception ex)
             {
-                ExceptionHandler edir6 = new ExceptionHandler();
-                edir6.Reason = ex.Message.ToString();
+                ExceptionHandler exceptionHandler = new ExceptionHandler();
+                exceptionHandler.Reason = ex.Message;
                 throw;
             }
             finally
@@ -96,8 +96,8 @@ namespace RalteNex
             }
             catch (Exception ex)
             {
-                ExceptionHandler edir6 = new ExceptionHandler();
-                edir6.Reason = ex.Message.ToString();
+                ExceptionHandler exceptionHandler = new ExceptionHandler();
+                exceptionHandler.Reason = ex.Message;
                 throw;
             }
             finally
@@ -131,8 +131,8 @@ namespace RalteNex
             }
             catch (Exception ex)
             {
-                ExceptionHandler edir6 = new ExceptionHandler();
-                edir6.Reason = ex.Message.ToString();
+                ExceptionHandler exceptionHandler = new ExceptionHandler();
+                exceptionHandler.Reason = ex.Message;
                 throw;
             }
             finally
@@ -178,8 +178,8 @@ namespace RalteNex
             }
             catch (Exception ex)
             {
-                ExceptionHandler edir6 = new ExceptionHandler();
-                edir6.Reason = ex.Message.ToString();
+                ExceptionHandler exceptionHandler = new ExceptionHandler();
+                exceptionHandler.Reason = ex.Message;
                 throw;
             }
             finally
@@ -224,8 +224,8 @@ namespace RalteNex
             }
             catch (Exception ex)
             {
-                ExceptionHandler edir6 = new ExceptionHandler();
-                edir6.Reason = ex.Message.ToString();
+                ExceptionHandler exceptionHandler = new ExceptionHandler();
+                exceptionHandler.Reason = ex.Message;
                 throw;
             }
             finally
@@ -454,8 +454,8 @@ namespace RalteNex
             }
             catch (Exception ex)
             {
-                ExceptionHandler edir6 = new ExceptionHandler();
-                edir6.Reason = ex.Message.ToString();
+                ExceptionHandler exceptionHandler = new ExceptionHandler();
+                exceptionHandler.Reason = ex.Message;
                 throw;
             }
         }
@@ -482,8 +482,8 @@ namespace RalteNex
             }
             catch (Exception ex)
             {
-                ExceptionHandler edir6 = new ExceptionHandler();
-                edir6.Reason = ex.Message.ToString();
+                ExceptionHandler exceptionHandler = new ExceptionHandler();
+                exceptionHandler.Reason = ex.Message;
                 throw;
             }
         }
@@ -496,8 +496,8 @@ namespace RalteNex
             }
             catch (Exception ex)
             {
-                ExceptionHandler edir6 = new ExceptionHandler();
-                edir6.Reason = ex.Message.ToString();
+                ExceptionHandler exceptionHandler = new ExceptionHandler();
+                exceptionHandler.Reason = ex.Message;
                 throw;
             }
         }
@@ -510,8 +510,8 @@ namespace RalteNex
             }
             catch (Exception ex)
             {
-                ExceptionHandler edir6 = new ExceptionHandler();
-                edir6.Reason = ex.Message.ToString();
+                ExceptionHandler exceptionHandler = new ExceptionHandler();
+                exceptionHandler.Reason = ex.Message;
                 throw;
             }
         }
@@ -524,8 +524,8 @@ namespace RalteNex
             }
             catch (Exception ex)
             {
-                ExceptionHandler edir6 = new ExceptionHandler();
-                edir6.Reason = ex.Message.ToString();
+                ExceptionHandler exceptionHandler = new ExceptionHandler();
+                exceptionHandler.Reason = ex.Message;
                 throw;
             }
         }

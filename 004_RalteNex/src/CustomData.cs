@@ -390,7 +390,7 @@ namespace RalteNex
 
                 // catch any exceptions and create an exception handler
                 ExceptionHandler eh = new ExceptionHandler();
-                eh.Reason = ex.Message.ToString();
+                eh.Reason = ex.Message;
 
                 // throw; rethrows the original exception with its stack trace intact, so callers
                 // see the real cause.
@@ -512,7 +512,7 @@ namespace RalteNex
             
                 // catch any exceptions and create an exception handler
                 ExceptionHandler eh = new ExceptionHandler();
-                eh.Reason = ex.Message.ToString();
+                eh.Reason = ex.Message;
 
                 throw;
                 
@@ -599,7 +599,7 @@ namespace RalteNex
 
                 // catch any exceptions and create an exception handler
                 ExceptionHandler eh = new ExceptionHandler();
-                eh.Reason = ex.Message.ToString();
+                eh.Reason = ex.Message;
 
                 throw;
 
@@ -681,7 +681,7 @@ namespace RalteNex
 
                 // catch any exceptions and create an exception handler
                 ExceptionHandler eh = new ExceptionHandler();
-                eh.Reason = ex.Message.ToString();
+                eh.Reason = ex.Message;
 
                 throw;
             }

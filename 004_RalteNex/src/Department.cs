@@ -104,7 +104,7 @@ namespace RalteNex
                 if (ex.Message != Resources.LocalizedText.warning_msg_019)
                     LogAction(u.Username + ":WEB", "Error", "Department", "GetUserDepartments", "User '" + u.Username + "' had the following error | " + ex.Message);
                 ExceptionHandler eh = new ExceptionHandler();
-                eh.Reason = ex.Message.ToString();
+                eh.Reason = ex.Message;
                 // The bare throw keeps the original stack trace for the caller.
                 throw;
             }
@@ -313,7 +313,7 @@ namespace RalteNex
                 User u = (User)HttpContext.Current.Session["User"];
                 LogAction(u.Username + ":WEB", "Error", "Department", "Remove", "User '" + u.Username + "' had the following error | " + ex.Message);
                 ExceptionHandler eh = new ExceptionHandler();
-                eh.Reason = ex.Message.ToString();
+                eh.Reason = ex.Message;
                 throw;
             }
 
@@ -356,7 +356,7 @@ namespace RalteNex
                 User u = (User)HttpContext.Current.Session["User"];
                 LogAction(u.Username + ":WEB", "Error", "Department", "Save", "User '" + u.Username + "' had the following error | " + ex.Message);
                 ExceptionHandler eh = new ExceptionHandler();
-                eh.Reason = ex.Message.ToString();
+                eh.Reason = ex.Message;
                 throw;
             }
         }

@@ -132,7 +132,7 @@ namespace RalteNex
                 LogAction(u.Username + ":WEB", "Error", "Extension", "GetUserExtensionList", "User '" + u.Username + "' had the following error | " + ex.Message);
 
                 ExceptionHandler error = new ExceptionHandler();
-                error.Reason = ex.Message.ToString();
+                error.Reason = ex.Message;
                 // A bare throw rethrows the original exception with its stack trace, so callers
                 // still see the failure after it is logged.
                 throw;
@@ -194,7 +194,7 @@ namespace RalteNex
                 LogAction(u.Username + ":WEB", "Error", "Extension", "GetAllExtensionsList", "User '" + u.Username + "' had the following error | " + ex.Message);
 
                 ExceptionHandler error = new ExceptionHandler();
-                error.Reason = ex.Message.ToString();
+                error.Reason = ex.Message;
                 throw;
             }
         }
@@ -274,7 +274,7 @@ namespace RalteNex
                 LogAction(u.Username + ":WEB", "Error", "Extension", "Save", "User '" + u.Username + "' had the following error | " + ex.Message);
 
                 ExceptionHandler error = new ExceptionHandler();
-                error.Reason = ex.Message.ToString();
+                error.Reason = ex.Message;
                 throw;
             }
         }
@@ -352,7 +352,7 @@ namespace RalteNex
                 LogAction(u.Username + ":WEB", "Error", "Extension", "PopulateExtension", "User '" + u.Username + "' had the following error | " + ex.Message);
 
                 ExceptionHandler error = new ExceptionHandler();
-                error.Reason = ex.Message.ToString();
+                error.Reason = ex.Message;
                 throw;
             }
         }
@@ -420,7 +420,7 @@ namespace RalteNex
                 LogAction(u.Username + ":WEB", "Error", "Extension", "ConstructHTML", "User '" + u.Username + "' had the following error | " + ex.Message);
 
                 ExceptionHandler error = new ExceptionHandler();
-                error.Reason = ex.Message.ToString();
+                error.Reason = ex.Message;
                 throw;
             }
         }
@@ -476,7 +476,7 @@ namespace RalteNex
                 LogAction(u.Username + ":WEB", "Error", "Extension", "Remove", "User '" + u.Username + "' had the following error | " + ex.Message);
 
                 ExceptionHandler error = new ExceptionHandler();
-                error.Reason = ex.Message.ToString();
+                error.Reason = ex.Message;
                 throw;
             }
         }

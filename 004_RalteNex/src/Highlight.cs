@@ -140,7 +140,7 @@ namespace RalteNex
 
                 // catch any exceptions and create an exception handler
                 ExceptionHandler eh = new ExceptionHandler();
-                eh.Reason = ex.Message.ToString();
+                eh.Reason = ex.Message;
 
                 throw;
             }
@@ -200,7 +200,7 @@ namespace RalteNex
 
                 // catch any exceptions and create an exception handler
                 ExceptionHandler eh = new ExceptionHandler();
-                eh.Reason = ex.Message.ToString();
+                eh.Reason = ex.Message;
 
                 throw;
             }
@@ -304,7 +304,7 @@ namespace RalteNex
 
                 // catch any exceptions and create an exception handler
                 ExceptionHandler eh = new ExceptionHandler();
-                eh.Reason = ex.Message.ToString();
+                eh.Reason = ex.Message;
 
                 throw;
             }

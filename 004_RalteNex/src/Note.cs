@@ -111,7 +111,7 @@ namespace RalteNex
                 User User = (User)HttpContext.Current.Session["User"];
                 LogAction(User.Username + ":WEB", "Error", "Note", "GetUserNotes", "User '" + User.Username + "' had the following error | " + exp.Message);
 
-                ExceptionHandler exph = new ExceptionHandler { Reason = exp.Message.ToString() };
+                ExceptionHandler exph = new ExceptionHandler { Reason = exp.Message };
                 throw;
             }
         }
@@ -150,7 +150,7 @@ namespace RalteNex
                 User User = (User)HttpContext.Current.Session["User"];
                 LogAction(User.Username + ":WEB", "Error", "Note", "CountUserNotes", "User '" + User.Username + "' had the following error | " + exp.Message);
 
-                ExceptionHandler exph = new ExceptionHandler { Reason = exp.Message.ToString() };
+                ExceptionHandler exph = new ExceptionHandler { Reason = exp.Message };
                 throw;
             }
         }
@@ -307,7 +307,7 @@ namespace RalteNex
                 User User = (User)HttpContext.Current.Session["User"];
                 LogAction(User.Username + ":WEB", "Error", "Note", "Save", "User '" + User.Username + "' had the following error | " + exp.Message);
 
-                ExceptionHandler exph = new ExceptionHandler { Reason = exp.Message.ToString() };
+                ExceptionHandler exph = new ExceptionHandler { Reason = exp.Message };
                 throw;
             }
         }
@@ -353,7 +353,7 @@ namespace RalteNex
                 User User = (User)HttpContext.Current.Session["User"];
                 LogAction(User.Username + ":WEB", "Error", "Note", "Remove", "User '" + User.Username + "' had the following error | " + exp.Message);
 
-                ExceptionHandler exph = new ExceptionHandler { Reason = exp.Message.ToString() };
+                ExceptionHandler exph = new ExceptionHandler { Reason = exp.Message };
                 throw;
             }
         }
@@ -392,7 +392,7 @@ namespace RalteNex
                 User User = (User)HttpContext.Current.Session["User"];
                 LogAction(User.Username + ":WEB", "Error", "Note", "GetNote", "User '" + User.Username + "' had the following error | " + exp.Message);
 
-                ExceptionHandler exph = new ExceptionHandler { Reason = exp.Message.ToString() };
+                ExceptionHandler exph = new ExceptionHandler { Reason = exp.Message };
                 throw;
             }
         }
@@ -458,7 +458,7 @@ namespace RalteNex
                 User User = (User)HttpContext.Current.Session["User"];
                 LogAction(User.Username + ":WEB", "Error", "Note", "ConstructHTML", "User '" + User.Username + "' had the following error | " + exp.Message);
 
-                ExceptionHandler exph = new ExceptionHandler { Reason = exp.Message.ToString() };
+                ExceptionHandler exph = new ExceptionHandler { Reason = exp.Message };
                 throw;
             }
         }
@@ -512,7 +512,7 @@ namespace RalteNex
                 User User = (User)HttpContext.Current.Session["User"];
                 LogAction(User.Username + ":WEB", "Error", "Note", "GetExpiredUserNotes", "User '" + User.Username + "' had the following error | " + exp.Message);
 
-                ExceptionHandler exph = new ExceptionHandler { Reason = exp.Message.ToString() };
+                ExceptionHandler exph = new ExceptionHandler { Reason = exp.Message };
                 throw;
             }
         }
@@ -567,7 +567,7 @@ namespace RalteNex
                 User User = (User)HttpContext.Current.Session["User"];
                 LogAction(User.Username + ":WEB", "Error", "Note", "GetFutureUserNotes", "User '" + User.Username + "' had the following error | " + exp.Message);
 
-                ExceptionHandler exph = new ExceptionHandler { Reason = exp.Message.ToString() };
+                ExceptionHandler exph = new ExceptionHandler { Reason = exp.Message };
                 throw;
             }
         }

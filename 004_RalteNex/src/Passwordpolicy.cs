@@ -127,7 +127,7 @@ namespace RalteNex
                 User user = (User)HttpContext.Current.Session["User"];
                 LogAction(user.Username + ":WEB", "Error", "PasswordPolicy", "GetPasswordPolicy", "User '" + user.Username + "' had the following error | " + Err.Message);
                 ExceptionHandler objExceptionHandler = new ExceptionHandler();
-                objExceptionHandler.Reason = Err.Message.ToString();
+                objExceptionHandler.Reason = Err.Message;
                 throw;
             }
         }
@@ -235,7 +235,7 @@ namespace RalteNex
             {
                 LogAction(username + ":WEB", "Error", "PasswordPolicy", "CheckPasswordComplexity", "User '" + username + "' had the following error | " + Err.Message);
                 ExceptionHandler objExceptionHandler = new ExceptionHandler();
-                objExceptionHandler.Reason = Err.Message.ToString();
+                objExceptionHandler.Reason = Err.Message;
                 throw;
             }
         }
@@ -280,7 +280,7 @@ namespace RalteNex
             {
                 LogAction(userid + ":WEB", "Error", "PasswordPolicy", "checkPasswordHistory", "User '" + userid + "' had the following error | " + Err.Message);
                 ExceptionHandler objExceptionHandler = new ExceptionHandler();
-                objExceptionHandler.Reason = Err.Message.ToString();
+                objExceptionHandler.Reason = Err.Message;
                 throw;
             }
         }
@@ -327,7 +327,7 @@ namespace RalteNex
                 User user = (User)HttpContext.Current.Session["User"];
                 LogAction(user.Username + ":WEB", "Error", "PasswordPolicy", "checkPasswordMinimumAge", "User '" + user.Username + "' had the following error | " + Err.Message);
                 ExceptionHandler objExceptionHandler = new ExceptionHandler();
-                objExceptionHandler.Reason = Err.Message.ToString();
+                objExceptionHandler.Reason = Err.Message;
                 throw;
             }
         }

@@ -595,7 +595,7 @@ namespace RalteNex
 				this.LogAction (curUser.Username+":WEB", "Error", "Permissions", "GetUserPermissions", "User '"+curUser.Username+"' had the"+
 					" following error | "+ex.Message);
 				ExceptionHandler err = new ExceptionHandler();
-				err.Reason = ex.Message.ToString();			
+				err.Reason = ex.Message;			
 				throw;
 			}
 		}

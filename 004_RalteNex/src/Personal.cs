@@ -131,7 +131,7 @@ namespace RalteNex
                 LogAction(vuser.Username + ":WEB", "Error", "Personal", "GetPersonalDetails",
                      "User '" + vuser.Username + "' had the following error | " + e.Message);
                 RalteNex.ExceptionHandler vhandler = new ExceptionHandler();
-                vhandler.Reason = e.Message.ToString();
+                vhandler.Reason = e.Message;
                 // Rethrows the original exception after logging, so DisplayHTMLTable and EditHTML
                 // catch it and log again; one failed load gives two Error entries.
                 throw;
@@ -434,7 +434,7 @@ namespace RalteNex
                 LogAction(vuser.Username + ":WEB", "Error", "Personal", "Save",
                      "User '" + vuser.Username + "' had the following error | " + e.Message);
                 RalteNex.ExceptionHandler vhandler = new ExceptionHandler();
-                vhandler.Reason = e.Message.ToString();
+                vhandler.Reason = e.Message;
                 throw;
             }
         }

@@ -328,7 +328,7 @@ namespace RalteNex
                 LogAction(Me.Username + ":WEB", "Error", "Search", "GetUserSearches",  "User '" + Me.Username + "' had the following error | " + ex.Message);
 
                 ExceptionHandler exH = new ExceptionHandler();
-                exH.Reason = ex.Message.ToString();
+                exH.Reason = ex.Message;
                 throw;
             }
         }
@@ -529,7 +529,7 @@ namespace RalteNex
                 LogAction(Me.Username + ":WEB", "Error", "Search", "GetSearch", "User '" + Me.Username + "' had the following error | " + ex.Message);
 
                 ExceptionHandler exH = new ExceptionHandler();
-                exH.Reason = ex.Message.ToString();
+                exH.Reason = ex.Message;
                 throw;
             }
         }
@@ -670,7 +670,7 @@ namespace RalteNex
                 LogAction( Me.Username + ":WEB", "Error", "Search", "GetSearchResults",  "User '" + Me.Username + "' had the following error | " + ex.Message);
 
                 ExceptionHandler exH = new ExceptionHandler();
-                exH.Reason = ex.Message.ToString();
+                exH.Reason = ex.Message;
                 throw;
             }
         }
@@ -699,7 +699,7 @@ namespace RalteNex
                 LogAction( Me.Username + ":WEB", "Error", "Search", "CountResults",  "User '" + Me.Username + "' had the following error | " + ex.Message);
 
                 ExceptionHandler exH = new ExceptionHandler();
-                exH.Reason = ex.Message.ToString();
+                exH.Reason = ex.Message;
                 throw;
             }
         }
@@ -909,7 +909,7 @@ namespace RalteNex
                 LogAction(Me.Username + ":WEB", "Error", "Search", "BuildSearchQuery", "User '" + Me.Username + "' had the following error | " + ex.Message);
 
                 ExceptionHandler exH = new ExceptionHandler();
-                exH.Reason = ex.Message.ToString();
+                exH.Reason = ex.Message;
                 throw;
             }
         }

@@ -347,7 +347,7 @@ namespace RalteNex
 			{
                 LogAction(name + ":WEB", "Error", "User", "CheckCredentials", "User '" + name + "' had the following error | " + e.Message);
 				ExceptionHandler newGUIException = new ExceptionHandler();
-				newGUIException.Reason = e.Message.ToString();
+				newGUIException.Reason = e.Message;
 				throw;
 			}
 		
@@ -397,7 +397,7 @@ namespace RalteNex
             {
                 LogAction(username + ":WEB", "Error", "User", "IsTooManyAttempts", "User '" + username + "' had the following error | " + e.Message);
                 ExceptionHandler newGUIException = new ExceptionHandler();
-                newGUIException.Reason = e.Message.ToString();
+                newGUIException.Reason = e.Message;
                 throw;
             }
         }
@@ -492,7 +492,7 @@ namespace RalteNex
                 result = false;
                 LogAction(name + ":WEB", "Error", "User", "UserDateInRange", "User '" + name + "' had the following error | " + e.Message);
                 ExceptionHandler newGUIException = new ExceptionHandler();
-                newGUIException.Reason = e.Message.ToString();
+                newGUIException.Reason = e.Message;
                 throw;
             }
         }
@@ -538,7 +538,7 @@ namespace RalteNex
 				User newUser = (User)System.Web.HttpContext.Current.Session["User"];
 				LogAction(newUser.Username + ":WEB", "Error", "User", "GetUser", "User '" + newUser.Username + "' had the following error | " + e.Message);
 				ExceptionHandler newGUIException = new ExceptionHandler();
-				newGUIException.Reason = e.Message.ToString();
+				newGUIException.Reason = e.Message;
 				throw;
 			}
 		}
@@ -576,7 +576,7 @@ namespace RalteNex
                 User newUser = (User)System.Web.HttpContext.Current.Session["User"];
                 ExceptionHandler newGUIException = new ExceptionHandler();
                 LogAction(newUser.Username + ":WEB", "Error", "User", "GetPasswordPolicy", "User '" + newUser.Username + "' had the following error | " + e.Message);
-                newGUIException.Reason = e.Message.ToString();
+                newGUIException.Reason = e.Message;
                 throw;
             }
         }
@@ -706,7 +706,7 @@ namespace RalteNex
 			{
 				LogAction(accname + ":WEB", "Error", "User", "UpdateCredentials", "User '" + accname + "' had the following error | " + e.Message);
 				ExceptionHandler newGUIException = new ExceptionHandler();
-				newGUIException.Reason = e.Message.ToString();
+				newGUIException.Reason = e.Message;
 				throw;
 			}
 		}
@@ -800,7 +800,7 @@ namespace RalteNex
             {
                 LogAction(userid + ":WEB", "Error", "User", "CheckPasswordPolicy", "Username '" + username + "' had the following error | " + e.Message);
                 ExceptionHandler newGUIException = new ExceptionHandler();
-                newGUIException.Reason = e.Message.ToString();
+                newGUIException.Reason = e.Message;
                 throw;
             }
         }
@@ -861,7 +861,7 @@ namespace RalteNex
                 LogAction(userid + ":WEB", "Error", "User", "IsPasswordExpired",
                     "UserId '" + userid + "' had the following error | " + e.Message);
                 ExceptionHandler newGUIException = new ExceptionHandler();
-                newGUIException.Reason = e.Message.ToString();
+                newGUIException.Reason = e.Message;
                 throw;
             }
         }
@@ -905,7 +905,7 @@ namespace RalteNex
             {
                 LogAction(username + ":WEB", "Error", "User", "UpdateFailedLoginCount", "User '" + username + "' had the following error | " + e.Message);
                 ExceptionHandler newGUIException = new ExceptionHandler();
-                newGUIException.Reason = e.Message.ToString();
+                newGUIException.Reason = e.Message;
                 throw;
             }
         }

@@ -93,7 +93,7 @@ namespace RalteNex
                 RalteNex.User CurrentUser = (RalteNex.User)HttpContext.Current.Session["User"];
                 LogAction(CurrentUser.Username + ":WEB", "Error", "Relationships", "GetRelationshipsList", "User '" + CurrentUser.Username + "' had the following error | " + ex.Message);
                 RalteNex.ExceptionHandler eh = new RalteNex.ExceptionHandler();
-                eh.Reason = ex.Message.ToString();
+                eh.Reason = ex.Message;
                 return null;
             }
         }
@@ -148,7 +148,7 @@ namespace RalteNex
                 RalteNex.User CurrentUser = (RalteNex.User)HttpContext.Current.Session["User"];
                 LogAction(CurrentUser.Username + ":WEB", "Error", "Relationships", "CountRelationships", "User '" + CurrentUser.Username + "' had the following error | " + ex.Message);
                 RalteNex.ExceptionHandler eh = new RalteNex.ExceptionHandler();
-                eh.Reason = ex.Message.ToString();
+                eh.Reason = ex.Message;
 
                 throw;
             }
@@ -225,7 +225,7 @@ namespace RalteNex
                 RalteNex.User CurrentUser = (RalteNex.User)HttpContext.Current.Session["User"];
                 LogAction(CurrentUser.Username + ":WEB", "Error", "Relationships", "GetAvailableRelationshipsList", "User '" + CurrentUser.Username + "' had the following error | " + ex.Message);
                 RalteNex.ExceptionHandler eh = new RalteNex.ExceptionHandler();
-                eh.Reason = ex.Message.ToString();
+                eh.Reason = ex.Message;
 
                 throw;
             }
@@ -268,7 +268,7 @@ namespace RalteNex
                 RalteNex.User CurrentUser = (RalteNex.User)HttpContext.Current.Session["User"];
                 LogAction(CurrentUser.Username + ":WEB", "Error", "Relationships", "Save", "User '" + CurrentUser.Username + "' had the following error | " + ex.Message);
                 RalteNex.ExceptionHandler eh = new RalteNex.ExceptionHandler();
-                eh.Reason = ex.Message.ToString();
+                eh.Reason = ex.Message;
 
                 throw;
             }
@@ -318,7 +318,7 @@ namespace RalteNex
                 RalteNex.User CurrentUser = (RalteNex.User)HttpContext.Current.Session["User"];
                 LogAction(CurrentUser.Username + ":WEB", "Error", "Relationships", "ConstructHTML", "User '" + CurrentUser.Username + "' had the following error | " + ex.Message);
                 RalteNex.ExceptionHandler eh = new RalteNex.ExceptionHandler();
-                eh.Reason = ex.Message.ToString();
+                eh.Reason = ex.Message;
 
                 throw;
             }
@@ -367,7 +367,7 @@ namespace RalteNex
                 RalteNex.User CurrentUser = (RalteNex.User)HttpContext.Current.Session["User"];
                 LogAction(CurrentUser.Username + ":WEB", "Error", "Relationships", "Remove", "User '" + CurrentUser.Username + "' had the following error | " + ex.Message);
                 RalteNex.ExceptionHandler eh = new RalteNex.ExceptionHandler();
-                eh.Reason = ex.Message.ToString();
+                eh.Reason = ex.Message;
 
                 throw;
             }

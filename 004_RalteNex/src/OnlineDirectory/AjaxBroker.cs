@@ -250,7 +250,7 @@ namespace RalteNex.OnlineDirectory
             catch (Exception ex)
             {
                 ExceptionHandler ehandler = new ExceptionHandler();
-                ehandler.Reason = ex.Message.ToString();
+                ehandler.Reason = ex.Message;
                 throw;
             }
         }
@@ -292,7 +292,7 @@ namespace RalteNex.OnlineDirectory
             catch (Exception x)
             {
                 ExceptionHandler ehandler = new ExceptionHandler();
-                ehandler.Reason = x.Message.ToString();
+                ehandler.Reason = x.Message;
                 throw;
             }
         }
@@ -316,7 +316,7 @@ namespace RalteNex.OnlineDirectory
             catch (Exception x)
             {
                 ExceptionHandler ehandler = new ExceptionHandler();
-                ehandler.Reason = x.Message.ToString();
+                ehandler.Reason = x.Message;
                 throw;
             }
         }
@@ -349,7 +349,7 @@ namespace RalteNex.OnlineDirectory
             catch (Exception x)
             {
                 ExceptionHandler ehandler = new ExceptionHandler();
-                ehandler.Reason = x.Message.ToString();
+                ehandler.Reason = x.Message;
                 throw;
             }
         }
@@ -385,7 +385,7 @@ namespace RalteNex.OnlineDirectory
             catch (Exception x)
             {
                 ExceptionHandler ehandler = new ExceptionHandler();
-                ehandler.Reason = x.Message.ToString();
+                ehandler.Reason = x.Message;
                 throw;
             }
         }
@@ -419,7 +419,7 @@ namespace RalteNex.OnlineDirectory
             catch (Exception x)
             {
                 ExceptionHandler ehandler = new ExceptionHandler();
-                ehandler.Reason = x.Message.ToString();
+                ehandler.Reason = x.Message;
                 throw;
             }
         }
@@ -468,7 +468,7 @@ namespace RalteNex.OnlineDirectory
             catch (Exception x)
             {
                 ExceptionHandler ehandler = new ExceptionHandler();
-                ehandler.Reason = x.Message.ToString();
+                ehandler.Reason = x.Message;
                 throw;
             }
         }
@@ -507,7 +507,7 @@ namespace RalteNex.OnlineDirectory
             catch (Exception x)
             {
                 ExceptionHandler ehandler = new ExceptionHandler();
-                ehandler.Reason = x.Message.ToString();
+                ehandler.Reason = x.Message;
                 throw;
             }
         }
@@ -532,7 +532,7 @@ namespace RalteNex.OnlineDirectory
             catch (Exception x)
             {
                 ExceptionHandler ehandler = new ExceptionHandler();
-                ehandler.Reason = x.Message.ToString();
+                ehandler.Reason = x.Message;
                 throw;
             }
         }
@@ -568,7 +568,7 @@ namespace RalteNex.OnlineDirectory
             catch (Exception x)
             {
                 ExceptionHandler ehandler = new ExceptionHandler();
-                ehandler.Reason = x.Message.ToString();
+                ehandler.Reason = x.Message;
                 throw;
             }
         }
@@ -591,7 +591,7 @@ namespace RalteNex.OnlineDirectory
             catch (Exception x)
             {
                 ExceptionHandler ehandler = new ExceptionHandler();
-                ehandler.Reason = x.Message.ToString();
+                ehandler.Reason = x.Message;
                 throw;
             }
         }
@@ -614,7 +614,7 @@ namespace RalteNex.OnlineDirectory
             catch (Exception x)
             {
                 ExceptionHandler ehandler = new ExceptionHandler();
-                ehandler.Reason = x.Message.ToString();
+                ehandler.Reason = x.Message;
                 throw;
             }
         }
@@ -631,7 +631,7 @@ namespace RalteNex.OnlineDirectory
             catch (Exception x)
             {
                 ExceptionHandler ehandler = new ExceptionHandler();
-                ehandler.Reason = x.Message.ToString();
+                ehandler.Reason = x.Message;
                 throw;
             }
         }
@@ -652,7 +652,7 @@ namespace RalteNex.OnlineDirectory
             catch (Exception x)
             {
                 ExceptionHandler ehandler = new ExceptionHandler();
-                ehandler.Reason = x.Message.ToString();
+                ehandler.Reason = x.Message;
                 throw;
             }
         }
@@ -681,7 +681,7 @@ namespace RalteNex.OnlineDirectory
             catch (Exception x)
             {
                 ExceptionHandler ehandler = new ExceptionHandler();
-                ehandler.Reason = x.Message.ToString();
+                ehandler.Reason = x.Message;
                 throw;
             }
         }
@@ -730,7 +730,7 @@ namespace RalteNex.OnlineDirectory
             catch (Exception x)
             {
                 ExceptionHandler ehandler = new ExceptionHandler();
-                ehandler.Reason = x.Message.ToString();
+                ehandler.Reason = x.Message;
                 throw;
             }
         }
@@ -757,7 +757,7 @@ namespace RalteNex.OnlineDirectory
             catch (Exception x)
             {
                 ExceptionHandler ehandler = new ExceptionHandler();
-                ehandler.Reason = x.Message.ToString();
+                ehandler.Reason = x.Message;
                 throw;
             }
         }
@@ -777,7 +777,7 @@ namespace RalteNex.OnlineDirectory
             catch (Exception x)
             {
                 ExceptionHandler ehandler = new ExceptionHandler();
-                ehandler.Reason = x.Message.ToString();
+                ehandler.Reason = x.Message;
                 throw;
             }
         }
@@ -814,7 +814,7 @@ namespace RalteNex.OnlineDirectory
             catch (Exception x)
             {
                 ExceptionHandler ehandler = new ExceptionHandler();
-                ehandler.Reason = x.Message.ToString();
+                ehandler.Reason = x.Message;
                 throw;
             }
         }
@@ -831,7 +831,7 @@ namespace RalteNex.OnlineDirectory
             catch (Exception x)
             {
                 ExceptionHandler ehandler = new ExceptionHandler();
-                ehandler.Reason = x.Message.ToString();
+                ehandler.Reason = x.Message;
                 throw;
             }
         }
@@ -880,7 +880,7 @@ namespace RalteNex.OnlineDirectory
             catch (Exception x)
             {
                 ExceptionHandler ehandler = new ExceptionHandler();
-                ehandler.Reason = x.Message.ToString();
+                ehandler.Reason = x.Message;
                 throw;
             }
         }
@@ -1004,7 +1004,7 @@ namespace RalteNex.OnlineDirectory
             catch (Exception x)
             {
                 ExceptionHandler ehandler = new ExceptionHandler();
-                ehandler.Reason = x.Message.ToString();
+                ehandler.Reason = x.Message;
                 throw;
             }
         }
@@ -1104,7 +1104,7 @@ namespace RalteNex.OnlineDirectory
             catch (Exception x)
             {
                 ExceptionHandler ehandler = new ExceptionHandler();
-                ehandler.Reason = x.Message.ToString();
+                ehandler.Reason = x.Message;
                 throw;
             }
         }
@@ -1455,7 +1455,7 @@ namespace RalteNex.OnlineDirectory
             catch (Exception x)
             {
                 ExceptionHandler ehandler = new ExceptionHandler();
-                ehandler.Reason = x.Message.ToString();
+                ehandler.Reason = x.Message;
                 throw;
             }
         }
@@ -1487,7 +1487,7 @@ namespace RalteNex.OnlineDirectory
             catch (Exception x)
             {
                 ExceptionHandler ehandler = new ExceptionHandler();
-                ehandler.Reason = x.Message.ToString();
+                ehandler.Reason = x.Message;
                 throw;
             }
         }
@@ -1528,7 +1528,7 @@ namespace RalteNex.OnlineDirectory
             catch (Exception x)
             {
                 ExceptionHandler ehandler = new ExceptionHandler();
-                ehandler.Reason = x.Message.ToString();
+                ehandler.Reason = x.Message;
                 throw;
             }
         }
@@ -1565,7 +1565,7 @@ namespace RalteNex.OnlineDirectory
             catch (Exception x)
             {
                 ExceptionHandler ehandler = new ExceptionHandler();
-                ehandler.Reason = x.Message.ToString();
+                ehandler.Reason = x.Message;
                 throw;
             }
         }
@@ -1635,7 +1635,7 @@ namespace RalteNex.OnlineDirectory
             catch (Exception x)
             {
                 ExceptionHandler ehandler = new ExceptionHandler();
-                ehandler.Reason = x.Message.ToString();
+                ehandler.Reason = x.Message;
                 throw;
             }
         }

@@ -56,7 +56,7 @@ namespace RalteNex.OnlineDirectory
 			catch(Exception ex)
 			{
 				ExceptionHandler err = new ExceptionHandler();
-				err.Reason = ex.Message.ToString();
+				err.Reason = ex.Message;
 				throw;
 			}
 		}

@@ -64,7 +64,7 @@ namespace RalteNex.OnlineDirectory
             catch (Exception ex)
             {
                 ExceptionHandler oExceptionHandler = new ExceptionHandler();
-                oExceptionHandler.Reason = ex.Message.ToString();
+                oExceptionHandler.Reason = ex.Message;
                 throw;
             }
         }
