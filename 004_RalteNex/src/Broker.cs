@@ -516,7 +516,7 @@ namespace RalteNex
             }
         }
 
-        public String BasciWaring(String Message)
+        public String BasicWarning(String Message)
         {
             try
             {

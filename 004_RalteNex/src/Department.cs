@@ -4,7 +4,7 @@
  * write and failure is recorded through LogAction. GetDepartmentTree joins the visible department
  * ids from Permissions with the department table, then renders each matching department as a list
  * item with its full subtree, built recursively through BuildNode, GetDepartmentChildren and
- * GetDepatmentName. Save and Remove act on the pair made of the inherited UserId and this object's
+ * GetDepartmentName. Save and Remove act on the pair made of the inherited UserId and this object's
  * Id, so both must be set before calling them.
  */
 using System;
@@ -58,16 +58,16 @@ namespace RalteNex
         {
             try
             {
-                string SQLCommand = @"SELECT DDepartment.Id, DDepartment.DepartmentName, DDepartment.DepartmentDescription
+                string sqlString = @"SELECT DDepartment.Id, DDepartment.DepartmentName, DDepartment.DepartmentDescription
                             FROM DUserToDepartment INNER JOIN
                                 DDepartment ON DDepartment.Id = DUserToDepartment.DepartmentId
                             WHERE (DUserToDepartment.UserId = @UserId)";
 
                 // The user id is passed as a typed parameter, not joined into the SQL text.
-                SqlParameter[] Comm = new SqlParameter[1];
-                Comm[0] = new SqlParameter("@UserId", SqlDbType.Int); Comm[0].Value = UserId;
+                SqlParameter[] sqlParams = new SqlParameter[1];
+                sqlParams[0] = new SqlParameter("@UserId", SqlDbType.Int); sqlParams[0].Value = UserId;
 
-                DataSet TempDataSet = ReturnDataSet(SQLCommand, Comm);
+                DataSet TempDataSet = ReturnDataSet(sqlString, sqlParams);
 
                 // A user with no departments gets an exception, not an empty array. Callers must
                 // catch warning_msg_019 to handle that case.
@@ -77,12 +77,12 @@ namespace RalteNex
 
                     for (int i = 0; i < TempDataSet.Tables[0].Rows.Count; i++)
                     {
-                        Department S = new Department();
-                        DataRow R = TempDataSet.Tables[0].Rows[i];
-                        S.Id = Convert.ToInt32(R.ItemArray.GetValue(0));
-                        S.Name = R.ItemArray.GetValue(1).ToString();
-                        S.Description = R.ItemArray.GetValue(2).ToString();
-                        TempArray[i] = S;
+                        Department department = new Department();
+                        DataRow row = TempDataSet.Tables[0].Rows[i];
+                        department.Id = Convert.ToInt32(row.ItemArray.GetValue(0));
+                        department.Name = row.ItemArray.GetValue(1).ToString();
+                        department.Description = row.ItemArray.GetValue(2).ToString();
+                        TempArray[i] = department;
                     }
                     return TempArray;
 
@@ -127,15 +127,15 @@ namespace RalteNex
             p.GetVisibleGroupIds(ref DepartmentIds, UserId);
 
             //This contains the group Ids of those that are visible to the user
-            string SQLCommand = @"SELECT Id, ParentGroupId
+            string sqlString = @"SELECT Id, ParentGroupId
                             FROM DDepartment
                             WHERE  (Id IN (" + DepartmentIds + "))AND (Id <> 1) AND (Id <> 2) ORDER BY ParentGroupId";
 
             // Rows are ordered by ParentGroupId, the key the dedup check below depends on.
-            DataSet visibledepartmentids = ReturnDataSet(SQLCommand);
+            DataSet visibledepartmentids = ReturnDataSet(sqlString);
 
             //visibledepartmentids will contain the visible group ids to the current users.
-            SQLCommand = @"SELECT DDepartment.Id, DDepartment.ParentGroupId
+            sqlString = @"SELECT DDepartment.Id, DDepartment.ParentGroupId
                         FROM DDepartment LEFT OUTER JOIN
                             DDepartment AS dd2 ON DDepartment.ParentGroupId = dd2.Id
                         WHERE (DDepartment.ParentGroupId <> 0) 
@@ -143,7 +143,7 @@ namespace RalteNex
 
             // This lists every department with a non-zero parent, parents before their children. The
             // loops keep only those whose Id and ParentGroupId pair also appears in the visible set.
-            DataSet TempDataSet = ReturnDataSet(SQLCommand);
+            DataSet TempDataSet = ReturnDataSet(sqlString);
 
             if (TempDataSet.Tables[0].Rows.Count != 0)
             {
@@ -154,7 +154,7 @@ namespace RalteNex
                 // with the product of the two counts.
                 for (int d = 0; d < TempDataSet.Tables[0].Rows.Count; d++)
                 {
-                    DataRow R = TempDataSet.Tables[0].Rows[d];
+                    DataRow row = TempDataSet.Tables[0].Rows[d];
                     //Populate Tree
                     //Compare each folder with the visible foldere
                     for (int r = 0; r < visibledepartmentids.Tables[0].Rows.Count; r++)
@@ -162,10 +162,10 @@ namespace RalteNex
                         DataRow visiblerows = visibledepartmentids.Tables[0].Rows[r];
                         // Both Id and ParentGroupId are compared as strings. A match means this
                         // department is visible and has a parent.
-                        if (R.ItemArray.GetValue(1).ToString() == visiblerows.ItemArray.GetValue(1).ToString() && R.ItemArray.GetValue(0).ToString() == visiblerows.ItemArray.GetValue(0).ToString())
+                        if (row.ItemArray.GetValue(1).ToString() == visiblerows.ItemArray.GetValue(1).ToString() && row.ItemArray.GetValue(0).ToString() == visiblerows.ItemArray.GetValue(0).ToString())
                         {
                             //We found the child group, now we need to add it.
-                            string DepartmentId = R.ItemArray.GetValue(0).ToString();
+                            string DepartmentId = row.ItemArray.GetValue(0).ToString();
                             // The check looks at everything built so far, subtrees included, so a
                             // department already drawn under an earlier parent is not added again
                             // at top level. The closing quote stops "phtml_1'" from matching
@@ -176,7 +176,7 @@ namespace RalteNex
                                 // Placeholder {0} gets the rendered children and {1} the
                                 // HTML-encoded name. The numeric id is joined into the format
                                 // string itself.
-                                sb.AppendLine(string.Format( "<li id='phtml_" + DepartmentId + "' ><a href='#' DepartmentId='" + DepartmentId + "'><ins>&nbsp;</ins>{1}</a>{0}</li>", BuildNode(GetDepartmentChildren(DepartmentId)), HttpUtility.HtmlEncode(GetDepatmentName(DepartmentId))));
+                                sb.AppendLine(string.Format( "<li id='phtml_" + DepartmentId + "' ><a href='#' DepartmentId='" + DepartmentId + "'><ins>&nbsp;</ins>{1}</a>{0}</li>", BuildNode(GetDepartmentChildren(DepartmentId)), HttpUtility.HtmlEncode(GetDepartmentName(DepartmentId))));
                             }
                         }
                     }
@@ -203,7 +203,7 @@ namespace RalteNex
             sb.AppendLine("<ul>");
 
             foreach (string store in stores)
-                sb.AppendLine(string.Format("<li id='phtml_" + store + "'><a href='#' DepartmentId='" + store + "'><ins>&nbsp;</ins>{1}</a>{0}</li>", BuildNode(GetDepartmentChildren(store)), HttpUtility.HtmlEncode(GetDepatmentName(store))));
+                sb.AppendLine(string.Format("<li id='phtml_" + store + "'><a href='#' DepartmentId='" + store + "'><ins>&nbsp;</ins>{1}</a>{0}</li>", BuildNode(GetDepartmentChildren(store)), HttpUtility.HtmlEncode(GetDepartmentName(store))));
 
             sb.AppendLine("</ul>");
 
@@ -216,16 +216,16 @@ namespace RalteNex
         /// </summary>
         private string[] GetDepartmentChildren(string DepartmentId)
         {
-            string SQLCommand = @"SELECT DDepartment.DepartmentName, DDepartment.Id 
+            string sqlString = @"SELECT DDepartment.DepartmentName, DDepartment.Id 
                             FROM DDepartment 
                             LEFT OUTER JOIN DDepartment AS dd2 ON 
                                 DDepartment.ParentGroupId = dd2.Id 
                             WHERE (DDepartment.ParentGroupId = @DepartmentId)";
 
-            SqlParameter[] Comm = new SqlParameter[1];
-            Comm[0] = new SqlParameter("@DepartmentId", SqlDbType.Int); Comm[0].Value = DepartmentId;
+            SqlParameter[] sqlParams = new SqlParameter[1];
+            sqlParams[0] = new SqlParameter("@DepartmentId", SqlDbType.Int); sqlParams[0].Value = DepartmentId;
 
-            DataSet TempDataSet = ReturnDataSet(SQLCommand, Comm);
+            DataSet TempDataSet = ReturnDataSet(sqlString, sqlParams);
 
             if (TempDataSet.Tables[0].Rows.Count != 0)
             {
@@ -253,14 +253,14 @@ namespace RalteNex
         /// Looks up one department's name by id. It falls back to "Unknown" when there is no row,
         /// so it never returns null.
         /// </summary>
-        private string GetDepatmentName(string DepartmentId)
+        private string GetDepartmentName(string DepartmentId)
         {
-            string SQLCommand = @"SELECT DepartmentName FROM DDepartment WHERE (Id = @DepartmentId)";
+            string sqlString = @"SELECT DepartmentName FROM DDepartment WHERE (Id = @DepartmentId)";
 
-            SqlParameter[] Comm = new SqlParameter[1];
-            Comm[0] = new SqlParameter("@DepartmentId", SqlDbType.Int); Comm[0].Value = DepartmentId;
+            SqlParameter[] sqlParams = new SqlParameter[1];
+            sqlParams[0] = new SqlParameter("@DepartmentId", SqlDbType.Int); sqlParams[0].Value = DepartmentId;
 
-            DataSet TempDataSet = ReturnDataSet(SQLCommand, Comm);
+            DataSet TempDataSet = ReturnDataSet(sqlString, sqlParams);
 
             if (TempDataSet.Tables[0].Rows.Count != 0)
             {
@@ -282,11 +282,11 @@ namespace RalteNex
                 // becomes Tables[0].
                 string sqlString = "DELETE FROM DUserToDepartment WHERE UserId=@UserId AND DepartmentId=@DepartmentId;SELECT @@rowcount AS 'RowsChanged';";
 
-                SqlParameter[] Comm = new SqlParameter[2];
-                Comm[0] = new SqlParameter("@UserId", SqlDbType.Int); Comm[0].Value = UserId;
-                Comm[1] = new SqlParameter("@DepartmentId", SqlDbType.Int); Comm[1].Value = Id;
+                SqlParameter[] sqlParams = new SqlParameter[2];
+                sqlParams[0] = new SqlParameter("@UserId", SqlDbType.Int); sqlParams[0].Value = UserId;
+                sqlParams[1] = new SqlParameter("@DepartmentId", SqlDbType.Int); sqlParams[1].Value = Id;
 
-                DataSet TempDataSet = ReturnDataSet(sqlString, Comm);
+                DataSet TempDataSet = ReturnDataSet(sqlString, sqlParams);
 
                 // The SELECT always returns one row, so the error branch is only a guard. The
                 // audit entry is written even when the count is 0.
@@ -297,7 +297,7 @@ namespace RalteNex
                     string audit2 = "Department";
                     string target2 = "Remove";
 
-                    LogAction(who2, result2, audit2, target2, "'" + Username + "' removed themselves from department '" + GetDepatmentName(Id.ToString()) + "'");
+                    LogAction(who2, result2, audit2, target2, "'" + Username + "' removed themselves from department '" + GetDepartmentName(Id.ToString()) + "'");
                     // This is the rows-changed value from the SELECT. For example, 1 gives true
                     // and 0 gives false.
                     return (Convert.ToInt32(TempDataSet.Tables[0].Rows[0].ItemArray[0]) == 0) ? false : true;
@@ -327,11 +327,11 @@ namespace RalteNex
                 // columns, in the order UserId, then DepartmentId.
                 string sqlString = "INSERT INTO DUserToDepartment VALUES (@UserId , @DepartmentId);SELECT @@rowcount AS 'RowsChanged';";
 
-                SqlParameter[] Comm = new SqlParameter[2];
-                Comm[0] = new SqlParameter("@UserId", SqlDbType.Int); Comm[0].Value = UserId;
-                Comm[1] = new SqlParameter("@DepartmentId", SqlDbType.Int); Comm[1].Value = Id;
+                SqlParameter[] sqlParams = new SqlParameter[2];
+                sqlParams[0] = new SqlParameter("@UserId", SqlDbType.Int); sqlParams[0].Value = UserId;
+                sqlParams[1] = new SqlParameter("@DepartmentId", SqlDbType.Int); sqlParams[1].Value = Id;
 
-                DataSet TempDataSet = ReturnDataSet(sqlString, Comm);
+                DataSet TempDataSet = ReturnDataSet(sqlString, sqlParams);
 
                 if (TempDataSet.Tables[0].Rows.Count != 0)
                 {
@@ -340,7 +340,7 @@ namespace RalteNex
                     string audit2 = "Department";
                     string target2 = "Save";
 
-                    LogAction(who2, result2, audit2, target2, "'" + Username + "' added themselves to '" + GetDepatmentName(Id.ToString()) + "' department");
+                    LogAction(who2, result2, audit2, target2, "'" + Username + "' added themselves to '" + GetDepartmentName(Id.ToString()) + "' department");
                     // As in Remove, the audit entry is written before the returned count is
                     // checked.
                     return (Convert.ToInt32(TempDataSet.Tables[0].Rows[0].ItemArray[0]) == 0) ? false : true;

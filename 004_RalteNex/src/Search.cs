@@ -204,12 +204,12 @@ namespace RalteNex
                     Query = NoPermissionString;
                 }
 
-                SqlParameter[] Karams = new SqlParameter[1];
-                Karams[0] = new SqlParameter("@UserId", System.Data.SqlDbType.Int);
-                Karams[0].Value = UserId;
+                SqlParameter[] Params = new SqlParameter[1];
+                Params[0] = new SqlParameter("@UserId", System.Data.SqlDbType.Int);
+                Params[0].Value = UserId;
 
                 //query to find all searches
-                System.Data.DataSet Result = ReturnDataSet(Query, Karams);
+                System.Data.DataSet Result = ReturnDataSet(Query, Params);
 
                 //Use To Determine If the User is Hidden from Global Search or not in DUserGroup SearchFieldGroup Permissions Table
                 bool GlobalSearch=false;
@@ -244,12 +244,12 @@ namespace RalteNex
                         }
 
                         
-                        Karams = new SqlParameter[1];
-                        Karams[0] = new SqlParameter("@UserId", System.Data.SqlDbType.Int);
-                        Karams[0].Value = UserId;
+                        Params = new SqlParameter[1];
+                        Params[0] = new SqlParameter("@UserId", System.Data.SqlDbType.Int);
+                        Params[0].Value = UserId;
 
                         //query to find all searches
-                        Result = ReturnDataSet(Query, Karams);
+                        Result = ReturnDataSet(Query, Params);
 
                         Search[] Searches;
                          //size the Searches list
@@ -335,7 +335,7 @@ namespace RalteNex
 
         //mehtods to get all the colunms that the particular search referes to
         //Returns false if user does not have access to this search.
-        public bool GetSearch(int SearhId)
+        public bool GetSearch(int SearchId)
         {
             try
             {
@@ -345,7 +345,7 @@ namespace RalteNex
                 {
                         for (int i = 0; i < Searches.Length; i++)
                         {
-                            if (Searches[i].Id == SearhId)
+                            if (Searches[i].Id == SearchId)
                             {
                                 bFound = true;
                             }
@@ -460,7 +460,7 @@ namespace RalteNex
 
 			SqlParameter[] Params = new SqlParameter[1];
 			Params[0] = new SqlParameter("@SearchId", System.Data.SqlDbType.Int);
-			Params[0].Value = SearhId;
+			Params[0].Value = SearchId;
 
 			System.Data.DataSet Result = ReturnDataSet(Query, Params);
 
@@ -487,7 +487,7 @@ namespace RalteNex
 					Predefined[i] = Row.ItemArray.GetValue(7).ToString();
 
 					SearchAttribute TempAttr = new SearchAttribute();
-					TempAttr.Visiblity = Convert.ToBoolean(Row.ItemArray.GetValue(3));
+					TempAttr.Visibility = Convert.ToBoolean(Row.ItemArray.GetValue(3));
 					TempAttr.Editable = Convert.ToBoolean(Row.ItemArray.GetValue(4));
 					TempAttr.FieldName = Row.ItemArray.GetValue(5).ToString();
 					TempAttr.ColumnName = Row.ItemArray.GetValue(6).ToString();
@@ -567,24 +567,24 @@ namespace RalteNex
 		        //the actual sql table column name if the user runs (Convert To:  [Text|Date])so we need to create a map of friendly names to SQL names
                 for(int i = 0; i < SearchAttributes.Length; i++)
                 {
-                    string Colee = "";
+                    string FinalColumn = "";
                     if (SearchAttributes[i].ColumnName != "")
                     {
 		                if(SearchAttributes[i].Type != "datetime" && SearchAttributes[i].Type != "Date")
 		                {
-                            Colee = SearchAttributes[i].ColumnName;
-		                    FinalColumnList.Add(Colee);
-		                    InnerSelectColumnList.Add(Colee);
+                            FinalColumn = SearchAttributes[i].ColumnName;
+		                    FinalColumnList.Add(FinalColumn);
+		                    InnerSelectColumnList.Add(FinalColumn);
                         }
                         else
                         {
 		                    //This hack is to reset the datetime column name because we process it into a compatible string format in the SQL query
-        		            Colee = "DQDateFieldNo" + NameToColumnList.Count.ToString();
-		                    FinalColumnList.Add(Colee);
-		                    InnerSelectColumnList.Add(Colee);
+        		            FinalColumn = "DQDateFieldNo" + NameToColumnList.Count.ToString();
+		                    FinalColumnList.Add(FinalColumn);
+		                    InnerSelectColumnList.Add(FinalColumn);
 		                    Pair<string,string> Pair = new Pair<string,string>();
 		                    Pair.First =  SearchAttributes[i].ColumnName;
-		                    Pair.Second = Colee;
+		                    Pair.Second = FinalColumn;
 				            NameToColumnList.Add(Pair);
 		                }
                     }
@@ -595,13 +595,13 @@ namespace RalteNex
 			            //the client needs to strip the brackets
                         if (SearchAttributes[i].Composite)
                         {
-                            Colee = "["+SearchAttributes[i].FieldName+"]";
-                            FinalColumnList.Add(Colee);
-                            InnerSelectColumnList.Add(Colee);
+                            FinalColumn = "["+SearchAttributes[i].FieldName+"]";
+                            FinalColumnList.Add(FinalColumn);
+                            InnerSelectColumnList.Add(FinalColumn);
                         }
                     }
                     if(SearchAttributes[i].FieldName == SortColumn)
-                        SortColumn = Colee;//This is the column name to be sorted on in the outer sql query
+                        SortColumn = FinalColumn;//This is the column name to be sorted on in the outer sql query
                 }
 
 		        //This is what we need to sort on
@@ -790,7 +790,7 @@ namespace RalteNex
                 string GlobalSearchSQL = "";
                 GetGlobalSearchSQL(GlobalSearchValue, ref GlobalSearchSQL);
 
-			System.Collections.Generic.List<string> Columnee = new System.Collections.Generic.List<string>();
+			System.Collections.Generic.List<string> SelectColumns = new System.Collections.Generic.List<string>();
 			System.Collections.Generic.List<string> DateColumns = new System.Collections.Generic.List<string>();
 
             	for (int i = 0; i < SearchAttributes.Length; i++)
@@ -798,39 +798,39 @@ namespace RalteNex
 				if (SearchAttributes[i].ColumnName != "") //ColumnName is the table column name.  This is the particular field which the searchableFieldMap corresponds to.along withone field1.
                 {
 					bool IsSelectedFieldADate = false;
-					string Colee = PrepareSqlSelectField(SearchAttributes[i], ref IsSelectedFieldADate);
+					string SelectField = PrepareSqlSelectField(SearchAttributes[i], ref IsSelectedFieldADate);
 					if(IsSelectedFieldADate)
 					{
-						Columnee.Add(Colee + " AS DQDateFieldNo" + DateColumns.Count.ToString());
+						SelectColumns.Add(SelectField + " AS DQDateFieldNo" + DateColumns.Count.ToString());
 						DateColumns.Add(SearchAttributes[i].ColumnName);
 					}
 					else if (SearchAttributes[i].ColumnName == "ExtensionNumber")
 					{
-						Columnee.Add("case when MainExtension = 0 then ExtensionNumber + ' (alt)' else ExtensionNumber end AS ExtensionNumber");
+						SelectColumns.Add("case when MainExtension = 0 then ExtensionNumber + ' (alt)' else ExtensionNumber end AS ExtensionNumber");
 					}else
-						Columnee.Add(Colee);
+						SelectColumns.Add(SelectField);
 				}
 				else //Composite column name
 				{
 					if (SearchAttributes[i].Composite)
 					{
 					    bool IsSelectedFieldADate = false;	 
-						string Colee = PrepareSqlSelectField(SearchAttributes[i], ref IsSelectedFieldADate) + " AS [" + SearchAttributes[i].FieldName + "]";
-						Columnee.Add(Colee);
+						string SelectField = PrepareSqlSelectField(SearchAttributes[i], ref IsSelectedFieldADate) + " AS [" + SearchAttributes[i].FieldName + "]";
+						SelectColumns.Add(SelectField);
 			        }
 			    }
 		    }
                 //Build SELECT clause
-                for(int i=0; i < Columnee.Count; i++)
-                    SqlQuery +=  Columnee[i] + ", ";
+                for(int i=0; i < SelectColumns.Count; i++)
+                    SqlQuery +=  SelectColumns[i] + ", ";
                 for(int i=0; i < DateColumns.Count; i++)
                     SqlQuery +=  DateColumns[i] + ", ";
 
                 SqlQuery = SqlQuery.Substring(0, (SqlQuery.Length -2));
                 SqlQuery += " FROM " + "DSearchableFieldData_VIEW V ";
 
-                Permissions misc = new Permissions();
-                misc.GetVisibleGroupIds(ref Departments, UserId);
+                Permissions perms = new Permissions();
+                perms.GetVisibleGroupIds(ref Departments, UserId);
 
 
                 if (Departments.Length != 0)
@@ -862,8 +862,8 @@ namespace RalteNex
                                 if (SearchAttributes[i].Query.Length != 0)
                                 {
                                     bool IsSelectedFieldADate = false;
-                                    string Colee = PrepareSqlSelectField(SearchAttributes[i], ref IsSelectedFieldADate);
-                                    WhereClause = WhereClause + " AND (" + Colee + " LIKE '" + SearchAttributes[i].Query.Replace( "'","''" ) + "%') ";
+                                    string SelectField = PrepareSqlSelectField(SearchAttributes[i], ref IsSelectedFieldADate);
+                                    WhereClause = WhereClause + " AND (" + SelectField + " LIKE '" + SearchAttributes[i].Query.Replace( "'","''" ) + "%') ";
                                 }
                             }
                         }
@@ -995,8 +995,8 @@ namespace RalteNex
                         try
                         {
                             bool IsSelectedFieldADate = false;
-                            string Colee = PrepareSqlSelectField(SearchAttr, ref IsSelectedFieldADate);
-                            GlobalSearchSQL = GlobalSearchSQL + "(" + Colee + " LIKE '%" + GlobalSearchValue.Replace("'", "''") + "%') OR ";
+                            string SelectField = PrepareSqlSelectField(SearchAttr, ref IsSelectedFieldADate);
+                            GlobalSearchSQL = GlobalSearchSQL + "(" + SelectField + " LIKE '%" + GlobalSearchValue.Replace("'", "''") + "%') OR ";
                             AtLeastOneColumn = true;
                         }
                         catch (Exception)

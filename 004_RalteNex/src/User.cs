@@ -23,7 +23,7 @@ namespace RalteNex
 		private bool		View = false;
 		private string		Job_Function	;
 		private string		UserSurname;
-		private string		UserFistName;
+		private string		UserFirstName;
 		private int			UserViewId = 0;
 		private DateTime	_StartDate;
 		private DateTime	_EndDate;
@@ -78,8 +78,8 @@ namespace RalteNex
 
 		public string FirstName
 		{
-			set{UserFistName = value;}
-			get{return UserFistName;}
+			set{UserFirstName = value;}
+			get{return UserFirstName;}
 		}
 
 		public bool SearchMode
@@ -314,12 +314,12 @@ namespace RalteNex
                     dsUser.Dispose();
 
                     TripleDesCypherSHA1 des_sha = new TripleDesCypherSHA1();
-                    string sharersult =
+                    string encryptedPassword =
                         des_sha.EncryptBytesToBase64String(password, Broker.ENC_PASSWORD, Broker.ENC_SALT);
                    
-                     sharersult = sharersult + '\0';
+                     encryptedPassword = encryptedPassword + '\0';
 			
-					if (Password != sharersult)
+					if (Password != encryptedPassword)
                     {
                         if (!FlagBroker)
                         {
@@ -591,12 +591,12 @@ namespace RalteNex
                 byte[] password = ASCIIEncoding.Unicode.GetBytes(newpassword);
 				// begin #EA-27
 				TripleDesCypherSHA1 des_sha = new TripleDesCypherSHA1();
-				string sharersult =
+				string encryptedPassword =
 					des_sha.EncryptBytesToBase64String(password, Broker.ENC_PASSWORD, Broker.ENC_SALT);
 				// end #EA-27
-				sharersult = sharersult + '\0';
+				encryptedPassword = encryptedPassword + '\0';
 
-				password = ASCIIEncoding.ASCII.GetBytes(sharersult);
+				password = ASCIIEncoding.ASCII.GetBytes(encryptedPassword);
 
                 // #1539 Changing the LastModifed to Today's date when Updating the Credentials
                 // #1553 Fixed the syntax Error
@@ -636,7 +636,7 @@ namespace RalteNex
 
 
                         byte[] oldPassword = ASCIIEncoding.Unicode.GetBytes(oldpassword);
-                        string oldSharersult =
+                        string encryptedOldPassword =
                             des_sha.EncryptBytesToBase64String(oldPassword, Broker.ENC_PASSWORD, Broker.ENC_SALT);
 
                         if (dsPwdhistoryCnt.Tables[0].Rows.Count >= objPolicy.PasswordHistory) 
@@ -650,7 +650,7 @@ namespace RalteNex
                             SqlParameter[] historyParams = new SqlParameter[2];
 
                             historyParams[0] = new SqlParameter("@Datas", SqlDbType.VarChar);
-                            historyParams[0].Value = oldSharersult;
+                            historyParams[0].Value = encryptedOldPassword;
 
 
                             historyParams[1] = new SqlParameter("@UserId", SqlDbType.Int);
@@ -668,7 +668,7 @@ namespace RalteNex
                             historyParams[0] = new SqlParameter("@UserId", SqlDbType.Int);
                             historyParams[0].Value = UserId;
                             historyParams[1] = new SqlParameter("@Datas", SqlDbType.VarChar);
-                            historyParams[1].Value = oldSharersult;
+                            historyParams[1].Value = encryptedOldPassword;
                             ReturnDataSet(strPwdhistorySqlQuery, historyParams);
                         }
 

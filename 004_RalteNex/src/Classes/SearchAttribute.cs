@@ -14,11 +14,11 @@ namespace RalteNex.Classes
         /// Starts false, like Editable and Composite, so a new instance has every flag off until
         /// one is set.
         /// </summary>
-        private bool _Visiblity;
-        public bool Visiblity
+        private bool _Visibility;
+        public bool Visibility
         {
-            get { return _Visiblity; }
-            set { _Visiblity = value; }
+            get { return _Visibility; }
+            set { _Visibility = value; }
         }
 
         private bool _Editable;

@@ -370,7 +370,7 @@ namespace RalteNex.OnlineDirectory
                     Output = Output +
                     "<div class='expired-hideable'>" +
                     unote.NotifyHideExpiredNotes();
-                    Output = Output + unote.BasciWaring(Resources.LocalizedText.warning_msg_005 + ", <a class='warning_link' href='javascript:location.reload(true)'>" + Resources.LocalizedText.warning_msg_002 + "</a> " + Resources.LocalizedText.warning_msg_006);
+                    Output = Output + unote.BasicWarning(Resources.LocalizedText.warning_msg_005 + ", <a class='warning_link' href='javascript:location.reload(true)'>" + Resources.LocalizedText.warning_msg_002 + "</a> " + Resources.LocalizedText.warning_msg_006);
                     for (int i = 0; i < expnote.Length; ++i)
                     {
                         Output = Output + expnote[i].ConstructHTML(true, false, true, true);
@@ -404,7 +404,7 @@ namespace RalteNex.OnlineDirectory
                 if (futnote != null)
                 {
                     Output = Output + "<div class='future-hideable'>" + unote.NotifyHideFutureNotes();
-                    Output = Output + unote.BasciWaring(Resources.LocalizedText.warning_msg_022 + ", <a class='warning_link' href='javascript:location.reload(true)'>" + Resources.LocalizedText.warning_msg_002 + "</a> " + Resources.LocalizedText.warning_msg_006);
+                    Output = Output + unote.BasicWarning(Resources.LocalizedText.warning_msg_022 + ", <a class='warning_link' href='javascript:location.reload(true)'>" + Resources.LocalizedText.warning_msg_002 + "</a> " + Resources.LocalizedText.warning_msg_006);
                     for (int i = 0; i < futnote.Length; ++i)
                     {
                         Output = Output + futnote[i].ConstructHTML(false, true, true, true);
@@ -1141,7 +1141,7 @@ namespace RalteNex.OnlineDirectory
                 for (int i = 0; i < searchAttr.Length; ++i)
                 {
                     SearchAttribute attr = new SearchAttribute();
-                    attr.Visiblity = Convert.ToBoolean(attrList[i].ChildNodes[0].InnerText);
+                    attr.Visibility = Convert.ToBoolean(attrList[i].ChildNodes[0].InnerText);
                     attr.Editable = Convert.ToBoolean(attrList[i].ChildNodes[1].InnerText);
                     attr.FieldName = attrList[i].ChildNodes[2].InnerText;
                     attr.ColumnName = attrList[i].ChildNodes[3].InnerText;
@@ -1251,7 +1251,7 @@ namespace RalteNex.OnlineDirectory
 
                         //if there is a main extension the number of visible fields doesn uot add up with column/data rows  
                         /* User name, image, note icon, rel icon will have the main extension data but not shown on the main template */
-                        int extSubstract = 1;
+                        int extSubtract = 1;
                         for (int j = 0; j < row.ItemArray.Length; ++j)
                         {
                             /* Add name, image, note icon and rel icon */
@@ -1281,12 +1281,12 @@ namespace RalteNex.OnlineDirectory
 
                             if (row.Table.Columns[j].ColumnName == "MainExtension")
                             {
-                                extSubstract = 2;
+                                extSubtract = 2;
                                 mainExtension = row.ItemArray.GetValue(j).ToString() == "True" ? true : false;
 
                             }
                             /* Add all other colum data  based on what is set as visible*/
-                            else if (visible[j - extSubstract] == "True")
+                            else if (visible[j - extSubtract] == "True")
                             {
                                 urlvalues = "";
 

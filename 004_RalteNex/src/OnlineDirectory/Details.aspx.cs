@@ -72,10 +72,9 @@ namespace RalteNex.OnlineDirectory
                 int userid = LoggedInUser.SearchMode ? Convert.ToInt32(Request["vid"]) : LoggedInUser.UserId;
 
                 //Check User Hierarchies
-                Broker _checkhierarchy = new Broker();
                 if (userid != LoggedInUser.UserId)
                 {
-                    if (!_checkhierarchy.CheckIfUserIsVisible(userid, LoggedInUser.UserId))
+                    if (!_broker.CheckIfUserIsVisible(userid, LoggedInUser.UserId))
                     {
                         Response.Redirect("Details.aspx?err=020");
                     }
@@ -441,11 +440,11 @@ namespace RalteNex.OnlineDirectory
         {
             try
             {
-                Broker _createfunction = new Broker();
+                Broker _broker = new Broker();
                 User LoggedInUser = (User)Session["User"];
                 //sets if this is a search mode
                 LoggedInUser.SearchMode = VisibleUser.SearchMode;
-                myslidemenu.Controls.Add(new LiteralControl(_createfunction.BuildUserMenu(LoggedInUser)));
+                myslidemenu.Controls.Add(new LiteralControl(_broker.BuildUserMenu(LoggedInUser)));
                 return true;
             }
             catch (Exception ex)
