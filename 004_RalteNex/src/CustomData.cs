@@ -296,13 +296,13 @@ namespace RalteNex
                                     // first.
                                     if (pieceOfString.Length == 2)
                                     {
-                                        setDateStr[0] = pieceOfString[0].ToString();
-                                        setDateStr[1] = pieceOfString[1].ToString();
+                                        setDateStr[0] = pieceOfString[0];
+                                        setDateStr[1] = pieceOfString[1];
                                     }
 
                                     if (pieceOfString.Length == 1)
                                     {
-                                        setDateStr[0] = pieceOfString[0].ToString();
+                                        setDateStr[0] = pieceOfString[0];
                                     }
 
                                     if (savalue.Field1Type == "Date" || savalue.Field1Type == "datetime")
@@ -317,7 +317,7 @@ namespace RalteNex
                                             case (int)Constants.sqluserlanguage.German:
                                                 // Empty parts are skipped so ChangeDateSeparator is
                                                 // only called with text.
-                                                if (setDateStr[0].ToString() != "")
+                                                if (setDateStr[0] != "")
                                                 {
                                                     setDateStr[0] =
                                                         ChangeDateSeparator(setDateStr[0], SqlLocaleRef,userlanguage);
@@ -335,7 +335,7 @@ namespace RalteNex
                                                 // Same rule for the second part, which is checked
                                                 // independently, so a composite of a date and a
                                                 // non-date changes only the date side.
-                                                if (setDateStr[1].ToString() != "")
+                                                if (setDateStr[1] != "")
                                                 {                                            
                                                     setDateStr[1] =
                                                         ChangeDateSeparator(setDateStr[1], SqlLocaleRef,userlanguage);

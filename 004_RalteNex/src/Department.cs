@@ -292,12 +292,7 @@ namespace RalteNex
                 // audit entry is written even when the count is 0.
                 if (TempDataSet.Tables[0].Rows.Count != 0)
                 {
-                    string who2 = Username + ":WEB";
-                    string result2 = "Delete";
-                    string audit2 = "Department";
-                    string target2 = "Remove";
-
-                    LogAction(who2, result2, audit2, target2, "'" + Username + "' removed themselves from department '" + GetDepartmentName(Id.ToString()) + "'");
+                    LogAction(Username + ":WEB", "Delete", "Department", "Remove", "'" + Username + "' removed themselves from department '" + GetDepartmentName(Id.ToString()) + "'");
                     // This is the rows-changed value from the SELECT. For example, 1 gives true
                     // and 0 gives false.
                     return (Convert.ToInt32(TempDataSet.Tables[0].Rows[0].ItemArray[0]) == 0) ? false : true;
@@ -335,12 +330,7 @@ namespace RalteNex
 
                 if (TempDataSet.Tables[0].Rows.Count != 0)
                 {
-                    string who2 = Username + ":WEB";
-                    string result2 = "Insert";
-                    string audit2 = "Department";
-                    string target2 = "Save";
-
-                    LogAction(who2, result2, audit2, target2, "'" + Username + "' added themselves to '" + GetDepartmentName(Id.ToString()) + "' department");
+                    LogAction(Username + ":WEB", "Insert", "Department", "Save", "'" + Username + "' added themselves to '" + GetDepartmentName(Id.ToString()) + "' department");
                     // As in Remove, the audit entry is written before the returned count is
                     // checked.
                     return (Convert.ToInt32(TempDataSet.Tables[0].Rows[0].ItemArray[0]) == 0) ? false : true;
