@@ -1,1 +1,1 @@
-<%@ Page Language="C#" AutoEventWireup="true" CodeBehind="GenPhoto.aspx.cs" Inherits="RalteNex.OnlineDirectory.ImageGenerator" %>
+<%@ Page Language="C#" AutoEventWireup="true" CodeBehind="ImageGenerator.aspx.cs" Inherits="RalteNex.OnlineDirectory.ImageGenerator" %>

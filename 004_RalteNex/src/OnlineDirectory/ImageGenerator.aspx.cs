@@ -24,24 +24,24 @@ namespace RalteNex.OnlineDirectory
 		{
 			try
 			{
-				string qy = "SELECT dsfd.Image1 AS Image FROM DSearchableFieldData AS dsfd INNER JOIN DUser AS du ON dsfd.UserId = du.Id WHERE (du.Id = @UserId)";
+				string query = "SELECT dsfd.Image1 AS Image FROM DSearchableFieldData AS dsfd INNER JOIN DUser AS du ON dsfd.UserId = du.Id WHERE (du.Id = @UserId)";
 				if(	Request["COLUMN"] != "" && Request["COLUMN"] != null && Regex.IsMatch(Request["COLUMN"], "^[A-Za-z0-9_]+$"))
 				{
-					qy = "SELECT dsfd." + Request["COLUMN"] +
+					query = "SELECT dsfd." + Request["COLUMN"] +
 						" AS Image FROM DSearchableFieldData AS dsfd INNER JOIN DUser AS du ON dsfd.UserId = du.Id WHERE (du.Id = @UserId)";
 				}
-				RalteNex.Broker fp = new RalteNex.Broker();
+				RalteNex.Broker broker = new RalteNex.Broker();
 				SqlParameter[] Params = new SqlParameter[1];
 				Params[0] = new SqlParameter("@UserId",SqlDbType.Int);
 				Params[0].Value = Request["UserId"];
-				DataSet pl = fp.ReturnDataSet(qy,Params);
+				DataSet photoData = broker.ReturnDataSet(query,Params);
 
-				if(pl.Tables[0].Rows.Count != 0)
+				if(photoData.Tables[0].Rows.Count != 0)
 				{
-					if (!System.DBNull.Value.Equals(pl.Tables[0].Rows[0].ItemArray[0]))
+					if (!System.DBNull.Value.Equals(photoData.Tables[0].Rows[0].ItemArray[0]))
 					{
 						Response.ContentType = "image/jpeg";
-						ResizeImage((System.Byte[])pl.Tables[0].Rows[0].ItemArray[0],250,250,true);
+						ResizeImage((System.Byte[])photoData.Tables[0].Rows[0].ItemArray[0],250,250,true);
 					}
 					else
 					{
@@ -65,7 +65,6 @@ namespace RalteNex.OnlineDirectory
 		{
 			string strFilePath = Request.PhysicalApplicationPath;
 			System.IO.FileStream fs= System.IO.File.OpenRead(strFilePath+"images\\BlankProfile.jpg");
-			byte[] buffer = new byte[fs.Length];
 			fs.Close();
 			Response.ContentType = "image/jpeg";				
 			Response.WriteFile(strFilePath+"images\\BlankProfile.jpg");
@@ -109,11 +108,11 @@ namespace RalteNex.OnlineDirectory
 			FullsizeImage.Dispose();
 
 			// Save resized picture
-			MemoryStream x = new MemoryStream();
-			NewImage.Save(x, ImageFormat.Jpeg);
-			Response.BinaryWrite(x.ToArray());
+			MemoryStream output = new MemoryStream();
+			NewImage.Save(output, ImageFormat.Jpeg);
+			Response.BinaryWrite(output.ToArray());
 			NewImage.Dispose();
-			x.Dispose();
+			output.Dispose();
 			ms.Dispose();
 		}
 	}
