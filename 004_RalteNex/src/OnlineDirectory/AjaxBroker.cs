@@ -24,180 +24,172 @@ namespace RalteNex.OnlineDirectory
                     int thislocale = userobject.GetSqlLocale();
                 }
 
-                if (userobject == null)
-                {
-                }
-
-                if (Request.Form["Funtion"] == null)
-                {
-                }
-
                 switch (Request.Form["Funtion"])
                 {
                     case "ADD_NOTE":
-                        if (CheckIfUserTimedOut())
+                        if (CheckUserNotTimedOut())
                         {
                             AddUserNote();
                         }
                         break;
                     case "REMOVE_NOTE":
-                        if (CheckIfUserTimedOut())
+                        if (CheckUserNotTimedOut())
                         {
                             RemoveUserNote();
                         }
                         break;
                     case "EDIT_NOTE":
-                        if (CheckIfUserTimedOut())
+                        if (CheckUserNotTimedOut())
                         {
                             EditUserNote();
                         }
                         break;
                     case "EXPIRED_NOTES":
-                        if (CheckIfUserTimedOut())
+                        if (CheckUserNotTimedOut())
                         {
                             LoadExpiredNotes();
                         }
                         break;
                     case "FUTURE_NOTES":
-                        if (CheckIfUserTimedOut())
+                        if (CheckUserNotTimedOut())
                         {
                             LoadFutureNotes();
                         }
                         break;
                     case "BUILD_EXTENSION":
-                        if (CheckIfUserTimedOut())
+                        if (CheckUserNotTimedOut())
                         {
                             BuildAddExtensionHTML();
                         }
                         break;
                     case "SAVE_EXTENSION":
-                        if (CheckIfUserTimedOut())
+                        if (CheckUserNotTimedOut())
                         {
                             SaveExtension();
                         }
                         break;
                     case "REMOVE_EXT":
-                        if (CheckIfUserTimedOut())
+                        if (CheckUserNotTimedOut())
                         {
                             RemoveExtension();
                         }
                         break;
                     case "SEARCH_RELATIONS":
-                        if (CheckIfUserTimedOut())
+                        if (CheckUserNotTimedOut())
                         {
                             SearchRelations();
                         }
                         break;
                     case "ADD_RELATIONS":
-                        if (CheckIfUserTimedOut())
+                        if (CheckUserNotTimedOut())
                         {
                             AddRelations();
                         }
                         break;
                     case "REMOVE_REL":
-                        if (CheckIfUserTimedOut())
+                        if (CheckUserNotTimedOut())
                         {
                             RemoveRelation();
                         }
                         break;
                     case "BUILD_PERSONAL":
-                        if (CheckIfUserTimedOut())
+                        if (CheckUserNotTimedOut())
                         {
                             BuildEditPersonalDetailsHTML();
                         }
                         break;
                     case "SAVE_PERSONAL":
-                        if (CheckIfUserTimedOut())
+                        if (CheckUserNotTimedOut())
                         {
                             SavePersonalDetails();
                         }
                         break;
                     case "BUILD_ADDRESS":
-                        if (CheckIfUserTimedOut())
+                        if (CheckUserNotTimedOut())
                         {
                             BuildEditAddressDetailsHTML();
                         }
                         break;
                     case "BUILD_PRESET_ADDRESSES":
-                        if (CheckIfUserTimedOut())
+                        if (CheckUserNotTimedOut())
                         {
                             BuildPresetAddressesHTML();
                         }
                         break;
                     case "SAVE_PRESET_ADDRESS":
-                        if (CheckIfUserTimedOut())
+                        if (CheckUserNotTimedOut())
                         {
                             SavePresetAddress();
                         }
                         break;
                     case "UPDATE_ADDRESS_DISPLAY":
-                        if (CheckIfUserTimedOut())
+                        if (CheckUserNotTimedOut())
                         {
                             UpdateAddressDisplay();
                         }
                         break;
                     case "SAVE_ADDRESS":
-                        if (CheckIfUserTimedOut())
+                        if (CheckUserNotTimedOut())
                         {
                             SaveAddress();
                         }
                         break;
                     case "BUILD_DEPARTMENT":
-                        if (CheckIfUserTimedOut())
+                        if (CheckUserNotTimedOut())
                         {
                             BuildDepartments();
                         }
                         break;
                     case "SAVE_DEPARTMENTS":
-                        if (CheckIfUserTimedOut())
+                        if (CheckUserNotTimedOut())
                         {
                             SaveDepartments();
                         }
                         break;
                     case "BUILD_CUSTOM":
-                        if (CheckIfUserTimedOut())
+                        if (CheckUserNotTimedOut())
                         {
                             BuildCustomDetails();
                         }
                         break;
                     case "SAVE_CUSTOM":
-                        if (CheckIfUserTimedOut())
+                        if (CheckUserNotTimedOut())
                         {
                             SaveCustomData();
                         }
                         break;
                     case "LIVE_SEARCH":
-                        if (CheckIfUserTimedOut())
+                        if (CheckUserNotTimedOut())
                         {
                             LiveSearch();
                         }
                         break;
                     case "BUILD_PALLET":
-                        if (CheckIfUserTimedOut())
+                        if (CheckUserNotTimedOut())
                         {
                             BuildPallet();
                         }
                         break;
                     case "SAVE_HIGHLIGHT":
-                        if (CheckIfUserTimedOut())
+                        if (CheckUserNotTimedOut())
                         {
                             SaveHighlight();
                         }
                         break;
                     case "REMOVE_HIGHLIGHT":
-                        if (CheckIfUserTimedOut())
+                        if (CheckUserNotTimedOut())
                         {
                             RemoveHighlight();
                         }
                         break;
                     case "DELETE_PROFILE_IMAGE":
-                        if (CheckIfUserTimedOut())
+                        if (CheckUserNotTimedOut())
                         {
                             DeleteProfileImage();
                         }
                         break;
                     case "DEFAULT_SEARCH":
-                        if (CheckIfUserTimedOut())
+                        if (CheckUserNotTimedOut())
                         {
                             GetDefaultSearch();
                         }
@@ -1578,7 +1570,7 @@ namespace RalteNex.OnlineDirectory
         }
 
 
-        private bool CheckIfUserTimedOut()
+        private bool CheckUserNotTimedOut()
         {
             User user = (User)Session["User"];
             if (user == null)
@@ -1640,12 +1632,12 @@ namespace RalteNex.OnlineDirectory
             }
         }
 
-        public bool CheckThiscolumn(string[] exsitingcolumns, string thiscolumn)
+        public bool CheckThiscolumn(string[] existingColumns, string thiscolumn)
         {
             bool result = false;
-            for (int i = 0; i < exsitingcolumns.Length; i++)
+            for (int i = 0; i < existingColumns.Length; i++)
             {
-                if (exsitingcolumns[i] == thiscolumn)
+                if (existingColumns[i] == thiscolumn)
                 {
                     result = true;
                     break;
