@@ -12,8 +12,8 @@ export MONO_IOMAP=all
 PIDS=()
 
 build() {
-    (cd "$ROOT/004_RalteNex/src" && npm ci --no-audit --no-fund --silent)
-    dotnet build "$ROOT/004_RalteNex/RalteNex.csproj" -nologo -v q
+    (cd "$ROOT/RalteNex/src" && npm ci --no-audit --no-fund --silent)
+    dotnet build "$ROOT/RalteNex/RalteNex.csproj" -nologo -v q
     dotnet build "$ROOT/stubs/SqlServerStandIn/SqlServerStandIn.csproj" -nologo -v q
 }
 
@@ -35,7 +35,7 @@ wait_port() {
 start() {
     mkdir -p "$RUN"
     dotnet "$ROOT/stubs/SqlServerStandIn/bin/SqlServerStandIn.dll" --port "$SQL_PORT" --db "$2" \
-        --schema "$ROOT/004_RalteNex/db/schema.sql" > "$RUN/sql.log" 2>&1 &
+        --schema "$ROOT/RalteNex/db/schema.sql" > "$RUN/sql.log" 2>&1 &
     PIDS+=($!)
     fastcgi-mono-server4 /applications=/:"$1" /socket=tcp:127.0.0.1:"$FCGI_PORT" > "$RUN/fastcgi.log" 2>&1 &
     PIDS+=($!)
@@ -69,7 +69,7 @@ case "$1" in
     start)
         build
         trap stop EXIT INT TERM
-        start "$ROOT/004_RalteNex/src" "${DB_FILE:-$RUN/raltenex.db}"
+        start "$ROOT/RalteNex/src" "${DB_FILE:-$RUN/raltenex.db}"
         echo "RalteNex is at http://127.0.0.1:$WEB_PORT/ (Ctrl-C stops it)"
         wait
         ;;
@@ -78,7 +78,7 @@ case "$1" in
         trap stop EXIT INT TERM
         # the tests' sign-in helper goes into a copy of the web root, never into the shipped one
         rm -rf "$RUN/webroot" "$RUN/test.db"; mkdir -p "$RUN"
-        cp -r "$ROOT/004_RalteNex/src" "$RUN/webroot"
+        cp -r "$ROOT/RalteNex/src" "$RUN/webroot"
         cp "$ROOT"/tests/helpers/*.aspx "$RUN/webroot/"
         start "$RUN/webroot" "$RUN/test.db"
         status=0

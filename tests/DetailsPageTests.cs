@@ -89,7 +89,7 @@ public class DetailsPageTests
     public async Task ImageGeneratorServesThePhotoScaledOrTheBlankPlaceholder()
     {
         var c = await SiteFixture.SignedIn("bob");
-        var blank = await File.ReadAllBytesAsync(Path.Combine(AppContext.BaseDirectory, "../../../../004_RalteNex/src/images/BlankProfile.jpg"));
+        var blank = await File.ReadAllBytesAsync(Path.Combine(AppContext.BaseDirectory, "../../../../RalteNex/src/images/BlankProfile.jpg"));
         var r = await c.GetAsync("/OnlineDirectory/ImageGenerator.aspx?UserId=4");
         Assert.Equal("image/jpeg", r.Content.Headers.ContentType.MediaType);
         Assert.Equal(blank, await r.Content.ReadAsByteArrayAsync());

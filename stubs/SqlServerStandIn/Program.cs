@@ -1,6 +1,6 @@
 // Stand-in for Microsoft SQL Server: listens on a loopback port and serves the project's database from a
 // SQLite file, made from the project's T-SQL schema script when the file is new.
-//   dotnet SqlServerStandIn.dll --port 14330 --db raltenex.db --schema ../../004_RalteNex/db/schema.sql
+//   dotnet SqlServerStandIn.dll --port 14330 --db raltenex.db --schema ../../RalteNex/db/schema.sql
 using System.Net;
 using System.Net.Sockets;
 using SqlServerStandIn;
