@@ -27,7 +27,6 @@ namespace RalteNex.OnlineDirectory
             {
                 if (FileUpload.HasFile)
                 {
-                    String strType = FileUpload.PostedFile.ContentType;
                     byte[] bytearr = new byte[FileUpload.PostedFile.InputStream.Length];
 
                     //Read InputStream to a byte array
@@ -59,12 +58,10 @@ namespace RalteNex.OnlineDirectory
             {
                 Broker Broker = new Broker();
                 User user = (User)HttpContext.Current.Session["User"];
-                String errormessage;
 
                 if (user != null)
                 {
-                    errormessage = user.Username + ":WEB";
-                    Broker.LogAction(errormessage, "Error", "ImageUpload", "UploadImage", "User '" + user.Username + "' had the following error | " + ex.Message);
+                    Broker.LogAction(user.Username + ":WEB", "Error", "ImageUpload", "UploadImage", "User '" + user.Username + "' had the following error | " + ex.Message);
                 }
 
                 ErrorMsg.Controls.Add(new LiteralControl("<div class='ui-state-error warning-text'>" + ex.Message + "</div>"));
@@ -106,13 +103,11 @@ namespace RalteNex.OnlineDirectory
             {
                 Broker Broker = new Broker();
                 User user = (User)HttpContext.Current.Session["User"];
-                String errormessage;
                 
 
                 if (user != null)
                 {
-                    errormessage = user.Username + ":WEB";
-                    Broker.LogAction(errormessage, "Error", "ImageUpload", "RemoveImage", "User '" + user.Username + "' had the following error | " + ex.Message);
+                    Broker.LogAction(user.Username + ":WEB", "Error", "ImageUpload", "RemoveImage", "User '" + user.Username + "' had the following error | " + ex.Message);
                 }
                 
                 ErrorMsg.Controls.Add(new LiteralControl("<div class='ui-state-error warning-text'>" + ex.Message + "</div>"));
