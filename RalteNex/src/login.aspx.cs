@@ -44,13 +44,13 @@ namespace RalteNex
                     //at this point we check if the user has the right to view the site and get their
                     // permission set
 
-                    Permissions perr = new Permissions();                    
+                    Permissions perms = new Permissions();                    
 
-                    Session["Permissions"] = perr.GetUserPermissions(userObj.UserId) == false ? null : perr;
+                    Session["Permissions"] = perms.GetUserPermissions(userObj.UserId) == false ? null : perms;
 
                     if (Session["Permissions"] != null)
                     {
-                        if (perr.RemoteAccess == 2)
+                        if (perms.RemoteAccess == 2)
                         {
                             Session["User"] = userObj;
 
