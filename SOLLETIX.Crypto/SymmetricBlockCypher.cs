@@ -18,13 +18,10 @@ namespace SOLLETIX.Crypto
             set { cypherAlgorithm = value; }
         }
 
-        private byte[] GetLegalKey(byte[] Key)
+        private byte[] GetLegalKey(byte[] key)
         {
-            byte[] hashedKey = GetHashFor(Key);
+            byte[] hashedKey = GetHashFor(key);
             byte[] legalKey;
-            
-            int minSize = CypherAlgorithm.LegalKeySizes[0].MinSize;
-            int maxSize = CypherAlgorithm.LegalKeySizes[0].MaxSize;
 
             legalKey = new byte[16];
 
@@ -48,7 +45,7 @@ namespace SOLLETIX.Crypto
                 throw new ArgumentNullException("salt");
 
 
-            if(this as TripleDesCypherSHA1 != null || this as TripleDesCypherSHA256 != null)
+            if(this is TripleDesCypherSHA1 || this is TripleDesCypherSHA256)
                 return BlockCypherTransform(plaintextBytes, CypherAlgorithm.CreateEncryptor(GetLegalKey(key), GetHashFor(salt)));
 
             return BlockCypherTransform(plaintextBytes, CypherAlgorithm.CreateEncryptor(GetHashFor(key), GetHashFor(salt)));
@@ -68,7 +65,7 @@ namespace SOLLETIX.Crypto
             if (salt == null)
                 throw new ArgumentNullException("salt");
 
-            if(this as TripleDesCypherSHA1 != null || this as TripleDesCypherSHA256 != null)
+            if(this is TripleDesCypherSHA1 || this is TripleDesCypherSHA256)
                 return BlockCypherTransform(cypherBytes, CypherAlgorithm.CreateDecryptor(GetLegalKey(key), GetHashFor(salt)));
             return BlockCypherTransform(cypherBytes, CypherAlgorithm.CreateDecryptor(GetHashFor(key), GetHashFor(salt)));
         }
