@@ -727,7 +727,7 @@ namespace RalteNex
                     }
                 }
 
-                if (sqlLocale == 111 || sqlLocale == 103)
+                if (sqlLocale == (int)Constants.sqluserlanguage.German || sqlLocale == (int)Constants.sqluserlanguage.French)
 				{
                     if (userlanguage == "EN-GB" || userlanguage == "FR" || userlanguage == "FR-FR" ||
                         userlanguage == "IT-IT" || userlanguage == "EN")
@@ -737,7 +737,7 @@ namespace RalteNex
                         Sqldateresult = Sqldateresult.Replace("/", dateSeparator); 
                     }
 				}
-				if(sqlLocale == 110)
+				if(sqlLocale == (int)Constants.sqluserlanguage.Dutch)
 				{
                     Sqldateresult = Sqldateresult.Replace("-",dateSeparator);
 

@@ -934,9 +934,9 @@ namespace RalteNex.OnlineDirectory
                                     case "Date":
                                         switch (slocale)
                                         {
-                                            case 111:
-                                            case 110:
-                                            case 103:
+                                            case (int)Constants.sqluserlanguage.German:
+                                            case (int)Constants.sqluserlanguage.Dutch:
+                                            case (int)Constants.sqluserlanguage.French:
                                                 Boolean isEmpty = data[i].StringValue == "";
                                                 if (!isEmpty)
                                                 {
@@ -1062,9 +1062,9 @@ namespace RalteNex.OnlineDirectory
                             case "Date":
                                 switch (slocale)
                                 {
-                                    case 111:
-                                    case 110:
-                                    case 103:
+                                    case (int)Constants.sqluserlanguage.German:
+                                    case (int)Constants.sqluserlanguage.Dutch:
+                                    case (int)Constants.sqluserlanguage.French:
                                         Boolean isEmpty = data[i].StringValue == "";
                                         if (!isEmpty)
                                         {
@@ -1289,9 +1289,9 @@ namespace RalteNex.OnlineDirectory
                                 {
                                     switch (slocale)
                                     {
-                                        case 111:
-                                        case 110:
-                                        case 103:
+                                        case (int)Constants.sqluserlanguage.German:
+                                        case (int)Constants.sqluserlanguage.Dutch:
+                                        case (int)Constants.sqluserlanguage.French:
                                             compoDefLang = user.IsdefaultLanguage(user.Language);
                                             break;
                                     }
@@ -1331,9 +1331,9 @@ namespace RalteNex.OnlineDirectory
                                 {
                                     switch (slocale)
                                     {
-                                        case 111:
-                                        case 110:
-                                        case 103:
+                                        case (int)Constants.sqluserlanguage.German:
+                                        case (int)Constants.sqluserlanguage.Dutch:
+                                        case (int)Constants.sqluserlanguage.French:
                                             Boolean isDefLang = row.ItemArray.GetValue(j).ToString() == "" ? true : user.IsdefaultLanguage(user.Language);
                                             if (!isDefLang)
                                             {
